@@ -1,0 +1,5 @@
+namespace Zugzwang.Desktop;
+
+public partial class App : System.Windows.Application
+{
+}

@@ -1,0 +1,47 @@
+using Zugzwang.Domain.Enums;
+
+namespace Zugzwang.Domain.Entities;
+
+public class Game
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public Guid RoundId { get; set; }
+    public int Board { get; set; }
+    public Guid WhiteRegistrationId { get; set; }
+    public Guid BlackRegistrationId { get; set; }
+    public GameResult Result { get; set; }
+
+    public Round Round { get; set; } = null!;
+    public TournamentRegistration WhiteRegistration { get; set; } = null!;
+    public TournamentRegistration BlackRegistration { get; set; } = null!;
+
+    // -- Computed scoring properties --
+
+    public decimal WhiteScore => Result switch
+    {
+        GameResult.WhiteWin => 1m,
+        GameResult.WhiteWinForfeit => 1m,
+        GameResult.Draw => 0.5m,
+        GameResult.BlackWin => 0m,
+        GameResult.BlackWinForfeit => 0m,
+        GameResult.DoubleForfeit => 0m,
+        GameResult.DoubleLoss => 0m,
+        GameResult.Ongoing => 0m,
+        _ => 0m,
+    };
+
+    public decimal BlackScore => Result switch
+    {
+        GameResult.BlackWin => 1m,
+        GameResult.BlackWinForfeit => 1m,
+        GameResult.Draw => 0.5m,
+        GameResult.WhiteWin => 0m,
+        GameResult.WhiteWinForfeit => 0m,
+        GameResult.DoubleForfeit => 0m,
+        GameResult.DoubleLoss => 0m,
+        GameResult.Ongoing => 0m,
+        _ => 0m,
+    };
+
+    public bool IsForfeited => Result is GameResult.WhiteWinForfeit or GameResult.BlackWinForfeit or GameResult.DoubleForfeit;
+}
