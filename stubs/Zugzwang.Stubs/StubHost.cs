@@ -1,0 +1,16 @@
+// Stand-in : hôte commun des serveurs extérieurs simulés (voir README, section Stand-ins).
+namespace Zugzwang.Stubs;
+
+public static class StubHost
+{
+    /// <summary>Construit l'application web qui sert tous les stand-ins (les tests la démarrent sur un port libre).</summary>
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        if (string.IsNullOrEmpty(builder.Configuration["urls"]))
+            builder.WebHost.UseUrls("http://127.0.0.1:5080");
+        var app = builder.Build();
+        // Chaque stand-in s'enregistre ici.
+        return app;
+    }
+}
