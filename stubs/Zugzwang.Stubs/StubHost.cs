@@ -7,10 +7,14 @@ public static class StubHost
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
+        // Réglages des stand-ins (standins.json, à côté du programme) ; la ligne de commande garde le dernier mot.
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "standins.json"), optional: true).AddCommandLine(args);
         if (string.IsNullOrEmpty(builder.Configuration["urls"]))
             builder.WebHost.UseUrls("http://127.0.0.1:5080");
         var app = builder.Build();
         // Chaque stand-in s'enregistre ici.
+        TursoStandIn.Map(app);
+        UpdateStandIn.Map(app);
         return app;
     }
 }
