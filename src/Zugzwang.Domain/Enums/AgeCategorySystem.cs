@@ -1,0 +1,6 @@
+namespace Zugzwang.Domain.Enums;
+
+public enum AgeCategorySystem
+{
+    None = 0,
+}

@@ -1,0 +1,6 @@
+namespace Zugzwang.Domain.Enums;
+
+public enum TeamStatus
+{
+    Active = 0,
+}

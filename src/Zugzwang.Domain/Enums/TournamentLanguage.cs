@@ -1,0 +1,7 @@
+namespace Zugzwang.Domain.Enums;
+
+public enum TournamentLanguage
+{
+    French = 0,
+    English = 1,
+}
