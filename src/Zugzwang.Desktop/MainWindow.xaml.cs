@@ -55,8 +55,8 @@ public partial class MainWindow : System.Windows.Window
             // Initialiser le moteur de couplage selon le paramètre sauvegardé
             var useFideEngine = serviceProvider.GetRequiredService<SyncSettingsStore>().Load().UseFideBetaEngine;
             PairingEngineOptions.Mode = useFideEngine == false
-                ? PairingEngineMode.Legacy
-                : PairingEngineMode.NewFide;
+                ? PairingEngineMode.Stable
+                : PairingEngineMode.FideBeta;
 
             // Initialiser les tables Identity dans Turso et les rôles si la synchro est configurée.
             if (serviceProvider.GetRequiredService<ISyncService>().IsConfigured)

@@ -51,12 +51,15 @@ public class Tournament
 
     /// <summary>
     /// Inscription <paramref name="registrationId"/> si elle joue pour une équipe du tournoi, sinon null.
-    /// <paramref name="board"/> est l'échiquier occupé dans la rencontre : quand la composition fixe
-    /// l'échiquier du joueur (BoardNumber), il doit y correspondre.
+    /// <paramref name="board"/> est le numéro de table : quand la composition fixe l'échiquier du joueur
+    /// (BoardNumber), il doit être celui de cette table dans la rencontre.
     /// </summary>
-    public TournamentRegistration? PlayerInTeamAt(Guid registrationId, int board) =>
-        Teams.SelectMany(t => t.Members)
-            .FirstOrDefault(m => m.Id == registrationId && (m.BoardNumber is null || m.BoardNumber == board));
+    public TournamentRegistration? PlayerInTeamAt(Guid registrationId, int board)
+    {
+        var seat = TeamSize is > 0 ? ((board - 1) % TeamSize.Value) + 1 : board;
+        return Teams.SelectMany(t => t.Members)
+            .FirstOrDefault(m => m.Id == registrationId && (m.BoardNumber is null || m.BoardNumber == seat));
+    }
 }
 
 /// <summary>Réglages d'appariement du tournoi.</summary>

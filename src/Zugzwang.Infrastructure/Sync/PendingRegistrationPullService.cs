@@ -162,9 +162,9 @@ public class PendingRegistrationPullService : IPendingRegistrationPullService
                     //    (standard) à sa place.
                     var eloAtReg = pending.ScrapedFideStandard ?? pending.ScrapedFfeElo
                                    ?? pending.DeclaredElo;
-                    if (tournament.TournamentType == TournamentType.RAPID)
+                    if (tournament.TournamentType == TournamentType.Rapid)
                         eloAtReg = pending.ScrapedFideRapid ?? pending.ScrapedFfeEloRapid ?? eloAtReg;
-                    else if (tournament.TournamentType == TournamentType.BLITZ)
+                    else if (tournament.TournamentType == TournamentType.Blitz)
                         eloAtReg = pending.ScrapedFideBlitz ?? eloAtReg;
 
                     var reg = new TournamentRegistration

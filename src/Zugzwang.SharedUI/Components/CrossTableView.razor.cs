@@ -97,7 +97,7 @@ public class CrossTableView : ComponentBase
         }
 
         // ── Langue ──
-        var isFrench = Tournament.Language == TournamentLanguage.Français;
+        var isFrench = Tournament.Language == TournamentLanguage.French;
         var whiteAbbr = isFrench ? "B" : "W";
         var blackAbbr = isFrench ? "N" : "B";
 
@@ -258,7 +258,7 @@ public class CrossTableView : ComponentBase
             __builder.CloseElement();
 
             AddCell(TdStyle + " font-weight:600;color:var(--mud-palette-primary);",
-                row.Title == FideTitle.NC ? "" : row.Title.ToString());
+                row.Title == FideTitle.None ? "" : row.Title.ToString());
 
             __builder.OpenElement(97, "td");
             __builder.AddAttribute(98, "style", TdStyle + " text-align:center;");
@@ -326,7 +326,7 @@ public class CrossTableView : ComponentBase
 
     private List<CrossTableRow> BuildCrossTable(Tournament tournament, List<Round> completedRounds)
     {
-        var isFrench = tournament.Language == TournamentLanguage.Français;
+        var isFrench = tournament.Language == TournamentLanguage.French;
         var whiteAbbr = isFrench ? "B" : "W";
         var blackAbbr = isFrench ? "N" : "B";
 
@@ -362,7 +362,7 @@ public class CrossTableView : ComponentBase
                     scores[game.WhiteRegistrationId] += game.WhiteScore;
                     gamesPlayed[game.WhiteRegistrationId]++;
                     oppMap[game.WhiteRegistrationId].Add((game.BlackRegistrationId, game.WhiteScore));
-                    if (game.Result is GameResult.WhiteWin or GameResult.ForfeitWhiteWins)
+                    if (game.Result is GameResult.WhiteWin or GameResult.WhiteWinsByForfeit)
                         wins[game.WhiteRegistrationId]++;
                     if (regDict.TryGetValue(game.BlackRegistrationId, out var blackReg) && blackReg.GetTournamentElo() > 0)
                     {
@@ -375,7 +375,7 @@ public class CrossTableView : ComponentBase
                     scores[game.BlackRegistrationId] += game.BlackScore;
                     gamesPlayed[game.BlackRegistrationId]++;
                     oppMap[game.BlackRegistrationId].Add((game.WhiteRegistrationId, game.BlackScore));
-                    if (game.Result is GameResult.BlackWin or GameResult.ForfeitBlackWins)
+                    if (game.Result is GameResult.BlackWin or GameResult.BlackWinsByForfeit)
                         wins[game.BlackRegistrationId]++;
                     if (regDict.TryGetValue(game.WhiteRegistrationId, out var whiteReg) && whiteReg.GetTournamentElo() > 0)
                     {
@@ -500,7 +500,7 @@ public class CrossTableView : ComponentBase
                 TiebreakType.Wins => orderedRows.ThenByDescending(r => r.Wins),
                 TiebreakType.AverageRatingOfOpponents => orderedRows.ThenByDescending(r => r.AverageRatingOfOpponents),
                 TiebreakType.DirectEncounter => orderedRows.ThenByDescending(r => r.DirectEncounter),
-                TiebreakType.Elo => orderedRows.ThenByDescending(r => r.Elo),
+                TiebreakType.Rating => orderedRows.ThenByDescending(r => r.Elo),
                 _ => orderedRows
             };
         }

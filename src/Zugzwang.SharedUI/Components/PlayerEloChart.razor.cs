@@ -67,8 +67,8 @@ public class PlayerEloChart : ComponentBase
     {
         (TournamentType type, string label, string color)[] all =
         [
-            (TournamentType.Classique, "Classique", "var(--zg-forest)"),
-            (TournamentType.Rapide, "Rapide", "var(--zg-blue)"),
+            (TournamentType.Standard, "Classique", "var(--zg-forest)"),
+            (TournamentType.Rapid, "Rapide", "var(--zg-blue)"),
             (TournamentType.Blitz, "Blitz", "var(--zg-gold)")
         ];
 

@@ -349,8 +349,8 @@ public class PlayerResultsDialog : ComponentBase
 
     private static string FormatGameResult(GameResult result, bool isWhite) => result switch
     {
-        GameResult.WhiteWins => isWhite ? "1-0" : "0-1",
-        GameResult.BlackWins => isWhite ? "0-1" : "1-0",
+        GameResult.WhiteWin => isWhite ? "1-0" : "0-1",
+        GameResult.BlackWin => isWhite ? "0-1" : "1-0",
         GameResult.Draw => "½-½",
         GameResult.WhiteWinsByForfeit => isWhite ? "1-0 (F)" : "0-1 (F)",
         GameResult.BlackWinsByForfeit => isWhite ? "0-1 (F)" : "1-0 (F)",

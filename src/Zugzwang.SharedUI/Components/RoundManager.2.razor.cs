@@ -30,9 +30,9 @@ public partial class RoundManager : ComponentBase {
         var nextRoundNumber = completedRounds.Count + 1;
         var isComplete = Tournament.Status == TournamentStatus.Completed ||
                          (Tournament.TotalRounds > 0 && completedRounds.Count >= Tournament.TotalRounds);
-        var activePlayerCount = Tournament.Registrations.Count(r => r.Status == RegistrationStatus.Confirmed);
+        var activePlayerCount = Tournament.Registrations.Count(r => r.Status == RegistrationStatus.Active);
         var activePlayers = Tournament.Registrations
-            .Where(r => r.Status == RegistrationStatus.Confirmed)
+            .Where(r => r.Status == RegistrationStatus.Active)
             .OrderBy(r => r.PairingNumber)
             .ToList();
 
@@ -57,7 +57,7 @@ public partial class RoundManager : ComponentBase {
 
         // Round selector for historical navigation
         var allRounds = Tournament.Rounds
-            .Where(r => r.Status != RoundStatus.None)
+            .Where(r => r.Status != RoundStatus.Pending)
             .OrderBy(r => r.RoundNumber)
             .ToList();
 
@@ -490,7 +490,7 @@ public partial class RoundManager : ComponentBase {
                         __builder4.AddAttribute(257, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder5 =>
                         {
                             __builder5.AddContent(258, "");
-                            __builder5.AddContent(259, game.TableNumber);
+                            __builder5.AddContent(259, game.Board);
                         }));
                         __builder4.CloseComponent();
                     }));
@@ -508,7 +508,7 @@ public partial class RoundManager : ComponentBase {
                         __builder4.AddComponentParameter(268, "Style", "max-width:180px;");
                         __builder4.AddAttribute(269, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder5 =>
                         {
-                            __builder5.AddContent(271, game.WhitePlayer != null ? $"{game.WhitePlayer.Player?.FullName ?? ""} ({game.WhitePlayer.Rating})" : "BYE");
+                            __builder5.AddContent(271, game.WhiteRegistration != null ? $"{game.WhiteRegistration.Player?.FullName ?? ""} ({game.WhiteRegistration.GetTournamentElo()})" : "BYE");
                         }));
                         __builder4.CloseComponent();
                     }));
@@ -526,7 +526,7 @@ public partial class RoundManager : ComponentBase {
                         __builder4.AddComponentParameter(280, "Style", "max-width:180px;");
                         __builder4.AddAttribute(281, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(__builder5 =>
                         {
-                            __builder5.AddContent(283, game.BlackPlayer != null ? $"{game.BlackPlayer.Player?.FullName ?? ""} ({game.BlackPlayer.Rating})" : "BYE");
+                            __builder5.AddContent(283, game.BlackRegistration != null ? $"{game.BlackRegistration.Player?.FullName ?? ""} ({game.BlackRegistration.GetTournamentElo()})" : "BYE");
                         }));
                         __builder4.CloseComponent();
                     }));
@@ -555,7 +555,7 @@ public partial class RoundManager : ComponentBase {
                             if (_editingCompletedRound && _editingResults.TryGetValue(game.Id, out var editedResult))
                             {
                                 currentResult = editedResult;
-                                currentType = editedResult == GameResult.Forfeit ? ResultType.Forfeit : ResultType.Standard;
+                                currentType = editedResult == GameResult.DoubleForfeit ? ResultType.Forfeit : ResultType.Standard;
                             }
                             else if (_selectedResultTypes.TryGetValue(game.Id, out var currentSelection))
                             {
@@ -682,7 +682,7 @@ public partial class RoundManager : ComponentBase {
                         {
                             GameResult currentResult = _editingCompletedRound && _editingResults.TryGetValue(game.Id, out var r) ? r : GetCurrentResultForGame(game.Id);
                             
-                            if (currentResult != GameResult.NotPlayed && currentResult != GameResult.Forfeit)
+                            if (currentResult != GameResult.NotPlayed && currentResult != GameResult.DoubleForfeit)
                             {
                                 __builder4.OpenComponent<MudBlazor.MudText>(362);
                                 __builder4.AddComponentParameter(363, "Typo", MudBlazor.Typo.body2);
@@ -698,7 +698,7 @@ public partial class RoundManager : ComponentBase {
                                 }));
                                 __builder4.CloseComponent();
                             }
-                            else if (currentResult == GameResult.Forfeit)
+                            else if (currentResult == GameResult.DoubleForfeit)
                             {
                                 __builder4.OpenComponent<MudBlazor.MudText>(368);
                                 __builder4.AddComponentParameter(369, "Typo", MudBlazor.Typo.body2);

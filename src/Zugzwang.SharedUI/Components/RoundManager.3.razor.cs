@@ -97,8 +97,8 @@ public partial class RoundManager : ComponentBase
             "1" => GameResult.WhiteWin,
             "2" => GameResult.BlackWin,
             "3" => GameResult.Draw,
-            "4" => GameResult.WhiteForfeit,
-            "5" => GameResult.BlackForfeit,
+            "4" => GameResult.WhiteWinsByForfeit,
+            "5" => GameResult.BlackWinsByForfeit,
             _ => null
         };
 
@@ -132,8 +132,8 @@ public partial class RoundManager : ComponentBase
             return games.Where(g => g.Board == boardNumber).OrderBy(g => g.Board);
 
         return games
-            .Where(g => g.WhiteName.Contains(query, StringComparison.OrdinalIgnoreCase) ||
-                        g.BlackName.Contains(query, StringComparison.OrdinalIgnoreCase))
+            .Where(g => g.WhiteRegistration.Player.FullName.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+                        g.BlackRegistration.Player.FullName.Contains(query, StringComparison.OrdinalIgnoreCase))
             .OrderBy(g => g.Board);
     }
 

@@ -42,12 +42,12 @@ public partial class RoundManager : ComponentBase
                 __builder6.AddContent(549, "0 - 1");
             });
             __builder5.AddMarkupContent(550, "\r\n                                ");
-            AddResultItem(551, GameResult.WhiteWinForfeit, __builder6 =>
+            AddResultItem(551, GameResult.WhiteWinsByForfeit, __builder6 =>
             {
                 __builder6.AddContent(554, "1 - 0 (F)");
             });
             __builder5.AddMarkupContent(555, "\r\n                                ");
-            AddResultItem(556, GameResult.BlackWinForfeit, __builder6 =>
+            AddResultItem(556, GameResult.BlackWinsByForfeit, __builder6 =>
             {
                 __builder6.AddContent(559, "0 - 1 (F)");
             });

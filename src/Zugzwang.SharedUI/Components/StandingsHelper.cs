@@ -39,8 +39,8 @@ public static class StandingsHelper
             {
                 scores[game.WhiteRegistrationId] += game.WhiteScore;
                 scores[game.BlackRegistrationId] += game.BlackScore;
-                if (game.Result == GameResult.WhiteWins || game.Result == GameResult.WhiteForfeit) wins[game.WhiteRegistrationId]++;
-                if (game.Result == GameResult.BlackWins || game.Result == GameResult.BlackForfeit) wins[game.BlackRegistrationId]++;
+                if (game.Result == GameResult.WhiteWin || game.Result == GameResult.WhiteWinsByForfeit) wins[game.WhiteRegistrationId]++;
+                if (game.Result == GameResult.BlackWin || game.Result == GameResult.BlackWinsByForfeit) wins[game.BlackRegistrationId]++;
                 opponentMap[game.WhiteRegistrationId].Add((game.BlackRegistrationId, game.WhiteScore));
                 opponentMap[game.BlackRegistrationId].Add((game.WhiteRegistrationId, game.BlackScore));
                 gamesPlayed[game.WhiteRegistrationId]++; gamesPlayed[game.BlackRegistrationId]++;
@@ -95,11 +95,11 @@ public static class StandingsHelper
                 TiebreakType.MedianBuchholz => rows.ThenByDescending(r => r.MedianBuch),
                 TiebreakType.SonnebornBerger => rows.ThenByDescending(r => r.SB),
                 TiebreakType.Cumulative => rows.ThenByDescending(r => r.Cumulative),
-                TiebreakType.MostWins => rows.ThenByDescending(r => r.Wins),
+                TiebreakType.Wins => rows.ThenByDescending(r => r.Wins),
                 TiebreakType.AverageRatingOfOpponents => rows.ThenByDescending(r => r.AvgRatOpp),
                 TiebreakType.DirectEncounter => rows.ThenByDescending(r => r.DirectEncounter),
-                TiebreakType.Performance => rows.ThenByDescending(r => PerformanceCalculator.Calculate(r.Score, gamesPlayed[r.Reg.Id], opponentElos[r.Reg.Id]) ?? 0),
-                TiebreakType.TournamentEloAverage => rows.ThenByDescending(r => r.Reg.GetTournamentElo()),
+                TiebreakType.PerformanceRating => rows.ThenByDescending(r => PerformanceCalculator.Calculate(r.Score, gamesPlayed[r.Reg.Id], opponentElos[r.Reg.Id]) ?? 0),
+                TiebreakType.Rating => rows.ThenByDescending(r => r.Reg.GetTournamentElo()),
                 _ => rows
             };
         }
@@ -201,7 +201,7 @@ public static class StandingsHelper
                 if (scores.ContainsKey(game.WhiteRegistrationId))
                 {
                     scores[game.WhiteRegistrationId] += game.WhiteScore;
-                    if (game.Result == GameResult.WhiteWins || game.Result == GameResult.WhiteForfeit)
+                    if (game.Result == GameResult.WhiteWin || game.Result == GameResult.WhiteWinsByForfeit)
                         wins[game.WhiteRegistrationId]++;
                     opponentMap[game.WhiteRegistrationId].Add((game.BlackRegistrationId, game.WhiteScore));
                     gamesPlayed[game.WhiteRegistrationId]++;
@@ -214,7 +214,7 @@ public static class StandingsHelper
                 if (scores.ContainsKey(game.BlackRegistrationId))
                 {
                     scores[game.BlackRegistrationId] += game.BlackScore;
-                    if (game.Result == GameResult.BlackWins || game.Result == GameResult.BlackForfeit)
+                    if (game.Result == GameResult.BlackWin || game.Result == GameResult.BlackWinsByForfeit)
                         wins[game.BlackRegistrationId]++;
                     opponentMap[game.BlackRegistrationId].Add((game.WhiteRegistrationId, game.BlackScore));
                     gamesPlayed[game.BlackRegistrationId]++;
@@ -300,11 +300,11 @@ public static class StandingsHelper
                 TiebreakType.MedianBuchholz => ordered.ThenByDescending(r => medianBuch[r.Id]),
                 TiebreakType.SonnebornBerger => ordered.ThenByDescending(r => sb[r.Id]),
                 TiebreakType.Cumulative => ordered.ThenByDescending(r => cumulative[r.Id]),
-                TiebreakType.MostWins => ordered.ThenByDescending(r => wins[r.Id]),
+                TiebreakType.Wins => ordered.ThenByDescending(r => wins[r.Id]),
                 TiebreakType.AverageRatingOfOpponents => ordered.ThenByDescending(r => avgRatingOpp[r.Id]),
                 TiebreakType.DirectEncounter => ordered.ThenByDescending(r => directEnc[r.Id]),
-                TiebreakType.Performance => ordered.ThenByDescending(r => PerformanceCalculator.Calculate(scores[r.Id], gamesPlayed[r.Id], opponentElos[r.Id]) ?? 0),
-                TiebreakType.TournamentEloAverage => ordered.ThenByDescending(r => r.GetTournamentElo()),
+                TiebreakType.PerformanceRating => ordered.ThenByDescending(r => PerformanceCalculator.Calculate(scores[r.Id], gamesPlayed[r.Id], opponentElos[r.Id]) ?? 0),
+                TiebreakType.Rating => ordered.ThenByDescending(r => r.GetTournamentElo()),
                 _ => ordered
             };
         }

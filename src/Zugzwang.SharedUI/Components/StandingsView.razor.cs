@@ -105,7 +105,7 @@ public class StandingsView : ComponentBase
     private static string TiebreakColumnHeader(TiebreakType t) => t switch
     {
         TiebreakType.Buchholz => "Buch.",
-        TiebreakType.BuchholzCutOne => "BuC1",
+        TiebreakType.BuchholzCut1 => "BuC1",
         TiebreakType.MedianBuchholz => "BuMe",
         TiebreakType.SonnebornBerger => "SB",
         TiebreakType.Cumulative => "Cum.",
@@ -119,7 +119,7 @@ public class StandingsView : ComponentBase
     private static string TiebreakColumnValue(StandingRow row, TiebreakType t) => t switch
     {
         TiebreakType.Buchholz => row.Buchholz.ToString("0.#"),
-        TiebreakType.BuchholzCutOne => row.BuchholzCut1.ToString("0.#"),
+        TiebreakType.BuchholzCut1 => row.BuchholzCut1.ToString("0.#"),
         TiebreakType.MedianBuchholz => row.MedianBuchholz.ToString("0.#"),
         TiebreakType.SonnebornBerger => row.SonnebornBerger.ToString("0.##"),
         TiebreakType.Cumulative => row.Cumulative.ToString("0.#"),
@@ -179,7 +179,7 @@ public class StandingsView : ComponentBase
                 {
                     w.Score += game.WhiteScore;
                     w.WhiteCount += 1;
-                    if (game.Result == GameResult.WhiteWon || game.Result == GameResult.WhiteWonByForfeit)
+                    if (game.Result == GameResult.WhiteWin || game.Result == GameResult.WhiteWinsByForfeit)
                         w.Wins++;
                     opponentsHistory[game.WhiteRegistrationId].Add((game.BlackRegistrationId, game.WhiteScore));
                     byeCounts[game.WhiteRegistrationId]++;
@@ -193,7 +193,7 @@ public class StandingsView : ComponentBase
                 if (rows.TryGetValue(game.BlackRegistrationId, out var b))
                 {
                     b.Score += game.BlackScore;
-                    if (game.Result == GameResult.BlackWon || game.Result == GameResult.BlackWonByForfeit)
+                    if (game.Result == GameResult.BlackWin || game.Result == GameResult.BlackWinsByForfeit)
                         b.Wins++;
                     opponentsHistory[game.BlackRegistrationId].Add((game.WhiteRegistrationId, game.BlackScore));
                     byeCounts[game.BlackRegistrationId]++;
@@ -289,7 +289,7 @@ public class StandingsView : ComponentBase
             ordered = rule switch
             {
                 TiebreakType.Buchholz => ordered.ThenByDescending(r => r.Buchholz),
-                TiebreakType.BuchholzCutOne => ordered.ThenByDescending(r => r.BuchholzCut1),
+                TiebreakType.BuchholzCut1 => ordered.ThenByDescending(r => r.BuchholzCut1),
                 TiebreakType.MedianBuchholz => ordered.ThenByDescending(r => r.MedianBuchholz),
                 TiebreakType.PerformanceRating => ordered.ThenByDescending(r => r.Performance ?? 0),
                 TiebreakType.SonnebornBerger => ordered.ThenByDescending(r => r.SonnebornBerger),
