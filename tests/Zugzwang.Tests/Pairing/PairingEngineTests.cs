@@ -126,6 +126,19 @@ public class PairingEngineTests
         Assert.Equal(3, result.Pairings.Count);
     }
 
+    [Theory]
+    [InlineData("dutch")]
+    [InlineData("stable")]
+    public void Les_deux_derniers_deja_rencontres_font_defaire_une_table_plus_haut(string kind)
+    {
+        var players = Players(6);
+        foreach (var p in players.Take(4))
+            With(p, 2, p.PairingNumber % 2 == 0 ? "WB" : "BW");
+        With(players[4], 0, "WB", 6); With(players[5], 0, "BW", 5);
+        var result = Engine(kind).GeneratePairings(new PairingContext { Players = players });
+        CheckAndPlay(players, result, 3);
+    }
+
     [Fact]
     public void Grand_groupe_le_premier_joueur_deja_rencontre_le_haut_de_S2()
     {

@@ -59,6 +59,8 @@ public class DutchPairingEngine : IPairingEngine
             allPairings.AddRange(floaterResult.Assignments);
             downfloaters = floaterResult.Remaining;
         }
+        if (downfloaters.Count >= 2)
+            downfloaters = LeftoverRepairer.Repair(allPairings, downfloaters, context);
 
         // 5. Trier les paires par score descendant des deux joueurs, puis elo descendant
         var playerLookup = context.Players.ToDictionary(p => p.PairingNumber);
