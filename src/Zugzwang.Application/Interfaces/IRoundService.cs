@@ -6,7 +6,7 @@ namespace Zugzwang.Application.Interfaces;
 public interface IRoundService
 {
     Task<RoundServiceResult> GeneratePairingsAsync(Guid tournamentId, CancellationToken ct = default);
-    Task RecordResultAsync(Guid gameId, GameResult result, CancellationToken ct = default);
+    Task<RoundServiceResult> RecordResultAsync(Guid gameId, GameResult result, CancellationToken ct = default);
     Task<RoundServiceResult> CompleteRoundAsync(Guid roundId, CancellationToken ct = default);
     Task<RoundServiceResult> RequestByeAsync(Guid registrationId, int roundNumber, CancellationToken ct = default);
     Task<RoundServiceResult> CancelByeAsync(Guid registrationId, int roundNumber, CancellationToken ct = default);

@@ -1,16 +1,14 @@
-using Zugzwang.Domain.Entities;
-
 namespace Zugzwang.Application.Interfaces;
 
 /// <summary>
-/// Service for importing participant lists from external CSV files.
+/// Service d'import des résultats depuis un CSV XFChess (.TMT_*.csv).
+/// Format : Name,Position,Elo,Rank_FIDE,ID_FIDE,Points Total,Score_Buchholz,is_Winner
+/// Matching par nom normalisé (espaces/accents/casse ignorés). Si aucun match, le joueur est ajouté à la volée.
 /// </summary>
 public interface ITournamentCsvImportService
 {
-    /// <summary>
-    /// Scans a CSV file and returns an impact preview without saving any data.
-    /// </summary>
-    Task<TournamentCsvImportPreview> ScanAsync(Tournament tournament, string filePath);
+    Task<TournamentCsvImportPreview> PreviewAsync(Guid tournamentId, Stream csvStream, CancellationToken ct = default);
+    Task<int> ImportAsync(Guid tournamentId, Stream csvStream, CancellationToken ct = default);
 }
 
 public record TournamentCsvImportPreview(

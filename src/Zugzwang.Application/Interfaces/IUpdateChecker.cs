@@ -6,5 +6,5 @@ namespace Zugzwang.Application.Interfaces;
 /// </summary>
 public interface IUpdateChecker
 {
-    Task<UpdateCheckResult> CheckAsync(CancellationToken ct = default);
+    Task<UpdateCheckResult?> CheckAsync(CancellationToken ct = default);
 }

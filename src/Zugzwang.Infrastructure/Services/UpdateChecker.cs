@@ -36,7 +36,7 @@ public class UpdateChecker : IUpdateChecker
             return new UpdateCheckResult(
                 CurrentVersion: current,
                 LatestVersion: CleanVersion(resp.LatestVersion),
-                HasUpdate: hasUpdate,
+                IsNewerAvailable: hasUpdate,
                 DownloadUrl: string.IsNullOrWhiteSpace(resp.DownloadUrl)
                     ? "https://www.tournament-site.example/telecharger"
                     : resp.DownloadUrl

@@ -55,7 +55,7 @@ public sealed class SessionAutoPublisher : IDisposable, IPeriodicTaskStatus
                     _lastRunUtc = DateTime.UtcNow;
                     _runState = PeriodicTaskState.Running;
                     var result = await _sync.SyncTournamentAsync(_tournamentId, ct);
-                    _runState = result.Success ? PeriodicTaskState.Ok : PeriodicTaskState.Failed;
+                    _runState = result.Success ? PeriodicTaskState.Success : PeriodicTaskState.Failed;
                 }
                 catch (OperationCanceledException) { return; }
                 catch (Exception ex)

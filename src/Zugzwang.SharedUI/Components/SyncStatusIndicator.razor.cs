@@ -93,7 +93,7 @@ public class SyncStatusIndicator : ComponentBase, IDisposable
     {
         PeriodicTaskState.Disabled => "off",
         PeriodicTaskState.Running => "running",
-        PeriodicTaskState.SucceededRecently => "ok",
+        PeriodicTaskState.Success => "ok",
         PeriodicTaskState.Failed => "fail",
         _ => "idle"
     };
