@@ -38,7 +38,7 @@ public interface IPrizeService
         DateOnly tournamentStartDate,
         AgeCategorySystem ageCategorySystem,
         IReadOnlyList<CustomAgeCategory>? customAgeCategories = null,
-        AgeCalculationMode ageCalculationMode = AgeCalculationMode.AtStart,
+        AgeCalculationMode ageCalculationMode = AgeCalculationMode.ExactDate,
         CancellationToken ct = default);
 
     Task ClearAutoAwardsAsync(Guid tournamentId, CancellationToken ct = default);

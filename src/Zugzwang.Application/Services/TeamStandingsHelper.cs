@@ -77,11 +77,11 @@ public static class TeamStandingsHelper
                 aAgg.MatchesPlayed++;
                 bAgg.MatchesPlayed++;
 
-                aAgg.OpponentMatches.Add(new OpponentMatch(bId, outcome == TeamMatchOutcome.Win ? 1m : outcome == TeamMatchOutcome.Draw ? 0.5m : 0m));
-                bAgg.OpponentMatches.Add(new OpponentMatch(aId, outcome == TeamMatchOutcome.Loss ? 1m : outcome == TeamMatchOutcome.Draw ? 0.5m : 0m));
+                aAgg.OpponentMatches.Add(new OpponentMatch(bId, outcome == TeamMatchResult.Win ? 1m : outcome == TeamMatchResult.Draw ? 0.5m : 0m));
+                bAgg.OpponentMatches.Add(new OpponentMatch(aId, outcome == TeamMatchResult.Loss ? 1m : outcome == TeamMatchResult.Draw ? 0.5m : 0m));
 
-                if (outcome == TeamMatchOutcome.Win) { aAgg.Wins++; bAgg.Losses++; }
-                else if (outcome == TeamMatchOutcome.Loss) { bAgg.Wins++; aAgg.Losses++; }
+                if (outcome == TeamMatchResult.Win) { aAgg.Wins++; bAgg.Losses++; }
+                else if (outcome == TeamMatchResult.Loss) { bAgg.Wins++; aAgg.Losses++; }
                 else { aAgg.Draws++; bAgg.Draws++; }
             }
         }
