@@ -15,10 +15,14 @@ public record UnifiedPlayerDto(
     int? EloRapid,
     int? NationalRating,
     int? BirthYear,
-    string? Gender,
     string? Club,
     string? Source,         // "FIDE" ou "FFE"
     string? ClubRef = null,
     string? LicenceType = null,
-    string? AgeCategory = null
-);
+    string? Category = null,
+    string? Competition = null,
+    string? Gender = null
+)
+{
+    public string? AgeCategory => Category;
+}

@@ -10,8 +10,8 @@ namespace Zugzwang.Application.Helpers;
 ///   StandardRating / RapidRating / BlitzRating -> valeur si > 0, sinon null
 ///   *RatingLabel        -> *RatingType (trim + majuscules)
 ///   Category            -> Category (trim, vide -> null)
-///   LastName + FirstName -> Name ("LASTNAME Firstname")
-///   FfeLicenceNumber    -> FfeLicenceNumber
+///   LastName + FirstName -> FullName ("LASTNAME Firstname")
+///   FfeLicenceNumber    -> FfeId
 /// Toute valeur manquante => null / omise (pas de "0").
 /// </summary>
 public static class FfeApiMapper
@@ -36,18 +36,18 @@ public static class FfeApiMapper
         var licence  = p.FfeLicenceNumber ?? "";
 
         return new FfePlayerDto(
-            FfeLicenceNumber:      licence,
-            Name:                  name,
-            StandardRating:        Positive(p.StandardRating),
-            StandardRatingType:    NormType(p.StandardRatingLabel),
-            RapidRating:           Positive(p.RapidRating),
-            RapidRatingType:       NormType(p.RapidRatingLabel),
-            BlitzRating:           Positive(p.BlitzRating),
-            BlitzRatingType:       NormType(p.BlitzRatingLabel),
+            FfeId:                 licence,
+            FullName:              name,
+            Elo:                   Positive(p.StandardRating),
+            EloType:               NormType(p.StandardRatingLabel),
+            EloRapid:              Positive(p.RapidRating),
+            EloRapidType:          NormType(p.RapidRatingLabel),
+            EloBlitz:              Positive(p.BlitzRating),
+            EloBlitzType:          NormType(p.BlitzRatingLabel),
             Category:              NormalizeCategory(p.Category),   // ""/ws -> null
             Club:                  Blank(p.Club),
             LicenceType:           Blank(p.LicenceType),
-            ClubSlug:              Blank(p.ClubSlug),
+            ClubRef:               Blank(p.ClubSlug),
             FideId:                p.FideId is > 0 ? p.FideId.Value.ToString(CultureInfo.InvariantCulture) : null,
             BirthYear:             p.BirthYear is > 0 ? p.BirthYear : null
         );
