@@ -17,7 +17,7 @@ public record ExternalTournamentSnapshot
     public DateOnly StartDate { get; init; }
     public DateOnly? EndDate { get; init; }
     public int TotalRounds { get; init; }
-    public PairingSystemType PairingSystem { get; init; } = PairingSystemType.Swiss;
+    public PairingSystemType PairingSystem { get; init; } = PairingSystemType.Dutch;
     public TournamentType TournamentType { get; init; } = TournamentType.Standard;
     public int TimeControlMinutes { get; init; } = 90;
     public int TimeControlIncrement { get; init; } = 30;

@@ -57,8 +57,8 @@ public sealed class TrfDocument
             throw new FormatException("Aucune ligne joueur (001) : ce n'est pas un fichier TRF16.");
         var ranks = doc.Players.Select(p => p.StartRank).ToHashSet();
         foreach (var p in doc.Players)
-            if (p.Rounds.FirstOrDefault(c => c.Opponent > 0 && !ranks.Contains(c.Opponent)) is { } bad)
-                throw new FormatException($"Joueur {p.StartRank} : adversaire {bad.Opponent} absent des lignes 001.");
+            if (p.Rounds.Where(c => c.Opponent > 0 && !ranks.Contains(c.Opponent)).Select(c => (int?)c.Opponent).FirstOrDefault() is { } bad)
+                throw new FormatException($"Joueur {p.StartRank} : adversaire {bad} absent des lignes 001.");
         return doc;
     }
 

@@ -17,6 +17,7 @@ public static class TournamentPagesStandIn
 
     public static void Map(WebApplication app)
     {
+        if (!((IApplicationBuilder)app).Properties.TryAdd(nameof(TournamentPagesStandIn), true)) return; // déjà servi
         app.MapGet("/ffe/FicheTournoi.aspx", (int? Ref) =>
             Ref == Data.Value.FfeRef ? Html(FfeFiche(Data.Value)) : Results.NotFound());
 
