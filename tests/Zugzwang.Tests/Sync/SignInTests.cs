@@ -1,0 +1,81 @@
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.DependencyInjection;
+using Zugzwang.Application.Interfaces;
+using Zugzwang.Infrastructure.Auth;
+using Zugzwang.Turso.Identity;
+
+// DesktopAuthService & co. sont marqués « windows » : hors Windows, le stand-in ProtectedData les fait tourner.
+#pragma warning disable CA1416
+
+namespace Zugzwang.Tests.Sync;
+
+public class SignInTests
+{
+    /// <summary>Identity câblée comme MainWindow : magasins Turso, règles de mot de passe, session locale, IAuthService.</summary>
+    private static ServiceProvider BuildServices(TursoStandInHost turso)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton<IUserStore<ZugzwangUser>>(new TursoUserStore(turso.Client));
+        services.AddSingleton<IRoleStore<ZugzwangRole>>(new TursoRoleStore(turso.Client));
+        services.AddIdentityCore<ZugzwangUser>(options =>
+        {
+            options.Password.RequiredLength = 6;
+            options.Password.RequireDigit = true;
+            options.Password.RequireLowercase = true;
+            options.Password.RequireUppercase = true;
+            options.Password.RequireNonAlphanumeric = false;
+        })
+        .AddRoles<ZugzwangRole>();
+        services.AddSingleton<LocalSessionStore>();
+        services.AddSingleton<DesktopAuthStateProvider>();
+        services.AddSingleton<IAuthService, DesktopAuthService>();
+        return services.BuildServiceProvider();
+    }
+
+    [Fact]
+    public async Task Admin_seede_se_connecte_gere_les_comptes_et_la_session_est_gardee()
+    {
+        await using var turso = await TursoStandInHost.StartAsync();
+        using var sp = BuildServices(turso);
+        await IdentitySeeder.SeedAsync(
+            sp.GetRequiredService<UserManager<ZugzwangUser>>(),
+            sp.GetRequiredService<RoleManager<ZugzwangRole>>(),
+            "Admin123");
+        var auth = sp.GetRequiredService<IAuthService>();
+        var state = sp.GetRequiredService<DesktopAuthStateProvider>();
+        await auth.LogoutAsync();
+
+        // Mauvais mot de passe, compte inconnu : refusés, personne de connecté.
+        Assert.False((await auth.LoginAsync("admin", "Admin124")).Succeeded);
+        Assert.False((await auth.LoginAsync("inconnu", "Admin123")).Succeeded);
+        Assert.False(state.IsAuthenticated);
+
+        var login = await auth.LoginAsync("admin", "Admin123");
+        Assert.True(login.Succeeded, login.ErrorMessage);
+        Assert.True(state.IsAuthenticated);
+        Assert.Equal("Admin", (await auth.GetCurrentUserAsync())?.Role);
+
+        // Session sauvée par LocalSessionStore : un nouveau démarrage la retrouve sans connexion.
+        Assert.True(new DesktopAuthStateProvider(new LocalSessionStore()).IsAuthenticated);
+
+        // Gestion des comptes (UserManagementPanel) : mot de passe trop faible refusé, création, rôle, suppression.
+        Assert.False((await auth.CreateUserAsync("arbitre1", "faible", "Jean Arbitre", "Arbitre")).Succeeded);
+        Assert.True((await auth.CreateUserAsync("arbitre1", "Arbitre1", "Jean Arbitre", "Arbitre")).Succeeded);
+        var created = Assert.Single(await auth.GetAllUsersAsync(), u => u.UserName == "arbitre1");
+        Assert.Equal("Arbitre", created.Role);
+
+        Assert.True((await auth.ChangeRoleAsync(created.Id, "Visiteur")).Succeeded);
+        Assert.Equal("Visiteur", (await auth.GetAllUsersAsync()).Single(u => u.Id == created.Id).Role);
+        Assert.True((await auth.LoginAsync("arbitre1", "Arbitre1")).Succeeded);
+        Assert.Equal("Visiteur", (await auth.GetCurrentUserAsync())?.Role);
+
+        Assert.True((await auth.DeleteUserAsync(created.Id)).Succeeded);
+        Assert.DoesNotContain(await auth.GetAllUsersAsync(), u => u.Id == created.Id);
+        Assert.False((await auth.LoginAsync("arbitre1", "Arbitre1")).Succeeded);
+
+        // Déconnexion : la session locale est effacée.
+        await auth.LogoutAsync();
+        Assert.Null(new LocalSessionStore().Load());
+    }
+}
