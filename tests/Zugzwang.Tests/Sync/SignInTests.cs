@@ -11,22 +11,14 @@ namespace Zugzwang.Tests.Sync;
 
 public class SignInTests
 {
-    /// <summary>Identity câblée comme MainWindow : magasins Turso, règles de mot de passe, session locale, IAuthService.</summary>
+    /// <summary>Identity câblée comme MainWindow : magasins Turso, rôles, session locale, IAuthService.</summary>
     private static ServiceProvider BuildServices(TursoStandInHost turso)
     {
         var services = new ServiceCollection();
         services.AddLogging();
         services.AddSingleton<IUserStore<ZugzwangUser>>(new TursoUserStore(turso.Client));
         services.AddSingleton<IRoleStore<ZugzwangRole>>(new TursoRoleStore(turso.Client));
-        services.AddIdentityCore<ZugzwangUser>(options =>
-        {
-            options.Password.RequiredLength = 6;
-            options.Password.RequireDigit = true;
-            options.Password.RequireLowercase = true;
-            options.Password.RequireUppercase = true;
-            options.Password.RequireNonAlphanumeric = false;
-        })
-        .AddRoles<ZugzwangRole>();
+        services.AddIdentityCore<ZugzwangUser>().AddRoles<ZugzwangRole>();
         services.AddSingleton<LocalSessionStore>();
         services.AddSingleton<DesktopAuthStateProvider>();
         services.AddSingleton<IAuthService, DesktopAuthService>();
@@ -41,17 +33,17 @@ public class SignInTests
         await IdentitySeeder.SeedAsync(
             sp.GetRequiredService<UserManager<ZugzwangUser>>(),
             sp.GetRequiredService<RoleManager<ZugzwangRole>>(),
-            "Admin123");
+            "Admin123!");
         var auth = sp.GetRequiredService<IAuthService>();
         var state = sp.GetRequiredService<DesktopAuthStateProvider>();
         await auth.LogoutAsync();
 
         // Mauvais mot de passe, compte inconnu : refusés, personne de connecté.
-        Assert.False((await auth.LoginAsync("admin", "Admin124")).Succeeded);
-        Assert.False((await auth.LoginAsync("inconnu", "Admin123")).Succeeded);
+        Assert.False((await auth.LoginAsync("admin", "Admin124!")).Succeeded);
+        Assert.False((await auth.LoginAsync("inconnu", "Admin123!")).Succeeded);
         Assert.False(state.IsAuthenticated);
 
-        var login = await auth.LoginAsync("admin", "Admin123");
+        var login = await auth.LoginAsync("admin", "Admin123!");
         Assert.True(login.Succeeded, login.ErrorMessage);
         Assert.True(state.IsAuthenticated);
         Assert.Equal("Admin", (await auth.GetCurrentUserAsync())?.Role);
@@ -61,18 +53,18 @@ public class SignInTests
 
         // Gestion des comptes (UserManagementPanel) : mot de passe trop faible refusé, création, rôle, suppression.
         Assert.False((await auth.CreateUserAsync("arbitre1", "faible", "Jean Arbitre", "Arbitre")).Succeeded);
-        Assert.True((await auth.CreateUserAsync("arbitre1", "Arbitre1", "Jean Arbitre", "Arbitre")).Succeeded);
+        Assert.True((await auth.CreateUserAsync("arbitre1", "Arbitre1!", "Jean Arbitre", "Arbitre")).Succeeded);
         var created = Assert.Single(await auth.GetAllUsersAsync(), u => u.UserName == "arbitre1");
         Assert.Equal("Arbitre", created.Role);
 
         Assert.True((await auth.ChangeRoleAsync(created.Id, "Visiteur")).Succeeded);
         Assert.Equal("Visiteur", (await auth.GetAllUsersAsync()).Single(u => u.Id == created.Id).Role);
-        Assert.True((await auth.LoginAsync("arbitre1", "Arbitre1")).Succeeded);
+        Assert.True((await auth.LoginAsync("arbitre1", "Arbitre1!")).Succeeded);
         Assert.Equal("Visiteur", (await auth.GetCurrentUserAsync())?.Role);
 
         Assert.True((await auth.DeleteUserAsync(created.Id)).Succeeded);
         Assert.DoesNotContain(await auth.GetAllUsersAsync(), u => u.Id == created.Id);
-        Assert.False((await auth.LoginAsync("arbitre1", "Arbitre1")).Succeeded);
+        Assert.False((await auth.LoginAsync("arbitre1", "Arbitre1!")).Succeeded);
 
         // Déconnexion : la session locale est effacée.
         await auth.LogoutAsync();
