@@ -1,0 +1,249 @@
+using Microsoft.EntityFrameworkCore;
+using Zugzwang.Application.Interfaces;
+using Zugzwang.Application.Services;
+using Zugzwang.Domain.Entities;
+using Zugzwang.Domain.Enums;
+using Zugzwang.Domain.PairingEngine;
+using Zugzwang.Infrastructure.Persistence;
+using Zugzwang.Infrastructure.Persistence.Repositories;
+
+namespace Zugzwang.Infrastructure.Services;
+
+/// <summary>
+/// Rondes d'un tournoi : appariement de la ronde suivante (moteur choisi dans les paramètres),
+/// toutes les rondes d'un coup pour un toutes-rondes (tables de Berger), byes demandés,
+/// corrections manuelles, saisie des résultats, clôture et suppression d'une ronde.
+/// </summary>
+public class RoundService : IRoundService
+{
+    private readonly IDbContextFactory<ZugzwangDbContext> _factory;
+
+    public RoundService(IDbContextFactory<ZugzwangDbContext> factory) => _factory = factory;
+
+    public async Task<RoundServiceResult> GeneratePairingsAsync(Guid tournamentId, CancellationToken ct = default)
+    {
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        var tournament = await TournamentRepository.LoadAllDataAsync(db, tournamentId, ct);
+        if (tournament is null) return Fail("Tournoi introuvable.");
+
+        var open = tournament.Rounds.FirstOrDefault(r => r.Status != RoundStatus.Completed);
+        if (open is not null && !tournament.IsRoundRobin)
+            return Fail($"La ronde {open.RoundNumber} n'est pas terminée.");
+
+        var active = tournament.Registrations.Where(r => r.Status == RegistrationStatus.Active)
+            .OrderBy(r => r.PairingNumber).ToList();
+        var next = tournament.Rounds.Select(r => r.RoundNumber).DefaultIfEmpty(0).Max() + 1;
+        if (tournament.IsRoundRobin)
+            return await GenerateRoundRobinAsync(db, tournament, active, next, ct);
+        if (tournament.TotalRounds > 0 && next > tournament.TotalRounds)
+            return Done("Toutes les rondes ont été jouées.");
+
+        var byes = active.Where(r => r.RequestedByes.Contains(next)).ToList();
+        var cards = BuildCards(tournament, active.Except(byes), next);
+        var pairing = PairingEngineOptions.CreateEngine().GeneratePairings(new PairingContext { Players = cards });
+        if (!pairing.IsValid)
+            return new RoundServiceResult { Errors = pairing.Errors, Warnings = pairing.Warnings };
+
+        var ids = cards.ToDictionary(c => c.PairingNumber, c => c.RegistrationId);
+        var round = NewRound(tournament.Id, next, pairing, ids);
+        db.Rounds.Add(round);
+        await db.SaveChangesAsync(ct);
+
+        var placed = round.Games.SelectMany(g => new[] { g.WhiteRegistrationId, g.BlackRegistrationId })
+            .Append(round.ByeRegistrationId ?? Guid.Empty).ToHashSet();
+        return new RoundServiceResult
+        {
+            Success = true,
+            Round = round,
+            Warnings = pairing.Warnings,
+            UnpairedPlayerNames = cards.Where(c => !placed.Contains(c.RegistrationId)).Select(c => c.PlayerName).ToList(),
+        };
+    }
+
+    /// <summary>
+    /// Toutes les rondes restantes d'après les tables de Berger (joueurs numérotés dans l'ordre des
+    /// numéros d'appariement) ; aller-retour quand le tournoi prévoit deux cycles.
+    /// </summary>
+    private static async Task<RoundServiceResult> GenerateRoundRobinAsync(
+        ZugzwangDbContext db, Tournament tournament, List<TournamentRegistration> players, int next, CancellationToken ct)
+    {
+        var cycle = players.Count % 2 == 0 ? players.Count - 1 : players.Count;
+        var tables = BergerTable.Generate(players.Count, tournament.TotalRounds >= 2 * cycle);
+        if (next > tables.Count) return Done("Toutes les rondes sont déjà appariées.");
+
+        var ids = players.Select((r, i) => (r.Id, Number: i + 1)).ToDictionary(x => x.Number, x => x.Id);
+        var rounds = tables.Skip(next - 1).Select((p, i) => NewRound(tournament.Id, next + i, p, ids)).ToList();
+        tournament.TotalRounds = tables.Count;
+        db.Rounds.AddRange(rounds);
+        await db.SaveChangesAsync(ct);
+        return new RoundServiceResult { Success = true, Round = rounds[0] };
+    }
+
+    private static Round NewRound(Guid tournamentId, int number, PairingResult pairing, Dictionary<int, Guid> ids) => new()
+    {
+        TournamentId = tournamentId,
+        RoundNumber = number,
+        Status = RoundStatus.Paired,
+        ByeRegistrationId = pairing.ByePlayerPairingNumber is { } bye ? ids[bye] : null,
+        Games = pairing.Pairings.OrderBy(p => p.Board).Select((p, i) => new Game
+        {
+            Board = i + 1,
+            WhiteRegistrationId = ids[p.WhitePairingNumber],
+            BlackRegistrationId = ids[p.BlackPairingNumber],
+        }).ToList(),
+    };
+
+    /// <summary>
+    /// Fiches d'appariement avant la ronde <paramref name="roundNumber"/> : score (parties, exempt,
+    /// byes demandés, points virtuels des rondes accélérées), couleurs, adversaires et exemption.
+    /// </summary>
+    private static List<PlayerPairingCard> BuildCards(Tournament tournament, IEnumerable<TournamentRegistration> registrations, int roundNumber)
+    {
+        var previous = tournament.Rounds.Where(r => r.RoundNumber < roundNumber).OrderBy(r => r.RoundNumber).ToList();
+        var numbers = tournament.Registrations.ToDictionary(r => r.Id, r => r.PairingNumber);
+        var accelerated = tournament.AcceleratedPairing is { Enabled: true } ap && roundNumber <= ap.AcceleratedRounds;
+        var activeNumbers = tournament.Registrations.Where(r => r.Status == RegistrationStatus.Active)
+            .Select(r => r.PairingNumber).ToList();
+
+        return registrations.Select(reg =>
+        {
+            var card = new PlayerPairingCard
+            {
+                RegistrationId = reg.Id,
+                PairingNumber = reg.PairingNumber,
+                PlayerName = reg.Player?.FullName ?? $"#{reg.PairingNumber}",
+                Elo = reg.GetTournamentElo(),
+                Title = reg.TitleAtRegistration,
+            };
+            foreach (var round in previous)
+            {
+                var game = round.Games.FirstOrDefault(g => g.WhiteRegistrationId == reg.Id || g.BlackRegistrationId == reg.Id);
+                if (game is null)
+                {
+                    card.ColorHistory.Add(null);
+                    if (round.ByeRegistrationId == reg.Id)
+                    {
+                        card.Score += round.ByeValue;
+                        card.HasHadBye = true;
+                    }
+                    else if (reg.RequestedByes.Contains(round.RoundNumber))
+                        card.Score += tournament.RequestedByeScore;
+                    continue;
+                }
+                var white = game.WhiteRegistrationId == reg.Id;
+                card.ColorHistory.Add(white ? PieceColor.White : PieceColor.Black);
+                card.Score += white ? game.WhiteScore : game.BlackScore;
+                card.OpponentPairingNumbers.Add(numbers[white ? game.BlackRegistrationId : game.WhiteRegistrationId]);
+            }
+            if (accelerated)
+                card.Score += tournament.AcceleratedPairing!.GetVirtualPoints(reg.PairingNumber, activeNumbers);
+            return card;
+        }).ToList();
+    }
+
+    public async Task<RoundServiceResult> RecordResultAsync(Guid gameId, GameResult result, CancellationToken ct = default)
+    {
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        var game = await db.Games.FirstOrDefaultAsync(g => g.Id == gameId, ct);
+        if (game is null) return Fail("Partie introuvable.");
+        game.Result = result;
+        await db.SaveChangesAsync(ct);
+        return new RoundServiceResult { Success = true };
+    }
+
+    public async Task<RoundServiceResult> CompleteRoundAsync(Guid roundId, CancellationToken ct = default)
+    {
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        var round = await db.Rounds.Include(r => r.Games).FirstOrDefaultAsync(r => r.Id == roundId, ct);
+        if (round is null) return Fail("Ronde introuvable.");
+        var missing = round.Games.Count(g => g.Result == GameResult.NotPlayed);
+        if (missing > 0) return Fail($"Ronde {round.RoundNumber} : {missing} partie(s) sans résultat.");
+
+        round.Status = RoundStatus.Completed;
+        await db.SaveChangesAsync(ct);
+        return new RoundServiceResult { Success = true, Round = round };
+    }
+
+    public Task<RoundServiceResult> RequestByeAsync(Guid registrationId, int roundNumber, CancellationToken ct = default) =>
+        ChangeByeAsync(registrationId, roundNumber, true, ct);
+
+    public Task<RoundServiceResult> CancelByeAsync(Guid registrationId, int roundNumber, CancellationToken ct = default) =>
+        ChangeByeAsync(registrationId, roundNumber, false, ct);
+
+    /// <summary>Un bye demandé ne se pose ou ne se retire que sur une ronde pas encore appariée.</summary>
+    private async Task<RoundServiceResult> ChangeByeAsync(Guid registrationId, int roundNumber, bool requested, CancellationToken ct)
+    {
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        var registration = await db.TournamentRegistrations.FirstOrDefaultAsync(r => r.Id == registrationId, ct);
+        if (registration is null) return Fail("Inscription introuvable.");
+        if (await db.Rounds.AnyAsync(r => r.TournamentId == registration.TournamentId && r.RoundNumber == roundNumber, ct))
+            return Fail($"La ronde {roundNumber} est déjà appariée.");
+
+        registration.RequestedByes.Remove(roundNumber);
+        if (requested) registration.RequestedByes.Add(roundNumber);
+        await db.SaveChangesAsync(ct);
+        return new RoundServiceResult { Success = true };
+    }
+
+    /// <summary>Supprime l'appariement de la ronde et celui des rondes suivantes (déjà générées en toutes-rondes).</summary>
+    public async Task<RoundServiceResult> DeleteCurrentRoundAsync(Guid roundId, CancellationToken ct = default)
+    {
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        var round = await db.Rounds.FirstOrDefaultAsync(r => r.Id == roundId, ct);
+        if (round is null) return Fail("Ronde introuvable.");
+
+        var doomed = await db.Rounds
+            .Where(r => r.TournamentId == round.TournamentId && r.RoundNumber >= round.RoundNumber)
+            .ToListAsync(ct);
+        if (doomed.Any(r => r.Status == RoundStatus.Completed))
+            return Fail("Une ronde terminée ne peut pas être supprimée.");
+
+        db.Rounds.RemoveRange(doomed);
+        await db.SaveChangesAsync(ct);
+        return new RoundServiceResult { Success = true };
+    }
+
+    public async Task<RoundServiceResult> SaveManualPairingAsync(
+        Guid roundId, IReadOnlyList<ManualPair> pairs, Guid? byeRegistrationId, CancellationToken ct = default)
+    {
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        var tournamentId = await db.Rounds.Where(r => r.Id == roundId).Select(r => (Guid?)r.TournamentId).FirstOrDefaultAsync(ct);
+        var tournament = tournamentId is null ? null : await TournamentRepository.LoadAllDataAsync(db, tournamentId.Value, ct);
+        var round = tournament?.Rounds.First(r => r.Id == roundId);
+        if (tournament is null || round is null) return Fail("Ronde introuvable.");
+        if (round.Status == RoundStatus.Completed)
+            return Fail("La ronde est terminée : son appariement ne peut plus être modifié.");
+
+        // Un joueur qui avait demandé un bye mais que l'arbitre fait jouer reste appariable.
+        var listed = pairs.SelectMany(p => new[] { p.WhiteRegistrationId, p.BlackRegistrationId })
+            .Append(byeRegistrationId ?? Guid.Empty).ToHashSet();
+        var cards = BuildCards(tournament, tournament.Registrations.Where(r => r.Status == RegistrationStatus.Active
+            && (!r.RequestedByes.Contains(round.RoundNumber) || listed.Contains(r.Id))), round.RoundNumber);
+        var validation = ManualPairingValidator.Validate(cards,
+            pairs.Select(p => new ManualPairInput(p.WhiteRegistrationId, p.BlackRegistrationId)).ToList(), byeRegistrationId);
+        var result = new RoundServiceResult
+        {
+            Success = validation.IsValid,
+            Errors = validation.Errors,
+            Warnings = validation.Warnings,
+            UnpairedPlayerNames = validation.UnpairedNames,
+        };
+        if (!validation.IsValid) return result;
+
+        db.Games.RemoveRange(round.Games.ToList());
+        db.Games.AddRange(pairs.Select((p, i) => new Game
+        {
+            RoundId = round.Id,
+            Board = i + 1,
+            WhiteRegistrationId = p.WhiteRegistrationId,
+            BlackRegistrationId = p.BlackRegistrationId,
+        }));
+        round.ByeRegistrationId = byeRegistrationId;
+        await db.SaveChangesAsync(ct);
+        return result;
+    }
+
+    private static RoundServiceResult Fail(string error) => new() { Errors = { error } };
+
+    private static RoundServiceResult Done(string message) => new() { Success = true, Warnings = { message } };
+}
