@@ -1,22 +1,28 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Routing;
+using Zugzwang.Application.Interfaces;
 using Zugzwang.Application.Services;
+using Zugzwang.Domain.Entities;
 using Zugzwang.Infrastructure.Services;
 using Zugzwang.Stubs;
 using Zugzwang.Stubs.Ffe;
 using Zugzwang.Stubs.Fide;
+using Zugzwang.Turso;
 
 namespace Zugzwang.Tests.PlayerData;
 
 /// <summary>Les stand-ins FFE et FIDE démarrés dans le processus, sur un port libre.</summary>
 public sealed class PlayerDataStandIns : IAsyncLifetime
 {
+    public const string TursoToken = "jeton-test";
+    private readonly string _tursoDb = Path.Combine(Path.GetTempPath(), $"zugzwang-fide-{Guid.NewGuid():N}.db");
+
     public WebApplication App { get; private set; } = null!;
     public string Url => App.Urls.First().TrimEnd('/');
 
     public async Task InitializeAsync()
     {
-        App = StubHost.Build(new[] { "--urls", "http://127.0.0.1:0" });
+        App = StubHost.Build(new[] { "--urls", "http://127.0.0.1:0", $"--Turso:AuthToken={TursoToken}", $"--Turso:DatabasePath={_tursoDb}" });
         // Tant que StubHost.Build n'appelle pas ces Map, le test les appelle.
         var routes = ((IEndpointRouteBuilder)App).DataSources.SelectMany(d => d.Endpoints)
             .OfType<RouteEndpoint>().Select(e => e.RoutePattern.RawText ?? "").ToList();
@@ -25,7 +31,11 @@ public sealed class PlayerDataStandIns : IAsyncLifetime
         await App.StartAsync();
     }
 
-    public async Task DisposeAsync() => await App.DisposeAsync();
+    public async Task DisposeAsync()
+    {
+        await App.DisposeAsync();
+        File.Delete(_tursoDb);
+    }
 
     public FfeApiOptions ApiOptions(bool enabled, string? apiKey = "cle-de-test") =>
         new() { Enabled = enabled, BaseUrl = Url + "/ffe-api/", ApiKey = apiKey };
@@ -141,5 +151,117 @@ public class PlayerDataTests : IClassFixture<PlayerDataStandIns>
             (jean.LastName, jean.FirstName, jean.EloStandard, jean.NationalRating, jean.BirthYear, jean.Gender, jean.Category));
         Assert.Equal((1420, (int?)null, "U14", "F"), (results[1].NationalRating, results[1].EloStandard, results[1].Category, results[1].Gender));
         Assert.Equal(("DUPONT", "Alain", "BEL"), (results[2].LastName, results[2].FirstName, results[2].Federation));
+    }
+
+    [Fact]
+    public async Task Rafraichir_l_Elo_d_un_joueur_enregistre_et_completer_les_annees_de_naissance()
+    {
+        var fideSite = new FideService(_host.Fide());
+        var sophie = new Player { LastName = "Bernard", FirstName = "Sophie", FideId = "600222", EloStandard = 2100, EloRapid = 2000 };
+        var alain = new Player { LastName = "Dupont", FirstName = "Alain", FideId = "205123", BirthDate = new DateOnly(1980, 5, 2) };
+        var inconnu = new Player { LastName = "Inconnu", FirstName = "Paul", FideId = "999999" };
+        var sansFide = new Player { LastName = "Petit", FirstName = "Léa" };
+        var repo = new FakePlayers(sophie, alain, inconnu, sansFide);
+        var refresh = new PlayerEloRefreshService(repo, fideSite, fideSite);
+
+        Assert.True(await refresh.RefreshAsync(sophie));
+        Assert.Equal((2205, (int?)2150, (int?)2190), (sophie.EloStandard, sophie.EloRapid, sophie.EloBlitz));
+        Assert.Equal(new[] { sophie.Id }, repo.Updated);
+        Assert.Equal(new[] { sophie.Id }, repo.RegistrationsRefreshed);
+        Assert.False(await refresh.RefreshAsync(inconnu));
+        Assert.False(await refresh.RefreshAsync(sansFide));
+
+        var progress = new List<Zugzwang.Application.Interfaces.BirthDateBackfillProgress>();
+        var result = await refresh.BackfillMissingBirthDatesAsync(new SyncProgress<Zugzwang.Application.Interfaces.BirthDateBackfillProgress>(progress.Add));
+
+        Assert.Equal(new Zugzwang.Application.Interfaces.BirthDateBackfillResult(2, 1, 1), result);
+        Assert.Equal((new DateOnly(1988, 1, 1), true), (sophie.BirthDate, sophie.BirthDateIsYearOnly));
+        Assert.Equal(new DateOnly(1980, 5, 2), alain.BirthDate);   // déjà connue : pas relue
+        Assert.Equal(2, progress.Last().Processed);
+    }
+
+    [Fact]
+    public async Task Resynchronisation_FFE_des_joueurs_d_un_tournoi()
+    {
+        var jean = new Player { LastName = "DUPONT", FirstName = "Jean" };                    // trouvé par nom
+        var sophie = new Player { LastName = "BERNARD", FirstName = "Sophie", NationalId = "N22222" }; // par licence, année via la FIDE
+        var lea = new Player { LastName = "PETIT", FirstName = "Léa", NationalId = "T66666", BirthDate = new DateOnly(2015, 3, 4) };
+        var fantome = new Player { LastName = "FANTOME", FirstName = "Paul" };
+        var players = new FakePlayers(jean, sophie, lea, fantome);
+        var tournament = new Tournament();
+        tournament.Registrations.AddRange(new[] { jean, sophie, lea, fantome }.Select(p => new TournamentRegistration { PlayerId = p.Id, Player = p }));
+        var notifier = new FfeApiFallbackNotifier();
+        var sync = new PlayerFfeSyncService(players, new FakeTournaments(tournament),
+            _host.Ffe(_host.ApiOptions(false), notifier), new FideService(_host.Fide()));
+
+        Assert.Equal(3, await sync.CountTournamentCandidatesAsync(tournament.Id));
+        Assert.Equal(3, await sync.CountCandidatesAsync());
+        var result = await sync.ResyncTournamentAsync(tournament.Id);
+
+        Assert.Equal(new Zugzwang.Application.Interfaces.PlayerFfeSyncResult(3, 2, 2, 1, 5), result);
+        Assert.Equal(("K12345", "651234", new DateOnly(1990, 1, 1)), (jean.NationalId, jean.FideId, jean.BirthDate));
+        Assert.Equal(("600222", new DateOnly(1988, 1, 1)), (sophie.FideId, sophie.BirthDate));
+        Assert.Null(fantome.NationalId);
+    }
+
+    [Fact]
+    public async Task Cache_FIDE_dans_Turso_lecture_et_rafraichissement_des_fiches_anciennes()
+    {
+        var turso = new TursoHttpClient(_host.Url, PlayerDataStandIns.TursoToken);
+        await TursoSchemaInitializer.InitializeAsync(turso);
+        var cache = new FideEnrichmentService(new FideService(_host.Fide()), turso);
+
+        Assert.Equal("FM", (await cache.GetByFideIdAsync("600111"))!.Title);
+        Assert.Equal(2, (await cache.SearchByNameAsync("dupont")).Count);
+        Assert.Equal(3, await cache.GetCachedPlayerCountAsync());
+
+        // Une fiche récente est lue dans la table ; une fiche ancienne est relue sur le site.
+        await turso.ExecuteAsync(@"UPDATE ""FideCache"" SET ""FullName"" = 'EN CACHE' WHERE ""FideId"" = '600111'");
+        Assert.Equal("EN CACHE", (await cache.GetByFideIdAsync("600111"))!.FullName);
+        await turso.ExecuteAsync(@"UPDATE ""FideCache"" SET ""FetchedAt"" = '2020-01-01T00:00:00Z'");
+        Assert.Equal(3, await cache.GetStalePlayerCountAsync());
+        Assert.Equal(2, await cache.RefreshStalePlayersAsync(batchSize: 2));
+        Assert.Equal(1, await cache.GetStalePlayerCountAsync());
+        var martin = (await cache.GetByFideIdAsync("600111"))!;
+        Assert.Equal(("MARTIN, Pierre", 1975, "M"), (martin.FullName, martin.BirthYear, martin.Gender));
+    }
+
+    /// <summary>Progress qui rapporte tout de suite (Progress&lt;T&gt; passe par le contexte de synchronisation).</summary>
+    private sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) => report(value);
+    }
+
+    private sealed class FakePlayers(params Player[] players) : IPlayerRepository
+    {
+        public List<Guid> Updated { get; } = new();
+        public List<Guid> RegistrationsRefreshed { get; } = new();
+        public Task<List<Player>> GetAllAsync(CancellationToken ct = default) => Task.FromResult(players.ToList());
+        public Task UpdateAsync(Player player, CancellationToken ct = default) { Updated.Add(player.Id); return Task.CompletedTask; }
+        public Task<int> RefreshUnpairedRegistrationsEloAsync(Guid playerId, CancellationToken ct = default)
+        {
+            RegistrationsRefreshed.Add(playerId);
+            return Task.FromResult(1);
+        }
+        public Task<Player?> GetByIdAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<List<Player>> SearchAsync(string query, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task AddAsync(Player player, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task AddRangeAsync(IEnumerable<Player> players, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task DeleteAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<Player?> FindDuplicateAsync(string? fideId, string? nationalId, Guid? excludePlayerId = null, CancellationToken ct = default) => throw new NotSupportedException();
+    }
+
+    private sealed class FakeTournaments(Tournament tournament) : ITournamentRepository
+    {
+        public Task<List<Tournament>> GetAllAsync(CancellationToken ct = default) => Task.FromResult(new List<Tournament> { tournament });
+        public Task<Tournament?> GetByIdWithAllDataAsync(Guid id, CancellationToken ct = default) => Task.FromResult(id == tournament.Id ? tournament : null);
+        public Task<Tournament?> GetByIdAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task AddAsync(Tournament t, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task UpdateAsync(Tournament t, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task DeleteAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task MarkForCloudRemovalAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task CancelCloudRemovalAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task<List<Guid>> GetPendingCloudRemovalsAsync(CancellationToken ct = default) => throw new NotSupportedException();
+        public Task DeleteRegistrationAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
     }
 }
