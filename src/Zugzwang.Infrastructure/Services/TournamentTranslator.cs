@@ -69,6 +69,21 @@ public static partial class TournamentTranslator
         return (players, rounds);
     }
 
+    /// <summary>Ligne 001 sans rondes.</summary>
+    public static TrfPlayer Row(int startRank, Gender gender, FideTitle title, string lastName, string firstName,
+        int? rating, string? federation, string? fideId, DateOnly? birthDate) => new()
+    {
+        StartRank = startRank,
+        Sex = gender switch { Gender.Male => 'm', Gender.Female => 'w', _ => ' ' },
+        Title = title == FideTitle.None ? "" : title.ToString(),
+        LastName = lastName,
+        FirstName = firstName,
+        Rating = rating,
+        Federation = federation ?? "",
+        FideId = fideId ?? "",
+        BirthDate = birthDate,
+    };
+
     /// <summary>Instantané → fichier TRF16 (chemin commun des imports extérieurs vers l'import TRF).</summary>
     public static TrfDocument ToTrf(ExternalTournamentSnapshot s)
     {
@@ -81,18 +96,8 @@ public static partial class TournamentTranslator
         doc.Headers["102"] = s.ChiefArbiter ?? "";
         doc.Headers["122"] = $"{s.TimeControlMinutes}'+{s.TimeControlIncrement}''";
         doc.Headers["XXR"] = s.TotalRounds.ToString();
-        var rows = s.Players.ToDictionary(p => p.StartRank, p => new TrfPlayer
-        {
-            StartRank = p.StartRank,
-            Sex = p.Gender switch { Gender.Male => 'm', Gender.Female => 'w', _ => ' ' },
-            Title = p.Title == FideTitle.None ? "" : p.Title.ToString(),
-            LastName = p.LastName,
-            FirstName = p.FirstName,
-            Rating = p.Elo,
-            Federation = p.Federation ?? "",
-            FideId = p.FideId ?? "",
-            BirthDate = p.BirthDate,
-        });
+        var rows = s.Players.ToDictionary(p => p.StartRank, p => Row(p.StartRank, p.Gender, p.Title, p.LastName, p.FirstName,
+            p.Elo, p.Federation, p.FideId, p.BirthDate));
         foreach (var round in s.Rounds.OrderBy(r => r.RoundNumber))
         {
             foreach (var row in rows.Values)

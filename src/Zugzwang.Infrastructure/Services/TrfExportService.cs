@@ -34,18 +34,8 @@ public class TrfExportService : ITrfExportService
         foreach (var reg in t.Registrations.OrderBy(r => r.PairingNumber))
         {
             var p = reg.Player;
-            var row = new TrfPlayer
-            {
-                StartRank = reg.PairingNumber,
-                Sex = p.Gender switch { Gender.Male => 'm', Gender.Female => 'w', _ => ' ' },
-                Title = reg.TitleAtRegistration == FideTitle.None ? "" : reg.TitleAtRegistration.ToString(),
-                LastName = p.LastName,
-                FirstName = p.FirstName,
-                Rating = reg.EloAtRegistration,
-                Federation = p.Federation ?? "",
-                FideId = p.FideId ?? "",
-                BirthDate = p.BirthDate,
-            };
+            var row = TournamentTranslator.Row(reg.PairingNumber, p.Gender, reg.TitleAtRegistration, p.LastName, p.FirstName,
+                reg.EloAtRegistration, p.Federation, p.FideId, p.BirthDate);
             foreach (var round in rounds)
                 row.Rounds.Add(Cell(t, round, reg));
             row.Points = row.Rounds.Sum(c => TrfDocument.Points(c.Result));
