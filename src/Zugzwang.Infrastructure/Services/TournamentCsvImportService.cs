@@ -10,17 +10,8 @@ namespace Zugzwang.Infrastructure.Services;
 /// fichier TRF16 (seuls les joueurs sont repris). Les joueurs sont retrouvés par identifiant FIDE ou nom
 /// normalisé ; les inconnus sont créés. Les joueurs déjà inscrits sont ignorés.
 /// </summary>
-public class TournamentCsvImportService : ITournamentCsvImportService
+public class TournamentCsvImportService(ITournamentRepository tournaments, IPlayerRepository players) : ITournamentCsvImportService
 {
-    private readonly ITournamentRepository _tournaments;
-    private readonly IPlayerRepository _players;
-
-    public TournamentCsvImportService(ITournamentRepository tournaments, IPlayerRepository players)
-    {
-        _tournaments = tournaments;
-        _players = players;
-    }
-
     private enum Kind { New, Existing, AlreadyRegistered, Invalid }
 
     private sealed record Row(int Line, string LastName, string FirstName, string? FideId, int? Elo);
@@ -40,7 +31,7 @@ public class TournamentCsvImportService : ITournamentCsvImportService
         var (t, plan, _) = await PlanAsync(tournamentId, csvStream, ct);
         var toRegister = plan.Where(p => p.Kind is Kind.New or Kind.Existing).ToList();
         var created = toRegister.Where(p => p.Kind == Kind.New).Select(p => p.Player!).ToList();
-        if (created.Count > 0) await _players.AddRangeAsync(created, ct);
+        if (created.Count > 0) await players.AddRangeAsync(created, ct);
 
         var next = t.Registrations.Count == 0 ? 1 : t.Registrations.Max(r => r.PairingNumber) + 1;
         foreach (var p in toRegister)
@@ -53,19 +44,19 @@ public class TournamentCsvImportService : ITournamentCsvImportService
                 TitleAtRegistration = p.Player.FideTitle,
                 Status = RegistrationStatus.Active,
             });
-        await _tournaments.UpdateAsync(t, ct);
+        await tournaments.UpdateAsync(t, ct);
         return toRegister.Count;
     }
 
     private async Task<(Tournament, List<Planned>, List<string>)> PlanAsync(Guid tournamentId, Stream stream, CancellationToken ct)
     {
-        var t = await _tournaments.GetByIdWithAllDataAsync(tournamentId, ct)
+        var t = await tournaments.GetByIdWithAllDataAsync(tournamentId, ct)
             ?? throw new InvalidOperationException("Tournoi introuvable.");
         var warnings = new List<string>();
         var text = await new StreamReader(stream, Encoding.UTF8).ReadToEndAsync(ct);
         var rows = text.Split('\n').Any(l => l.StartsWith("001 ")) ? ReadTrf(text) : ReadCsv(text, warnings);
 
-        var lookup = new PlayerLookup(await _players.GetAllAsync(ct));
+        var lookup = new PlayerLookup(await players.GetAllAsync(ct));
         var registered = t.Registrations.Select(r => r.PlayerId).ToHashSet();
         var plan = new List<Planned>();
         foreach (var row in rows)

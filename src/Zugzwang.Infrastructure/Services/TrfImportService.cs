@@ -8,21 +8,12 @@ namespace Zugzwang.Infrastructure.Services;
 /// Import d'un tournoi FIDE TRF16 : un nouveau tournoi avec ses joueurs (ceux déjà en base sont réutilisés,
 /// par identifiant FIDE ou nom normalisé), ses rondes, appariements et résultats.
 /// </summary>
-public class TrfImportService : ITrfImportService
+public class TrfImportService(ITournamentRepository tournaments, IPlayerRepository players) : ITrfImportService
 {
-    private readonly ITournamentRepository _tournaments;
-    private readonly IPlayerRepository _players;
-
-    public TrfImportService(ITournamentRepository tournaments, IPlayerRepository players)
-    {
-        _tournaments = tournaments;
-        _players = players;
-    }
-
     public async Task<TrfImportPreview> PreviewAsync(Stream trfStream, CancellationToken ct = default)
     {
         var doc = Read(trfStream);
-        var lookup = new PlayerLookup(await _players.GetAllAsync(ct));
+        var lookup = new PlayerLookup(await players.GetAllAsync(ct));
         var matched = doc.Players.Count(p => lookup.Find(p.FideId, p.LastName, p.FirstName) != null);
         return new TrfImportPreview(doc["012"] ?? "Tournoi importé", doc["022"], doc["102"], StartDate(doc),
             TrfDocument.ParseDate(doc["052"]), doc.TotalRounds, doc.Players.Count, matched, doc.Players.Count - matched,
@@ -34,7 +25,7 @@ public class TrfImportService : ITrfImportService
     {
         var doc = Read(trfStream);
         var type = overrideType ?? DetectType(doc);
-        var lookup = new PlayerLookup(await _players.GetAllAsync(ct));
+        var lookup = new PlayerLookup(await players.GetAllAsync(ct));
         var tournament = new Tournament
         {
             Name = doc["012"] ?? "Tournoi importé",
@@ -77,8 +68,8 @@ public class TrfImportService : ITrfImportService
         tournament.Registrations.AddRange(regs.Values);
         AddRounds(tournament, doc, regs);
 
-        if (newPlayers.Count > 0) await _players.AddRangeAsync(newPlayers, ct);
-        await _tournaments.AddAsync(tournament, ct);
+        if (newPlayers.Count > 0) await players.AddRangeAsync(newPlayers, ct);
+        await tournaments.AddAsync(tournament, ct);
         return tournament.Id;
     }
 
