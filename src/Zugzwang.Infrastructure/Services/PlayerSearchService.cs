@@ -46,7 +46,7 @@ public class PlayerSearchService(IFfeService ffe, IFideService fide) : IPlayerSe
     }
 
     /// <summary>FFE : « NOM Prénom » ; le classement de type F est le classement FIDE, les autres le national.</summary>
-    private static UnifiedPlayerDto FromFfe(FfePlayerDto f)
+    public static UnifiedPlayerDto FromFfe(FfePlayerDto f)
     {
         var name = f.FullName.Trim().Split(' ', 2);
         var (category, sex) = FfeCategoryParser.Parse(f.Category);
@@ -60,7 +60,7 @@ public class PlayerSearchService(IFfeService ffe, IFideService fide) : IPlayerSe
     }
 
     /// <summary>FIDE : « Nom, Prénom ».</summary>
-    private static UnifiedPlayerDto FromFide(FidePlayerDto p)
+    public static UnifiedPlayerDto FromFide(FidePlayerDto p)
     {
         var name = p.FullName.Split(',', 2, StringSplitOptions.TrimEntries);
         return new UnifiedPlayerDto(

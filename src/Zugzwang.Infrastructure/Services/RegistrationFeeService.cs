@@ -18,7 +18,8 @@ public class RegistrationFeeService : IRegistrationFeeService
     public (decimal Amount, string FeeType) CalculateFee(Tournament tournament, Player player, DateOnly registrationDate)
     {
         var rule = tournament.FeeRules.FirstOrDefault(r => Matches(r, tournament, player, registrationDate));
-        return rule is null ? (0m, "Aucun tarif") : (rule.Amount, rule.Label);
+        return rule is not null ? (rule.Amount, rule.Label)
+            : tournament.DefaultFeeAmount > 0 ? (tournament.DefaultFeeAmount, "Tarif par défaut") : (0m, "Aucun tarif");
     }
 
     private static bool Matches(RegistrationFeeRule rule, Tournament tournament, Player player, DateOnly date) => rule.RuleType switch
