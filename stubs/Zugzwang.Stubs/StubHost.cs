@@ -15,6 +15,8 @@ public static class StubHost
         // Chaque stand-in s'enregistre ici.
         TursoStandIn.Map(app);
         UpdateStandIn.Map(app);
+        Ffe.FfeStandIn.Map(app);
+        Fide.FideStandIn.Map(app);
         return app;
     }
 }
