@@ -63,7 +63,7 @@ public class ResultEntryHeader : ComponentBase
         builder.CloseComponent();
         builder.AddMarkupContent(21, " ");
         builder.AddMarkupContent(22,
-            "<span>Raccourcis : <strong>1</strong> 1-0 · <strong>2</strong> ½-½ · <strong>3</strong> 0-1 · <strong>Tab</strong> suivant</span>");
+            "<span>Raccourcis : <strong>1</strong> 1-0 · <strong>2</strong> 0-1 · <strong>3</strong> ½-½ · <strong>Tab</strong> suivant</span>");
         builder.CloseElement();
 
         builder.CloseElement();

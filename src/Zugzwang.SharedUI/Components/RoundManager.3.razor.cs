@@ -141,11 +141,11 @@ public partial class RoundManager : ComponentBase
     // GESTION DES RONDES
     // ══════════════════════════════════════════════════════════════════════
 
-    private void OnSelectedRoundChanged(int newRoundNumber)
+    private async Task OnSelectedRoundChanged(int newRoundNumber)
     {
         // Annuler le mode édition si on change de ronde
         if (_editingCompletedRound)
-            CancelEditMode();
+            await CancelEditMode();
 
         _selectedRoundNumber = newRoundNumber;
     }
@@ -161,17 +161,20 @@ public partial class RoundManager : ComponentBase
         _editingCompletedRound = true;
     }
 
-    private void CancelEditMode()
+    private async Task CancelEditMode()
     {
         if (Tournament is null) return;
         var round = Tournament.Rounds.FirstOrDefault(r => r.RoundNumber == _selectedRoundNumber);
         if (round is not null)
         {
-            // Restaurer les résultats originaux
+            // Restaurer les résultats originaux (déjà enregistrés un à un pendant l'édition)
             foreach (var game in round.Games)
             {
-                if (_originalResults.TryGetValue(game.Id, out var original))
+                if (_originalResults.TryGetValue(game.Id, out var original) && game.Result != original)
+                {
+                    await RoundService.RecordResultAsync(game.Id, original);
                     game.Result = original;
+                }
             }
         }
         _editingCompletedRound = false;
@@ -267,7 +270,7 @@ public partial class RoundManager : ComponentBase
 
     private async Task DeleteCurrentRound(Round round)
     {
-        var confirm = await DialogService.ShowMessageBoxAsync("Supprimer l'appariement",
+        var confirm = await DialogService.ShowMessageBox("Supprimer l'appariement",
             $"Supprimer l'appariement de la ronde {round.RoundNumber} ? Cette action est irreversible.",
             "Supprimer", null, "Annuler");
         if (confirm != true) return;
@@ -314,7 +317,7 @@ public partial class RoundManager : ComponentBase
                     ? $"{names} n'a pas ete pointe(e)."
                     : $"{notCheckedIn.Count} joueur(s) non pointe(s) : {names}";
 
-                var confirm = await DialogService.ShowMessageBoxAsync(
+                var confirm = await DialogService.ShowMessageBox(
                     "Joueurs non pointes",
                     $"{msg}\n\nVoulez-vous les retirer du tournoi avant de lancer l'appariement ?",
                     yesText: "Retirer et continuer",
