@@ -43,6 +43,34 @@ public class ScreenRulesTests
     }
 
     [Fact]
+    public void Standings_break_equal_scores_with_the_tournament_tiebreaks_then_elo()
+    {
+        TournamentRegistration R(int elo) => new() { EloAtRegistration = elo };
+        var (a, b, c, d, e) = (R(2000), R(1900), R(1600), R(1700), R(1500));
+        Game G(TournamentRegistration w, TournamentRegistration bl, GameResult r) =>
+            new() { WhiteRegistrationId = w.Id, BlackRegistrationId = bl.Id, Result = r };
+        var t = new Tournament
+        {
+            Registrations = [a, b, c, d, e],
+            Rounds =
+            [
+                new Round { RoundNumber = 1, Status = RoundStatus.Completed, ByeRegistrationId = e.Id,
+                    Games = [G(a, b, GameResult.WhiteWin), G(c, d, GameResult.WhiteWin)] },
+                new Round { RoundNumber = 2, Status = RoundStatus.Completed, ByeRegistrationId = d.Id,
+                    Games = [G(a, c, GameResult.WhiteWin), G(b, e, GameResult.BlackWin)] },
+            ]
+        };
+        // c et d ont 1 point : c a le meilleur Buchholz (3 contre 1), d le meilleur Elo.
+        Guid[] Order() => StandingsHelper.BuildPlayerStandings(t).Select(s => s.RegistrationId).ToArray();
+
+        t.TiebreakRules = [TiebreakType.Buchholz];
+        Assert.Equal([a.Id, e.Id, c.Id, d.Id, b.Id], Order());
+        t.TiebreakRules = [];
+        Assert.Equal([a.Id, e.Id, d.Id, c.Id, b.Id], Order());
+        Assert.Equal([1, 2, 3, 4, 5], StandingsHelper.BuildPlayerStandings(t).Select(s => s.Rank));
+    }
+
+    [Fact]
     public void Flags_map_fide_codes_to_iso_codes()
     {
         Assert.Equal(("de", "gb-eng", "fr"), (FlagHelper.GetIso2("GER"), FlagHelper.GetIso2("ENG"), FlagHelper.GetIso2(" fra ")));
