@@ -1,0 +1,58 @@
+using Microsoft.AspNetCore.Builder;
+using Zugzwang.Domain.Enums;
+using Zugzwang.Infrastructure.Services;
+using Zugzwang.Infrastructure.Services.Scraping;
+using Zugzwang.Stubs;
+using Zugzwang.Stubs.Tournaments;
+
+namespace Zugzwang.Tests.ImportExport;
+
+public class ExternalImportTests
+{
+    private const string ChessResultsUrl = "https://chess-results.com/tnr987654.aspx?lan=1";
+    private const string FfeUrl = "https://www.echecs.asso.fr/FicheTournoi.aspx?Ref=61234";
+
+    [Fact]
+    public async Task Tournament_imported_from_the_sites_gives_its_players_and_rounds_and_refresh_restores_results()
+    {
+        var app = StubHost.Build(["--urls", "http://127.0.0.1:0"]);
+        TournamentPagesStandIn.Map(app);
+        await app.StartAsync();
+        await using var _ = app;
+        var root = app.Urls.First();
+        var repo = new InMemoryRepositories();
+        var service = new ExternalTournamentImportService(
+            [new FfeTournamentScraper(baseUrl: root + "/ffe/"), new ChessResultsTournamentScraper(baseUrl: root + "/chess-results/")],
+            new TrfImportService(repo, repo), repo, repo);
+
+        var ffe = await service.PreviewAsync(FfeUrl);
+        Assert.Equal(("ffe", 7, 7, 5, 3, (Guid?)null), (ffe.Source, ffe.PlayerCount, ffe.NewPlayers, ffe.TotalRounds, ffe.CompletedRounds, ffe.ExistingTournamentId));
+
+        var id = await service.ImportAsync(ChessResultsUrl, "arbitre");
+        var t = repo.Tournaments.Single(x => x.Id == id);
+        Assert.Equal(("Open de Noël de Villeurbanne", true, "chess-results", "987654", TournamentType.Standard),
+            (t.Name, t.IsExternal, t.ExternalSource, t.ExternalId, t.TournamentType));
+        Assert.Equal(7, t.Registrations.Count);
+        Assert.Equal([3, 3, 3, 3], t.Rounds.Select(r => r.Games.Count));
+        Assert.Equal([RoundStatus.Completed, RoundStatus.Completed, RoundStatus.Completed, RoundStatus.Paired], t.Rounds.Select(r => r.Status));
+
+        // L'import FFE retrouve les mêmes joueurs par leur nom ; l'aperçu voit ensuite le tournoi déjà importé.
+        var ffeId = await service.ImportAsync(FfeUrl, "arbitre", typeOverride: TournamentType.Rapid);
+        Assert.Equal(7, repo.Players.Count);
+        Assert.Equal(TournamentType.Rapid, repo.Tournaments.Single(x => x.Id == ffeId).TournamentType);
+        Assert.Equal(id, (await service.PreviewAsync(ChessResultsUrl)).ExistingTournamentId);
+
+        // Synchroniser : le résultat effacé localement revient du site.
+        var game = t.Rounds.Single(r => r.RoundNumber == 2).Games.Single(g => g.Result == GameResult.WhiteWinsByForfeit);
+        game.Result = GameResult.NotPlayed;
+        t.Rounds.RemoveAt(3);
+        await service.RefreshAsync(id);
+        Assert.Equal(GameResult.WhiteWinsByForfeit, game.Result);
+        Assert.Equal((4, 7), (t.Rounds.Count, t.Registrations.Count));
+        Assert.NotNull(t.LastExternalSyncAt);
+
+        await Assert.ThrowsAsync<NotSupportedException>(() => service.PreviewAsync("https://example.org/tournoi"));
+        var local = TrfTests.SmallTournament(repo);
+        await Assert.ThrowsAsync<NotSupportedException>(() => service.RefreshAsync(local.Id));
+    }
+}
