@@ -53,7 +53,7 @@ public class ScraperTests
 
         Assert.Equal(("987654", "MARTIN Paul", 90, 30), (s.ExternalId, s.ChiefArbiter, s.TimeControlMinutes, s.TimeControlIncrement));
         Assert.Equal(7, s.Players.Count);
-        Assert.Contains(s.Players, p => (p.LastName, p.FirstName, p.FideId, p.Title) == ("MOREAU", "Claire", "651002", Domain.Enums.FideTitle.WIM));
+        Assert.Contains(s.Players, p => (p.LastName, p.FirstName, p.FideId, p.Title) == ("MOREAU", "Claire", "651002", Zugzwang.Domain.Enums.FideTitle.WIM));
         Assert.Equal([true, true, true, false], s.Rounds.Select(r => r.IsCompleted));
         Assert.Contains(s.Rounds[1].Games, g => (g.WhiteStartRank, g.BlackStartRank, g.Result) == (7, 5, '+'));
         Assert.Equal([4], s.Rounds[0].ByeStartRanks);
