@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Identity;
-using Microsoft.Extensions.DependencyInjection;
 using Zugzwang.Application.Interfaces;
 using Zugzwang.Infrastructure.Auth;
 using Zugzwang.Turso.Identity;
@@ -11,31 +10,16 @@ namespace Zugzwang.Tests.Sync;
 
 public class SignInTests
 {
-    /// <summary>Identity câblée comme MainWindow : magasins Turso, rôles, session locale, IAuthService.</summary>
-    private static ServiceProvider BuildServices(TursoStandInHost turso)
-    {
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddSingleton<IUserStore<ZugzwangUser>>(new TursoUserStore(turso.Client));
-        services.AddSingleton<IRoleStore<ZugzwangRole>>(new TursoRoleStore(turso.Client));
-        services.AddIdentityCore<ZugzwangUser>().AddRoles<ZugzwangRole>();
-        services.AddSingleton<LocalSessionStore>();
-        services.AddSingleton<DesktopAuthStateProvider>();
-        services.AddSingleton<IAuthService, DesktopAuthService>();
-        return services.BuildServiceProvider();
-    }
-
     [Fact]
     public async Task Admin_seede_se_connecte_gere_les_comptes_et_la_session_est_gardee()
     {
-        await using var turso = await TursoStandInHost.StartAsync();
-        using var sp = BuildServices(turso);
+        await using var host = await SyncTestHost.StartAsync();
         await IdentitySeeder.SeedAsync(
-            sp.GetRequiredService<UserManager<ZugzwangUser>>(),
-            sp.GetRequiredService<RoleManager<ZugzwangRole>>(),
+            host.Get<UserManager<ZugzwangUser>>(),
+            host.Get<RoleManager<ZugzwangRole>>(),
             "Admin123!");
-        var auth = sp.GetRequiredService<IAuthService>();
-        var state = sp.GetRequiredService<DesktopAuthStateProvider>();
+        var auth = host.Get<IAuthService>();
+        var state = host.Get<DesktopAuthStateProvider>();
         await auth.LogoutAsync();
 
         // Mauvais mot de passe, compte inconnu : refusés, personne de connecté.
