@@ -1,7 +1,7 @@
 // Stand-in : pages publiques d'un tournoi sur le site FFE (fiche du tournoi, grille américaine) et sur
 // chess-results (page du tournoi, export TRF). Ce ne sont pas les vrais sites : les pages sont construites à
-// chaque requête à partir de Data/tournament.json (joueurs, rondes, résultats), sous les préfixes /ffe/ et
-// /chess-results/. Le balisage imite celui des vrais sites sans en être une copie.
+// chaque requête à partir de Data/tournament.json (joueurs, rondes, résultats), sous les préfixes /ffe-site/
+// (comme les pages joueurs du stand-in FFE) et /chess-results/. Le balisage imite celui des vrais sites.
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -18,11 +18,11 @@ public static class TournamentPagesStandIn
     public static void Map(WebApplication app)
     {
         if (!((IApplicationBuilder)app).Properties.TryAdd(nameof(TournamentPagesStandIn), true)) return; // déjà servi
-        app.MapGet("/ffe/FicheTournoi.aspx", (int? Ref) =>
+        app.MapGet("/ffe-site/FicheTournoi.aspx", (int? Ref) =>
             Ref == Data.Value.FfeRef ? Html(FfeFiche(Data.Value)) : Results.NotFound());
 
         // URL=Tournois/Id/<ref>/<ref>&Action=Ga : grille américaine (seule action servie ici).
-        app.MapGet("/ffe/Resultats.aspx", (string? URL, string? Action) =>
+        app.MapGet("/ffe-site/Resultats.aspx", (string? URL, string? Action) =>
             URL?.Split('/') is [_, _, var r, ..] && r == Data.Value.FfeRef.ToString() && Action == "Ga"
                 ? Html(FfeGrid(Data.Value))
                 : Results.NotFound());

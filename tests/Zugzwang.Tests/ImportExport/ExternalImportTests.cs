@@ -22,7 +22,7 @@ public class ExternalImportTests
         var root = app.Urls.First();
         var repo = new InMemoryRepositories();
         var service = new ExternalTournamentImportService(
-            [new FfeTournamentScraper(baseUrl: root + "/ffe/"), new ChessResultsTournamentScraper(baseUrl: root + "/chess-results/")],
+            [new FfeTournamentScraper(baseUrl: root + "/ffe-site/"), new ChessResultsTournamentScraper(baseUrl: root + "/chess-results/")],
             new TrfImportService(repo, repo), repo, repo);
 
         var ffe = await service.PreviewAsync(FfeUrl);

@@ -20,7 +20,7 @@ public class ScraperTests
     {
         var (app, root) = await StartStandInAsync();
         await using var _ = app;
-        var scraper = new FfeTournamentScraper(baseUrl: root + "/ffe/");
+        var scraper = new FfeTournamentScraper(baseUrl: root + "/ffe-site/");
         var url = new Uri("https://www.echecs.asso.fr/FicheTournoi.aspx?Ref=61234");
 
         Assert.True(scraper.CanHandle(url));

@@ -9,12 +9,12 @@ namespace Zugzwang.Infrastructure.Services.Scraping;
 /// <summary>
 /// Tournoi publié sur le site FFE : fiche du tournoi (FicheTournoi.aspx?Ref=N) et grille américaine
 /// (Resultats.aspx?URL=Tournois/Id/N/N&amp;Action=Ga). Les joueurs sont numérotés comme dans la grille.
-/// Adresse du site : réglage « Ffe:TournamentsUrl ».
+/// Adresse du site : réglage « FfeSite:BaseUrl » (le même que celui des pages joueurs).
 /// </summary>
 public sealed partial class FfeTournamentScraper : ScraperBase, IExternalTournamentScraper
 {
     public FfeTournamentScraper(HttpClient? http = null, string? baseUrl = null)
-        : base(http, baseUrl ?? AppSettingsFile.Get("Ffe:TournamentsUrl")) { }
+        : base(http, baseUrl ?? AppSettingsFile.Get("FfeSite:BaseUrl")) { }
 
     public string SourceName => "ffe";
 
