@@ -48,7 +48,7 @@ public class TournamentCsvExportService : ITournamentCsvExportService
             [
                 p.FullName, (i + 1).ToString(), row.Reg.GetTournamentElo().ToString(),
                 row.Reg.TitleAtRegistration == FideTitle.None ? "" : row.Reg.TitleAtRegistration.ToString(), p.FideId ?? "",
-                row.Points.ToString(CultureInfo.InvariantCulture), row.Buchholz.ToString(CultureInfo.InvariantCulture),
+                row.Points.ToString("0.##", CultureInfo.InvariantCulture), row.Buchholz.ToString("0.##", CultureInfo.InvariantCulture),
                 i == 0 ? "true" : "false",
             ];
             sb.AppendJoin(',', fields.Select(f => f.Contains(',') || f.Contains('"') ? $"\"{f.Replace("\"", "\"\"")}\"" : f)).Append('\n');

@@ -1,6 +1,7 @@
 using System.Text;
 using Zugzwang.Domain.Entities;
 using Zugzwang.Infrastructure.Services;
+using Zugzwang.Tests.Tournaments;
 
 namespace Zugzwang.Tests.ImportExport;
 
@@ -9,10 +10,10 @@ public class CsvTests
     [Fact]
     public async Task Players_are_exported_by_points_then_buchholz()
     {
-        var repo = new InMemoryRepositories();
-        var t = TrfTests.SmallTournament(repo);
+        using var db = new TestDatabase();
+        var t = await TrfTests.SmallTournamentAsync(db);
         var path = Path.GetTempFileName();
-        await new TournamentCsvExportService(repo).ExportPlayersAsync(t.Id, path);
+        await new TournamentCsvExportService(db.Tournaments).ExportPlayersAsync(t.Id, path);
 
         var lines = (await File.ReadAllLinesAsync(path)).ToList();
         Assert.Equal(TournamentCsvExportService.Header, lines[0]);
@@ -29,12 +30,12 @@ public class CsvTests
     [Fact]
     public async Task Preview_counts_new_known_registered_and_invalid_rows_then_import_registers_them()
     {
-        var repo = new InMemoryRepositories();
-        var source = TrfTests.SmallTournament(repo);
+        using var db = new TestDatabase();
+        var source = await TrfTests.SmallTournamentAsync(db);
         var dupont = source.Registrations.Single(r => r.PairingNumber == 1).Player;
         var target = new Tournament { Name = "Blitz" };
-        target.Registrations.Add(new TournamentRegistration { TournamentId = target.Id, Player = dupont, PlayerId = dupont.Id, PairingNumber = 1 });
-        repo.Tournaments.Add(target);
+        target.Registrations.Add(new TournamentRegistration { TournamentId = target.Id, PlayerId = dupont.Id, PairingNumber = 1 });
+        await db.Tournaments.AddAsync(target);
         string[] csv =
         [
             TournamentCsvExportService.Header,
@@ -44,25 +45,26 @@ public class CsvTests
             "NOUVEAU Joueur,4,1500,,,0,0,false",      // doublon du fichier : déjà pris par la ligne précédente
             ",5,1400,,,0,0,false",                    // nom vide
         ];
-        var service = new TournamentCsvImportService(repo, repo);
+        var service = new TournamentCsvImportService(db.Tournaments, db.Players);
 
         var preview = await service.PreviewAsync(target.Id, Csv(csv));
         Assert.Equal((6 - 1, 1, 1, 2, 1), (preview.TotalRows, preview.NewPlayers, preview.ExistingPlayers, preview.AlreadyRegistered, preview.InvalidRows));
         Assert.Contains("Ligne 4", Assert.Single(preview.Warnings));
-        Assert.Equal(5, repo.Players.Count); // l'aperçu n'écrit rien
+        Assert.Equal(5, (await db.Players.GetAllAsync()).Count); // l'aperçu n'écrit rien
 
         Assert.Equal(2, await service.ImportAsync(target.Id, Csv(csv)));
+        target = (await db.Tournaments.GetByIdWithAllDataAsync(target.Id))!;
         Assert.Equal(["DUPONT Jean", "MARTIN Léa", "NOUVEAU Joueur"], target.Registrations.OrderBy(r => r.PairingNumber).Select(r => r.Player.FullName));
         Assert.Equal([1, 2, 3], target.Registrations.Select(r => r.PairingNumber).Order());
-        Assert.Equal(6, repo.Players.Count);
+        Assert.Equal(6, (await db.Players.GetAllAsync()).Count);
     }
 
     [Fact]
     public async Task Empty_or_headless_csv_is_refused()
     {
-        var repo = new InMemoryRepositories();
-        var t = TrfTests.SmallTournament(repo);
-        var service = new TournamentCsvImportService(repo, repo);
+        using var db = new TestDatabase();
+        var t = await TrfTests.SmallTournamentAsync(db);
+        var service = new TournamentCsvImportService(db.Tournaments, db.Players);
         await Assert.ThrowsAsync<InvalidDataException>(() => service.PreviewAsync(t.Id, Csv("")));
         await Assert.ThrowsAsync<InvalidDataException>(() => service.PreviewAsync(t.Id, Csv(TournamentCsvExportService.Header, "")));
         await Assert.ThrowsAsync<InvalidDataException>(() => service.PreviewAsync(t.Id, Csv("Nom,Elo", "DUPONT Jean,2000")));

@@ -4,6 +4,7 @@ using Zugzwang.Infrastructure.Services;
 using Zugzwang.Infrastructure.Services.Scraping;
 using Zugzwang.Stubs;
 using Zugzwang.Stubs.Tournaments;
+using Zugzwang.Tests.Tournaments;
 
 namespace Zugzwang.Tests.ImportExport;
 
@@ -20,16 +21,16 @@ public class ExternalImportTests
         await app.StartAsync();
         await using var _ = app;
         var root = app.Urls.First();
-        var repo = new InMemoryRepositories();
+        using var db = new TestDatabase();
         var service = new ExternalTournamentImportService(
             [new FfeTournamentScraper(baseUrl: root + "/ffe-site/"), new ChessResultsTournamentScraper(baseUrl: root + "/chess-results/")],
-            new TrfImportService(repo, repo), repo, repo);
+            new TrfImportService(db.Tournaments, db.Players), db.Tournaments, db.Players);
 
         var ffe = await service.PreviewAsync(FfeUrl);
         Assert.Equal(("ffe", 7, 7, 5, 3, (Guid?)null), (ffe.Source, ffe.PlayerCount, ffe.NewPlayers, ffe.TotalRounds, ffe.CompletedRounds, ffe.ExistingTournamentId));
 
         var id = await service.ImportAsync(ChessResultsUrl, "arbitre");
-        var t = repo.Tournaments.Single(x => x.Id == id);
+        var t = (await db.Tournaments.GetByIdWithAllDataAsync(id))!;
         Assert.Equal(("Open de Noël de Villeurbanne", true, "chess-results", "987654", TournamentType.Standard),
             (t.Name, t.IsExternal, t.ExternalSource, t.ExternalId, t.TournamentType));
         Assert.Equal(7, t.Registrations.Count);
@@ -38,21 +39,22 @@ public class ExternalImportTests
 
         // L'import FFE retrouve les mêmes joueurs par leur nom ; l'aperçu voit ensuite le tournoi déjà importé.
         var ffeId = await service.ImportAsync(FfeUrl, "arbitre", typeOverride: TournamentType.Rapid);
-        Assert.Equal(7, repo.Players.Count);
-        Assert.Equal(TournamentType.Rapid, repo.Tournaments.Single(x => x.Id == ffeId).TournamentType);
+        Assert.Equal(7, (await db.Players.GetAllAsync()).Count);
+        Assert.Equal(TournamentType.Rapid, (await db.Tournaments.GetByIdAsync(ffeId))!.TournamentType);
         Assert.Equal(id, (await service.PreviewAsync(ChessResultsUrl)).ExistingTournamentId);
 
         // Synchroniser : le résultat effacé localement revient du site.
         var game = t.Rounds.Single(r => r.RoundNumber == 2).Games.Single(g => g.Result == GameResult.WhiteWinsByForfeit);
         game.Result = GameResult.NotPlayed;
-        t.Rounds.RemoveAt(3);
+        await db.Tournaments.UpdateAsync(t);
         await service.RefreshAsync(id);
-        Assert.Equal(GameResult.WhiteWinsByForfeit, game.Result);
-        Assert.Equal((4, 7), (t.Rounds.Count, t.Registrations.Count));
+        t = (await db.Tournaments.GetByIdWithAllDataAsync(id))!;
+        Assert.Equal(GameResult.WhiteWinsByForfeit, t.Rounds[1].Games.Single(g => g.Id == game.Id).Result);
+        Assert.Equal((4, 12, 7), (t.Rounds.Count, t.Rounds.Sum(r => r.Games.Count), t.Registrations.Count));
         Assert.NotNull(t.LastExternalSyncAt);
 
         await Assert.ThrowsAsync<NotSupportedException>(() => service.PreviewAsync("https://example.org/tournoi"));
-        var local = TrfTests.SmallTournament(repo);
+        var local = await TrfTests.SmallTournamentAsync(db);
         await Assert.ThrowsAsync<NotSupportedException>(() => service.RefreshAsync(local.Id));
     }
 }

@@ -2,13 +2,14 @@ using System.Text;
 using Zugzwang.Domain.Entities;
 using Zugzwang.Domain.Enums;
 using Zugzwang.Infrastructure.Services;
+using Zugzwang.Tests.Tournaments;
 
 namespace Zugzwang.Tests.ImportExport;
 
 public class TrfTests
 {
     /// <summary>5 joueurs, 2 rondes jouées (exempt, forfait, bye demandé) et une ronde appariée sans résultat.</summary>
-    internal static Tournament SmallTournament(InMemoryRepositories repo)
+    internal static async Task<Tournament> SmallTournamentAsync(TestDatabase db)
     {
         var t = new Tournament { Name = "Open d'été", StartDate = new DateOnly(2025, 7, 1), TotalRounds = 4 };
         string[] names = ["DUPONT Jean", "MARTIN Léa", "DURAND Paul", "LEROY Zoé", "FAURE Marc"];
@@ -17,7 +18,7 @@ public class TrfTests
             var (last, first) = TournamentTranslator.SplitName(name);
             var p = new Player { LastName = last, FirstName = first, FideId = i < 3 ? $"65000{i}" : null, Federation = "FRA",
                 Gender = i % 2 == 0 ? Gender.Male : Gender.Female, BirthDate = new DateOnly(1990 + i, 1, 2) };
-            repo.Players.Add(p);
+            await db.Players.AddAsync(p);
             t.Registrations.Add(new TournamentRegistration { TournamentId = t.Id, Player = p, PlayerId = p.Id, PairingNumber = i + 1,
                 EloAtRegistration = 2000 - 100 * i, TitleAtRegistration = i == 0 ? FideTitle.FM : FideTitle.None });
         }
@@ -33,8 +34,8 @@ public class TrfTests
         t.Rounds.Add(R(1, RoundStatus.Completed, 5, (1, 4, GameResult.WhiteWin), (2, 3, GameResult.Draw)));
         t.Rounds.Add(R(2, RoundStatus.Completed, null, (5, 1, GameResult.BlackWinsByForfeit), (3, 4, GameResult.BlackWin)));
         t.Rounds.Add(R(3, RoundStatus.Paired, 3, (1, 2, GameResult.NotPlayed), (4, 5, GameResult.NotPlayed)));
-        repo.Tournaments.Add(t);
-        return t;
+        await db.Tournaments.AddAsync(t);
+        return (await db.Tournaments.GetByIdWithAllDataAsync(t.Id))!;
     }
 
     private static (int W, int B, int Round, GameResult Res)[] Pairings(Tournament t) =>
@@ -46,15 +47,15 @@ public class TrfTests
     [Fact]
     public async Task Export_then_import_gives_back_the_same_players_pairings_and_results()
     {
-        var repo = new InMemoryRepositories();
-        var source = SmallTournament(repo);
+        using var db = new TestDatabase();
+        var source = await SmallTournamentAsync(db);
         var path = Path.GetTempFileName();
-        await new TrfExportService(repo).ExportAsync(source.Id, "Lyon", "ARBITRE Anne", path);
+        await new TrfExportService(db.Tournaments).ExportAsync(source.Id, "Lyon", "ARBITRE Anne", path);
         var text = await File.ReadAllTextAsync(path);
         Assert.StartsWith("012 Open d'été", text);
         Assert.Contains("001    1 m FM DUPONT, Jean", text);
 
-        var import = new TrfImportService(repo, repo);
+        var import = new TrfImportService(db.Tournaments, db.Players);
         await using (var s = File.OpenRead(path))
         {
             var preview = await import.PreviewAsync(s);
@@ -65,8 +66,8 @@ public class TrfTests
         await using (var s = File.OpenRead(path))
             id = await import.ImportAsync(s, "user-1");
 
-        var copy = repo.Tournaments.Single(t => t.Id == id);
-        Assert.Equal(5, repo.Players.Count); // tous retrouvés (FIDE ou nom normalisé)
+        var copy = (await db.Tournaments.GetByIdWithAllDataAsync(id))!;
+        Assert.Equal(5, (await db.Players.GetAllAsync()).Count); // tous retrouvés (FIDE ou nom normalisé)
         Assert.Equal(source.Registrations.Select(r => (r.PairingNumber, r.PlayerId, r.EloAtRegistration, r.TitleAtRegistration)),
             copy.Registrations.OrderBy(r => r.PairingNumber).Select(r => (r.PairingNumber, r.PlayerId, r.EloAtRegistration, r.TitleAtRegistration)));
         Assert.Equal(Pairings(source), Pairings(copy));
@@ -86,19 +87,19 @@ public class TrfTests
     [Fact]
     public async Task Import_detects_the_type_from_the_time_control_and_honours_the_override()
     {
-        var repo = new InMemoryRepositories();
+        using var db = new TestDatabase();
         var known = new Player { LastName = "LEFEVRE", FirstName = "Eloise" };
-        repo.Players.Add(known);
-        var import = new TrfImportService(repo, repo);
+        await db.Players.AddAsync(known);
+        var import = new TrfImportService(db.Tournaments, db.Players);
 
         var preview = await import.PreviewAsync(Stream(RapidTrf));
         Assert.Equal((TournamentType.Rapid, 1, 1, 1), (preview.DetectedType, preview.MatchedPlayers, preview.NewPlayers, preview.CompletedRounds));
 
         var id = await import.ImportAsync(Stream(RapidTrf), "u", overrideType: TournamentType.Blitz);
-        var t = repo.Tournaments.Single(x => x.Id == id);
+        var t = (await db.Tournaments.GetByIdWithAllDataAsync(id))!;
         Assert.Equal(TournamentType.Blitz, t.TournamentType);
         Assert.Equal(known.Id, t.Registrations.Single(r => r.PairingNumber == 1).PlayerId); // nom normalisé
-        var created = repo.Players.Single(p => p.LastName == "NOUVEAU");
+        var created = (await db.Players.GetAllAsync()).Single(p => p.LastName == "NOUVEAU");
         Assert.Equal((1700, (int?)null, Gender.Female), (created.EloBlitz!.Value, created.EloStandard, created.Gender));
         Assert.Equal(GameResult.WhiteWin, t.Rounds.Single().Games.Single().Result);
     }
@@ -106,7 +107,8 @@ public class TrfTests
     [Fact]
     public async Task Malformed_trf_is_refused_with_the_faulty_line()
     {
-        var import = new TrfImportService(new InMemoryRepositories(), new InMemoryRepositories());
+        using var db = new TestDatabase();
+        var import = new TrfImportService(db.Tournaments, db.Players);
         var bad = await Assert.ThrowsAsync<FormatException>(() => import.PreviewAsync(Stream("012 X\n001   xx m    A, B\n")));
         Assert.Contains("Ligne 2", bad.Message);
         await Assert.ThrowsAsync<FormatException>(() => import.PreviewAsync(Stream(RapidTrf.Replace("     2 w 1", "     9 w 1"))));
