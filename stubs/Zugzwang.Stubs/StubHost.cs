@@ -17,6 +17,7 @@ public static class StubHost
         UpdateStandIn.Map(app);
         Ffe.FfeStandIn.Map(app);
         Fide.FideStandIn.Map(app);
+        Tournaments.TournamentPagesStandIn.Map(app);
         return app;
     }
 }
