@@ -70,6 +70,13 @@ public partial class MainWindow : System.Windows.Window
 
                         await TursoSchemaInitializer.InitializeAsync(tursoClient);
 
+                        // Rôles et compte admin (mot de passe : Admin:Password d'appsettings.json)
+                        using var scope = serviceProvider.CreateScope();
+                        await IdentitySeeder.SeedAsync(
+                            scope.ServiceProvider.GetRequiredService<UserManager<ZugzwangUser>>(),
+                            scope.ServiceProvider.GetRequiredService<RoleManager<ZugzwangRole>>(),
+                            AppSettingsFile.Get("Admin:Password") ?? "");
+
                         // Charger les paramètres de l'API FFE depuis Turso (source de vérité)
                         var settingsService = new TursoAppSettingsService(tursoClient);
                         var ffeApiKey = await settingsService.GetAsync("FfeApi:ApiKey");
@@ -124,6 +131,8 @@ public partial class MainWindow : System.Windows.Window
         services.AddTransient<IExternalTournamentScraper, ChessResultsTournamentScraper>();
         services.AddTransient<IExternalTournamentImportService, ExternalTournamentImportService>();
         services.AddTransient<IPrizeService, PrizeService>();
+        services.AddTransient<ITournamentService, TournamentService>();
+        services.AddTransient<IOnlineQuickLinkService, OnlineQuickLinkService>();
 
         // Infrastructure FFE — priorité à l'API officielle si l'environnement est disponible
         services.AddSingleton<FfeApiOptions>(sp =>
@@ -140,6 +149,12 @@ public partial class MainWindow : System.Windows.Window
         services.AddSingleton<FfeApiFallbackNotifier>();
 
         // Services FFE de bas niveau (sans logique de routing)
+        services.AddSingleton(new FfeSiteOptions { BaseUrl = AppSettingsFile.Get("FfeSite:BaseUrl") ?? "" });
+        services.AddSingleton(new FideOptions
+        {
+            SiteUrl = AppSettingsFile.Get("Fide:SiteUrl") ?? "",
+            ApiUrl = AppSettingsFile.Get("Fide:ApiUrl") ?? ""
+        });
         services.AddTransient<FfeService>();        // scraping echecs.asso.fr
         services.AddTransient<FfeApiService>();     // API officielle fbi.api.ffechecs.fr
 
@@ -164,7 +179,7 @@ public partial class MainWindow : System.Windows.Window
         services.AddSingleton<IUpdateChecker>(_ =>
             new UpdateChecker(new System.Net.Http.HttpClient
             {
-                BaseAddress = new Uri("https://updates.example/"),
+                BaseAddress = AppSettingsFile.Get("Update:BaseUrl") is { } updateUrl ? new Uri(updateUrl) : null,
                 Timeout = TimeSpan.FromSeconds(10)
             }));
 
