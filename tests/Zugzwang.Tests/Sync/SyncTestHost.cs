@@ -1,17 +1,15 @@
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Identity;
-using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Zugzwang.Application.Interfaces;
 using Zugzwang.Domain.Entities;
 using Zugzwang.Domain.Enums;
 using Zugzwang.Infrastructure.Auth;
-using Zugzwang.Infrastructure.Persistence;
 using Zugzwang.Infrastructure.Persistence.Repositories;
 using Zugzwang.Infrastructure.Services;
 using Zugzwang.Infrastructure.Sync;
 using Zugzwang.Stubs;
+using Zugzwang.Tests.Tournaments;
 using Zugzwang.Turso;
 using Zugzwang.Turso.Identity;
 
@@ -29,7 +27,7 @@ public sealed class SyncTestHost : IAsyncDisposable
     public const string Token = "jeton-sync";
     private static readonly object SaveGate = new();
     private readonly string _cloudDb = Path.Combine(Path.GetTempPath(), $"zugzwang-cloud-{Guid.NewGuid():N}.db");
-    private readonly string _localDb = Path.Combine(Path.GetTempPath(), $"zugzwang-local-{Guid.NewGuid():N}.db");
+    private readonly TestDatabase _local = new();
     private WebApplication _app = null!;
 
     public string Url => _app.Urls.First();
@@ -45,8 +43,6 @@ public sealed class SyncTestHost : IAsyncDisposable
         host.Client = new TursoHttpClient(host.Url, Token);
         await TursoSchemaInitializer.InitializeAsync(host.Client);
         host.Services = host.BuildServices();
-        using var ctx = host.Get<IDbContextFactory<ZugzwangDbContext>>().CreateDbContext();
-        ctx.Database.EnsureCreated();
         return host;
     }
 
@@ -58,7 +54,7 @@ public sealed class SyncTestHost : IAsyncDisposable
 
         var services = new ServiceCollection();
         services.AddLogging();
-        services.AddDbContextFactory<ZugzwangDbContext>(o => o.UseSqlite($"Data Source={_localDb}"), ServiceLifetime.Singleton);
+        services.AddSingleton(_local.Factory);
         services.AddTransient<IPlayerRepository, PlayerRepository>();
         services.AddTransient<IRoundService, RoundService>();
         services.AddSingleton(settings);
@@ -91,7 +87,7 @@ public sealed class SyncTestHost : IAsyncDisposable
         round.Games.Add(new Game { RoundId = round.Id, Board = 1, WhiteRegistrationId = t.Registrations[0].Id, BlackRegistrationId = t.Registrations[1].Id, Result = GameResult.WhiteWin });
         t.Rounds.Add(round);
 
-        await using var ctx = await Get<IDbContextFactory<ZugzwangDbContext>>().CreateDbContextAsync();
+        await using var ctx = await _local.Factory.CreateDbContextAsync();
         ctx.Tournaments.Add(t);
         await ctx.SaveChangesAsync();
         return t;
@@ -102,8 +98,7 @@ public sealed class SyncTestHost : IAsyncDisposable
         await Services.DisposeAsync();
         Client.Dispose();
         await _app.DisposeAsync();
-        SqliteConnection.ClearAllPools();
+        _local.Dispose();
         File.Delete(_cloudDb);
-        File.Delete(_localDb);
     }
 }
