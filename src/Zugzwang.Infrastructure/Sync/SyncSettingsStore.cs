@@ -13,8 +13,6 @@ public class SyncSettings
     public int AutoRefreshIntervalMinutes { get; set; } = 15;
     public bool? UseFfeApi { get; set; }
     public bool? UseFideBetaEngine { get; set; }
-    /// <summary>Mot de passe du compte admin créé par IdentitySeeder (appsettings.json, Admin:Password).</summary>
-    public string? AdminPassword { get; set; }
     public bool IsConfigured => !string.IsNullOrWhiteSpace(TursoUrl)
                              && !string.IsNullOrWhiteSpace(TursoAuthToken);
 }
@@ -51,7 +49,7 @@ public class SyncSettingsStore
         if (_cached is not null) return _cached;
 
         // Credentials and base URL come from appsettings.json (single source of truth)
-        string? url = null, token = null, adminPassword = null;
+        string? url = null, token = null;
         if (File.Exists(_appSettingsPath))
         {
             try
@@ -62,13 +60,11 @@ public class SyncSettingsStore
                     url = turso.TryGetProperty("Url", out var u) ? u.GetString() : null;
                     token = turso.TryGetProperty("AuthToken", out var t) ? t.GetString() : null;
                 }
-                if (doc.RootElement.TryGetProperty("Admin", out var admin) && admin.TryGetProperty("Password", out var pw))
-                    adminPassword = pw.GetString();
             }
             catch { /* ignore */ }
         }
 
-        _cached = new SyncSettings { TursoUrl = url, TursoAuthToken = token, AdminPassword = adminPassword };
+        _cached = new SyncSettings { TursoUrl = url, TursoAuthToken = token };
 
         // Local runtime state (LastSync, mapping) in AppData
         if (File.Exists(_localStatePath))
