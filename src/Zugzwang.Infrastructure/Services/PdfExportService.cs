@@ -8,7 +8,8 @@ using Zugzwang.Domain.Enums;
 namespace Zugzwang.Infrastructure.Services;
 
 /// <summary>
-/// Impression PDF (PDFsharp) du classement et de la grille américaine, en A4 paysage, un tableau paginé.
+/// Impression PDF (PDFsharp) du classement, de la grille américaine et des appariements, en A4 paysage, un tableau paginé ;
+/// et les chevalets des joueurs.
 /// Les fichiers sont écrits dans le dossier d'export et leur chemin est rendu à l'appelant.
 /// </summary>
 public static class PdfExportService
@@ -66,6 +67,80 @@ public static class PdfExportService
             Path.Combine(folder, $"{FileName(tournament.Name)}_grille_americaine.pdf"));
     }
 
+    /// <summary>Appariements d'une ronde : une ligne par table, ou une ligne par joueur dans l'ordre alphabétique.</summary>
+    public static string ExportPairings(Tournament tournament, Round round, bool alphabetical, string folder)
+    {
+        static string Name(TournamentRegistration r) => r.Player.FullName;
+        static string Elo(TournamentRegistration r) => r.GetTournamentElo().ToString();
+        var games = round.Games.OrderBy(g => g.Board).ToList();
+        var bye = tournament.Registrations.FirstOrDefault(r => r.Id == round.ByeRegistrationId);
+        string[] headers;
+        List<string[]> rows;
+        if (alphabetical)
+        {
+            headers = ["Nom", "Elo", "Couleur", "Table", "Adversaire"];
+            rows = games.SelectMany(g => new[]
+                {
+                    (string[])[Name(g.WhiteRegistration), Elo(g.WhiteRegistration), "B", g.Board.ToString(), Name(g.BlackRegistration)],
+                    [Name(g.BlackRegistration), Elo(g.BlackRegistration), "N", g.Board.ToString(), Name(g.WhiteRegistration)],
+                })
+                .Concat(bye is null ? [] : [[Name(bye), Elo(bye), "", "", "Exempt"]])
+                .OrderBy(r => r[0], StringComparer.CurrentCulture).ToList();
+        }
+        else
+        {
+            headers = ["Table", "Blancs", "Elo B", "Résultat", "Noirs", "Elo N"];
+            rows = games.Select(g => (string[])[g.Board.ToString(), Name(g.WhiteRegistration), Elo(g.WhiteRegistration),
+                    g.IsFinished() ? g.GetResultDisplay() : "", Name(g.BlackRegistration), Elo(g.BlackRegistration)])
+                .Concat(bye is null ? [] : [["", Name(bye), Elo(bye), "Exempt", "", ""]]).ToList();
+        }
+        return Write(tournament, $"Appariements de la ronde {round.RoundNumber}", "B", "N", headers, rows,
+            Path.Combine(folder, $"{FileName(tournament.Name)}_appariements_R{round.RoundNumber}{(alphabetical ? "_alpha" : "")}.pdf"));
+    }
+
+    /// <summary>
+    /// Chevalets des joueurs inscrits, de la taille choisie (en cm), rangés sur des pages A4 paysage
+    /// (27,7 × 19 cm utiles) : le nom, aussi grand que la largeur le permet, et le club.
+    /// </summary>
+    public static string ExportNameTents(Tournament tournament, float widthCm, float heightCm, string folder)
+    {
+        FontResolver.EnsureInstalled();
+        Directory.CreateDirectory(folder);
+        const double cm = 72 / 2.54;
+        double w = widthCm * cm, h = heightCm * cm;
+        var perRow = Math.Max(1, (int)(27.7f / widthCm));
+        var perPage = perRow * Math.Max(1, (int)(19f / heightCm));
+        var small = new XFont(FontResolver.Family, 9);
+        var players = tournament.Registrations.Where(r => r.Status == RegistrationStatus.Active)
+            .Select(r => r.Player).OrderBy(p => p.FullName, StringComparer.CurrentCulture).ToList();
+
+        using var document = new PdfDocument();
+        document.Info.Title = $"{tournament.Name} — chevalets";
+        XGraphics? gfx = null;
+        for (var i = 0; i < players.Count; i++)
+        {
+            var slot = i % perPage;
+            if (slot == 0)
+            {
+                gfx?.Dispose();
+                var page = document.AddPage();
+                page.Orientation = PdfSharp.PageOrientation.Landscape;
+                gfx = XGraphics.FromPdfPage(page);
+            }
+            var box = new XRect(cm + slot % perRow * w, cm + slot / perRow * h, w, h);
+            gfx!.DrawRectangle(XPens.Gray, box);
+            var size = Math.Min(28, h / 3);
+            while (size > 8 && gfx.MeasureString(players[i].FullName, new XFont(FontResolver.Family, size, XFontStyleEx.Bold)).Width > w - 8) size--;
+            gfx.DrawString(players[i].FullName, new XFont(FontResolver.Family, size, XFontStyleEx.Bold), XBrushes.Black, box, XStringFormats.Center);
+            gfx.DrawString(players[i].Club ?? "", small, XBrushes.Black, new XRect(box.X, box.Bottom - 16, w, 14), XStringFormats.Center);
+        }
+        gfx?.Dispose();
+        if (document.PageCount == 0) document.AddPage();
+        var path = Path.Combine(folder, $"{FileName(tournament.Name)}_chevalets.pdf");
+        document.Save(path);
+        return path;
+    }
+
     private static string TitleText(FideTitle t) => t == FideTitle.None ? "" : t.ToString();
 
     private static string Num(decimal v) => v.ToString("0.##", CultureInfo.GetCultureInfo("fr-FR"));
@@ -103,7 +178,8 @@ public static class PdfExportService
             {
                 widths = headers.Select(h => h == "Nom" ? 0 : Math.Max(gfx.MeasureString(h, bold).Width,
                     rows.Select(r => r[Array.IndexOf(headers, h)]).DefaultIfEmpty("").Max(s => gfx.MeasureString(s, font).Width)) + 6).ToArray();
-                widths[Array.IndexOf(headers, "Nom")] = Math.Max(NameWidthMin, pageWidth - 2 * Margin - widths.Sum());
+                if (Array.IndexOf(headers, "Nom") is >= 0 and var nom)
+                    widths[nom] = Math.Max(NameWidthMin, pageWidth - 2 * Margin - widths.Sum());
             }
             y = Margin;
             gfx.DrawString(t.Name, titleFont, XBrushes.Black, Margin, y + 12);

@@ -27,7 +27,7 @@ public class PdfTests
     }
 
     /// <summary>Texte des flux compressés (FlateDecode) du PDF, décodé en Latin-1 (polices WinAnsi).</summary>
-    private static string PageText(byte[] pdf)
+    internal static string PageText(byte[] pdf)
     {
         var sb = new StringBuilder();
         var raw = Encoding.Latin1.GetString(pdf);

@@ -1,11 +1,15 @@
 using Zugzwang.Domain.Entities;
 using Zugzwang.Domain.Enums;
 using Zugzwang.Infrastructure.Services;
+using Zugzwang.Tests.ImportExport;
 using Zugzwang.Tests.Tournaments;
 
 namespace Zugzwang.Tests.Pages;
 
-/// <summary>Ce que la page du tournoi fait des joueurs renvoyés par AddPlayerDialog, et le tarif par défaut de son formulaire.</summary>
+/// <summary>
+/// Ce que la page du tournoi fait de ce que ses boîtes de dialogue renvoient : joueurs à inscrire, ordre des appariements
+/// et taille des chevalets à imprimer ; et le tarif par défaut de son formulaire.
+/// </summary>
 public class TournamentPageTests
 {
     [Fact]
@@ -43,5 +47,36 @@ public class TournamentPageTests
 
         Assert.Equal((12m, "Tarif par défaut"), fees.CalculateFee(tournament, new Player(), day));
         Assert.Equal((0m, "Titrés"), fees.CalculateFee(tournament, new Player { FideTitle = FideTitle.GM }, day));
+    }
+
+    [Fact]
+    public void Pairings_print_by_board_or_by_name_and_name_tents_hold_every_player()
+    {
+        TournamentRegistration Reg(string last, int elo) =>
+            new() { Player = new Player { LastName = last, FirstName = "Test", Club = "Club " + last }, EloAtRegistration = elo };
+        var (zulu, alpha, mike) = (Reg("ZULU", 2100), Reg("ALPHA", 1900), Reg("MIKE", 1500));
+        var tournament = new Tournament { Name = "Open test", Registrations = [zulu, alpha, mike] };
+        var round = new Round
+        {
+            RoundNumber = 1, ByeRegistrationId = mike.Id,
+            Games = [new Game { Board = 1, WhiteRegistration = zulu, BlackRegistration = alpha, Result = GameResult.BlackWin }],
+        };
+        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+
+        var byBoard = PdfTests.PageText(File.ReadAllBytes(PdfExportService.ExportPairings(tournament, round, false, folder)));
+        Assert.True(byBoard.IndexOf("(ZULU Test)") < byBoard.IndexOf("(ALPHA Test)"));
+        Assert.Contains("(0 - 1)", byBoard);
+        Assert.Contains("(Exempt)", byBoard);
+
+        var byName = PdfTests.PageText(File.ReadAllBytes(PdfExportService.ExportPairings(tournament, round, true, folder)));
+        // Une ligne par joueur, le nom en tête : ALPHA (contre ZULU), MIKE (exempt), ZULU (contre ALPHA).
+        Assert.True(byName.IndexOf("(ALPHA Test)") < byName.IndexOf("(MIKE Test)"));
+        Assert.True(byName.IndexOf("(MIKE Test)") < byName.LastIndexOf("(ZULU Test)"));
+
+        mike.Status = RegistrationStatus.Withdrawn;
+        var tents = PdfTests.PageText(File.ReadAllBytes(PdfExportService.ExportNameTents(tournament, 12f, 4f, folder)));
+        Assert.Contains("(ALPHA Test)", tents);
+        Assert.Contains("(Club ZULU)", tents);
+        Assert.DoesNotContain("(MIKE Test)", tents);
     }
 }
