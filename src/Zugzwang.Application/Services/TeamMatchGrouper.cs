@@ -21,9 +21,6 @@ public static class TeamMatchGrouper
         public required Team Team1 { get; init; }
         public required Team Team2 { get; init; }
 
-        /// <summary>Numéro de la rencontre dans la ronde (dans l'ordre des échiquiers), base 1.</summary>
-        public int TableNumber { get; init; }
-
         public string ScoreDisplay =>
             FormatScore(PointsWhite) + " - " + FormatScore(PointsBlack);
 
@@ -51,27 +48,11 @@ public static class TeamMatchGrouper
         if (regToTeam.Count == 0) return [];
 
         var teamById = tournament.Teams.ToDictionary(t => t.Id, t => t);
-        return Group(round.Games, regToTeam, teamById, useBoardResults: true);
-    }
 
-    // Groups games by team pairing using each registration's team (registrations without a team are left out).
-    // useBoardResults: match points come from the boards' results; otherwise they stay 0 - 0.
-    public static List<TeamMatchSummary> GroupByTeamMatch(IEnumerable<Game> games, bool useBoardResults)
-    {
-        var registrations = games.SelectMany(g => new[] { g.WhiteRegistration, g.BlackRegistration })
-            .Where(r => r?.Team is not null).DistinctBy(r => r.Id).ToList();
-        var regToTeam = registrations.ToDictionary(r => r.Id, r => r.Team!.Id);
-        var teamById = registrations.Select(r => r.Team!).DistinctBy(t => t.Id).ToDictionary(t => t.Id, t => t);
-        return Group(games, regToTeam, teamById, useBoardResults);
-    }
-
-    private static List<TeamMatchSummary> Group(
-        IEnumerable<Game> roundGames, Dictionary<Guid, Guid> regToTeam, Dictionary<Guid, Team> teamById, bool useBoardResults)
-    {
         // Group the round's games by (teamWhiteId, teamBlackId) canonically sorted so the match
         // doesn't flip when colors flip.
         var byPair = new Dictionary<(Guid A, Guid B), List<Game>>();
-        foreach (var g in roundGames)
+        foreach (var g in round.Games)
         {
             if (!regToTeam.TryGetValue(g.WhiteRegistrationId, out var tWhite)) continue;
             if (!regToTeam.TryGetValue(g.BlackRegistrationId, out var tBlack)) continue;
@@ -92,10 +73,10 @@ public static class TeamMatchGrouper
             var otherId = whiteTeamId == kvp.Key.A ? kvp.Key.B : kvp.Key.A;
             var twh = teamById.GetValueOrDefault(whiteTeamId);
             var tbl = teamById.GetValueOrDefault(otherId);
-            var whiteMembers = regToTeam.Where(r => r.Value == whiteTeamId).Select(r => r.Key).ToHashSet();
-            var blackMembers = regToTeam.Where(r => r.Value == otherId).Select(r => r.Key).ToHashSet();
+            var whiteMembers = twh?.Members.Select(m => m.Id).ToHashSet() ?? [];
+            var blackMembers = tbl?.Members.Select(m => m.Id).ToHashSet() ?? [];
 
-            var (pW, pB, _) = useBoardResults ? TeamMatchResultCalculator.Compute(games, whiteMembers, blackMembers) : default;
+            var (pW, pB, _) = TeamMatchResultCalculator.Compute(games, whiteMembers, blackMembers);
             var outcome = TeamMatchResultCalculator.GetOutcome(games);
             var minB = games.Min(g => g.Board);
             var maxB = games.Max(g => g.Board);
@@ -104,7 +85,7 @@ public static class TeamMatchGrouper
                 twh?.Name ?? "?", tbl?.Name ?? "?",
                 pW, pB, outcome, minB, maxB, games)
             {
-                Team1 = teamById[whiteTeamId], Team2 = teamById[otherId], TableNumber = summaries.Count + 1,
+                Team1 = teamById[whiteTeamId], Team2 = teamById[otherId],
             });
         }
         return summaries;

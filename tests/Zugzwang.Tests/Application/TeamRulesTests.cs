@@ -25,7 +25,7 @@ public class TeamRulesTests
     };
 
     [Fact]
-    public void Rencontres_regroupees_par_equipes_avec_points_avancement_et_numero()
+    public void Rencontres_regroupees_par_equipes_avec_points_et_avancement()
     {
         var t = new Tournament { IsTeamTournament = true, KnockoutAfterRound = 1 };
         var (a, b, c, d) = (NewTeam(t, "A"), NewTeam(t, "B"), NewTeam(t, "C"), NewTeam(t, "D"));
@@ -44,13 +44,12 @@ public class TeamRulesTests
             },
         };
 
-        var matches = TeamMatchGrouper.GroupByTeamMatch(round.Games, useBoardResults: true);
+        var matches = TeamMatchGrouper.Build(t, round);
         Assert.Equal(2, matches.Count);
-        Assert.Equal((a, b, 1, "1.5 - 0.5", TeamMatchOutcome.AllPlayed),
-            (matches[0].Team1, matches[0].Team2, matches[0].TableNumber, matches[0].ScoreDisplay, matches[0].Outcome));
-        Assert.Equal((c, d, 2, "1 - 0", TeamMatchOutcome.InProgress),
-            (matches[1].Team1, matches[1].Team2, matches[1].TableNumber, matches[1].ScoreDisplay, matches[1].Outcome));
-        Assert.Equal("0 - 0", TeamMatchGrouper.GroupByTeamMatch(round.Games, useBoardResults: false)[0].ScoreDisplay);
+        Assert.Equal(("A", "B", "1.5 - 0.5", TeamMatchOutcome.AllPlayed),
+            (matches[0].TeamWhiteName, matches[0].TeamBlackName, matches[0].ScoreDisplay, matches[0].Outcome));
+        Assert.Equal(("C", "D", "1 - 0", TeamMatchOutcome.InProgress),
+            (matches[1].TeamWhiteName, matches[1].TeamBlackName, matches[1].ScoreDisplay, matches[1].Outcome));
 
         round.Games[3].Result = GameResult.BlackWin;
         var built = TeamMatchGrouper.Build(t, round);
