@@ -122,7 +122,8 @@ public class PrizeService : IPrizeService
         return awards;
     }
 
-    private static bool IsEligible(PrizeCategory category, PlayerStanding s, DateOnly startDate, AgeCategorySystem system,
+    /// <summary>Le joueur entre-t-il dans la catégorie de prix (Elo, sexe, titre, catégorie d'âge) ?</summary>
+    public static bool IsEligible(PrizeCategory category, PlayerStanding s, DateOnly startDate, AgeCategorySystem system,
         IReadOnlyList<CustomAgeCategory> customCategories, AgeCalculationMode mode)
     {
         if (category.EloMin is { } min && s.TournamentElo < min) return false;

@@ -2,7 +2,7 @@ using MudBlazor;
 using Zugzwang.Application.DTOs;
 using Zugzwang.Domain.Entities;
 using Zugzwang.Domain.Enums;
-using Zugzwang.Domain.Services;
+using Zugzwang.Infrastructure.Services;
 
 namespace Zugzwang.SharedUI.Components;
 
@@ -25,7 +25,7 @@ public static class PrizeIconHelper
         var ranking = standings.OrderBy(s => s.Rank).ToList();
         foreach (var category in setup.Categories.Where(c => c.IsActive).OrderBy(c => c.SortOrder))
         {
-            var eligible = ranking.Where(s => Matches(category, s, startDate, ageCategorySystem, customAgeCategories, ageCalculationMode)).ToList();
+            var eligible = ranking.Where(s => PrizeService.IsEligible(category, s, startDate, ageCategorySystem, customAgeCategories, ageCalculationMode)).ToList();
             if (eligible.Count < (category.MinPlayersRequired ?? setup.MinPlayersPerCategory)) continue;
             var winners = new HashSet<Guid>();
             foreach (var prize in category.Prizes.OrderBy(p => p.Rank))
@@ -40,16 +40,6 @@ public static class PrizeIconHelper
         }
         return map;
     }
-
-    private static bool Matches(PrizeCategory c, PlayerStanding s, DateOnly startDate, AgeCategorySystem system,
-        List<CustomAgeCategory> custom, AgeCalculationMode mode) =>
-        (c.EloMin is not { } min || s.TournamentElo >= min)
-        && (c.EloMax is not { } max || s.TournamentElo <= max)
-        && (c.GenderFilter == Gender.Unknown || s.Gender == c.GenderFilter)
-        && (c.TitleFilter is not { } title || s.Title == title)
-        && (string.IsNullOrEmpty(c.AgeCategory)
-            || string.Equals(s.AgeCategory ?? AgeCategoryCalculator.GetCategory(s.BirthDate, system, startDate, custom, mode, s.BirthDateIsYearOnly),
-                c.AgeCategory, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Rangs des prix du joueur pour la colonne du PDF (ex. « 1er 2e »).</summary>
     public static string GetPdfSymbols(Dictionary<Guid, List<PrizeEntry>> map, Guid registrationId) =>
