@@ -1,3 +1,4 @@
+using System.Globalization;
 using Zugzwang.Domain.Enums;
 
 namespace Zugzwang.Domain.Entities;
@@ -46,4 +47,22 @@ public class Game
     public bool IsForfeited => Result is GameResult.WhiteWinsByForfeit or GameResult.BlackWinsByForfeit or GameResult.DoubleForfeit;
 
     public bool IsFinished() => Result != GameResult.NotPlayed;
+
+    /// <summary>Résultat en notation usuelle : « 1 - 0 », « ½ - ½ », « 1 - 0 (F) » pour un forfait.</summary>
+    public string GetResultDisplay() => Result switch
+    {
+        GameResult.WhiteWin => "1 - 0",
+        GameResult.BlackWin => "0 - 1",
+        GameResult.Draw => "½ - ½",
+        GameResult.WhiteWinsByForfeit => "1 - 0 (F)",
+        GameResult.BlackWinsByForfeit => "0 - 1 (F)",
+        GameResult.DoubleForfeit => "0 - 0 (F)",
+        GameResult.DoubleDefeat => "0 - 0",
+        GameResult.ByeResult => "Exempt",
+        _ => "—",
+    };
+
+    /// <summary>Points marqués par chaque joueur : « 1 - 0 », « 0.5 - 0.5 ».</summary>
+    public string GetScoreDisplay() =>
+        $"{WhiteScore.ToString("0.#", CultureInfo.InvariantCulture)} - {BlackScore.ToString("0.#", CultureInfo.InvariantCulture)}";
 }

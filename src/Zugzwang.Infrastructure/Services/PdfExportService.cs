@@ -67,10 +67,7 @@ public static class PdfExportService
             Path.Combine(folder, $"{FileName(tournament.Name)}_grille_americaine.pdf"));
     }
 
-    /// <summary>
-    /// Appariements d'une ronde : une ligne par table (colonne « Résultat » laissée vide, à remplir à la main),
-    /// ou une ligne par joueur dans l'ordre alphabétique.
-    /// </summary>
+    /// <summary>Appariements d'une ronde : une ligne par table, ou une ligne par joueur dans l'ordre alphabétique.</summary>
     public static string ExportPairings(Tournament tournament, Round round, bool alphabetical, string folder)
     {
         static string Name(TournamentRegistration r) => r.Player.FullName;
@@ -94,7 +91,7 @@ public static class PdfExportService
         {
             headers = ["Table", "Blancs", "Elo B", "Résultat", "Noirs", "Elo N"];
             rows = games.Select(g => (string[])[g.Board.ToString(), Name(g.WhiteRegistration), Elo(g.WhiteRegistration),
-                    "", Name(g.BlackRegistration), Elo(g.BlackRegistration)])
+                    g.IsFinished() ? g.GetResultDisplay() : "", Name(g.BlackRegistration), Elo(g.BlackRegistration)])
                 .Concat(bye is null ? [] : [["", Name(bye), Elo(bye), "Exempt", "", ""]]).ToList();
         }
         return Write(tournament, $"Appariements de la ronde {round.RoundNumber}", "B", "N", headers, rows,

@@ -6,16 +6,16 @@ namespace Zugzwang.Tests.Domain;
 public class DomainModelTests
 {
     [Theory]
-    [InlineData(GameResult.WhiteWin, 1.0, 0.0, true, false)]
-    [InlineData(GameResult.BlackWin, 0.0, 1.0, true, false)]
-    [InlineData(GameResult.Draw, 0.5, 0.5, true, false)]
-    [InlineData(GameResult.WhiteWinsByForfeit, 1.0, 0.0, true, true)]
-    [InlineData(GameResult.BlackWinsByForfeit, 0.0, 1.0, true, true)]
-    [InlineData(GameResult.DoubleForfeit, 0.0, 0.0, true, true)]
-    [InlineData(GameResult.DoubleDefeat, 0.0, 0.0, true, false)]
-    [InlineData(GameResult.NotPlayed, 0.0, 0.0, false, false)]
-    public void Game_score_forfeit_and_finished_follow_the_result(
-        GameResult result, double white, double black, bool finished, bool forfeited)
+    [InlineData(GameResult.WhiteWin, 1.0, 0.0, true, false, "1 - 0", "1 - 0")]
+    [InlineData(GameResult.BlackWin, 0.0, 1.0, true, false, "0 - 1", "0 - 1")]
+    [InlineData(GameResult.Draw, 0.5, 0.5, true, false, "½ - ½", "0.5 - 0.5")]
+    [InlineData(GameResult.WhiteWinsByForfeit, 1.0, 0.0, true, true, "1 - 0 (F)", "1 - 0")]
+    [InlineData(GameResult.BlackWinsByForfeit, 0.0, 1.0, true, true, "0 - 1 (F)", "0 - 1")]
+    [InlineData(GameResult.DoubleForfeit, 0.0, 0.0, true, true, "0 - 0 (F)", "0 - 0")]
+    [InlineData(GameResult.DoubleDefeat, 0.0, 0.0, true, false, "0 - 0", "0 - 0")]
+    [InlineData(GameResult.NotPlayed, 0.0, 0.0, false, false, "—", "0 - 0")]
+    public void Game_score_forfeit_finished_and_display_follow_the_result(
+        GameResult result, double white, double black, bool finished, bool forfeited, string resultText, string scoreText)
     {
         var game = new Game { Result = result };
 
@@ -23,6 +23,8 @@ public class DomainModelTests
         Assert.Equal((decimal)black, game.BlackScore);
         Assert.Equal(finished, game.IsFinished());
         Assert.Equal(forfeited, game.IsForfeited);
+        Assert.Equal(resultText, game.GetResultDisplay());
+        Assert.Equal(scoreText, game.GetScoreDisplay());
     }
 
     [Fact]

@@ -59,12 +59,13 @@ public class TournamentPageTests
         var round = new Round
         {
             RoundNumber = 1, ByeRegistrationId = mike.Id,
-            Games = [new Game { Board = 1, WhiteRegistration = zulu, BlackRegistration = alpha }],
+            Games = [new Game { Board = 1, WhiteRegistration = zulu, BlackRegistration = alpha, Result = GameResult.BlackWin }],
         };
         var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
 
         var byBoard = PdfTests.PageText(File.ReadAllBytes(PdfExportService.ExportPairings(tournament, round, false, folder)));
         Assert.True(byBoard.IndexOf("(ZULU Test)") < byBoard.IndexOf("(ALPHA Test)"));
+        Assert.Contains("(0 - 1)", byBoard);
         Assert.Contains("(Exempt)", byBoard);
 
         var byName = PdfTests.PageText(File.ReadAllBytes(PdfExportService.ExportPairings(tournament, round, true, folder)));
