@@ -1,7 +1,10 @@
 using System.Reflection;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Zugzwang.Domain.Entities;
 using Zugzwang.SharedUI.Components;
+using Zugzwang.SharedUI.Pages;
 
 namespace Zugzwang.Tests.Screens;
 
@@ -31,4 +34,61 @@ public class PageTests
             page.WaitForAssertion(() => Assert.Equal(headings[link], page.Find("h4").TextContent.Trim()));
         }
     }
+
+    [Fact]
+    public async Task A_tournament_is_created_two_players_registered_and_its_rounds_open()
+    {
+        await using var ctx = new ScreenTestContext();
+        await ctx.Db.Players.AddRangeAsync([
+            new Player { LastName = "ALPHA", FirstName = "Anne", EloStandard = 1800, Club = "Lyon Échecs" },
+            new Player { LastName = "BRAVO", FirstName = "Bruno", EloStandard = 1700, Club = "Lyon Échecs" }]);
+        var host = ctx.RenderProviders();
+
+        // Page d'accueil : nouveau tournoi, puis ouverture de sa page.
+        var home = ctx.Render<Accueil>();
+        Click(home, "Nouveau tournoi");
+        home.Find("input").Change("Open de Test");
+        Click(home, "Créer le tournoi");
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        home.WaitForAssertion(() => Assert.Contains("/tournoi/", nav.Uri));
+        var id = Guid.Parse(nav.Uri[(nav.Uri.LastIndexOf('/') + 1)..]);
+        Assert.Equal("Open de Test", (await ctx.Db.Tournaments.GetByIdAsync(id))?.Name);
+
+        // Page du tournoi : inscription des deux joueurs par AddPlayerDialog.
+        var page = ctx.Render<Tournoi>(p => p.Add(x => x.Id, id));
+        page.WaitForAssertion(() => Assert.Equal("Open de Test", page.Find("h4").TextContent.Trim()));
+        Click(page, "Inscrire des joueurs");
+        host.WaitForAssertion(() => host.Find(".mud-dialog input").Input("Lyo"));
+        host.WaitForAssertion(() => Assert.Equal(2, host.FindAll(".mud-dialog tbody tr").Count));
+        foreach (var row in host.FindAll(".mud-dialog tbody tr")) row.Click();
+        Click(host, "Inscrire (2)");
+        page.WaitForAssertion(() => Assert.Equal(2, ctx.Db.Tournaments.GetByIdWithAllDataAsync(id).Result!.Registrations.Count));
+        page.WaitForAssertion(() => Assert.Contains("BRAVO Bruno", page.Markup));
+
+        // Section des rondes : RoundManager s'affiche.
+        page.FindAll(".mud-tab").First(t => t.TextContent.Trim() == "Rondes").Click();
+        page.WaitForAssertion(() => page.FindComponent<RoundManager>());
+    }
+
+    [Fact]
+    public async Task The_players_page_finds_a_stored_player()
+    {
+        await using var ctx = new ScreenTestContext();
+        await ctx.Db.Players.AddRangeAsync([
+            new Player { LastName = "CARLSEN", FirstName = "Magnus", FideId = "1503014" },
+            new Player { LastName = "DUPONT", FirstName = "Jean" }]);
+        ctx.RenderProviders();
+
+        var page = ctx.Render<Joueurs>();
+        page.WaitForAssertion(() => Assert.Contains("DUPONT Jean", page.Markup));
+        page.Find("input").Input("carl");
+        page.WaitForAssertion(() =>
+        {
+            Assert.Contains("CARLSEN Magnus", page.Markup);
+            Assert.DoesNotContain("DUPONT Jean", page.Markup);
+        });
+    }
+
+    private static void Click(IRenderedComponent<IComponent> cut, string text) =>
+        cut.FindAll("button").First(b => b.TextContent.Trim() == text).Click();
 }
