@@ -1,0 +1,134 @@
+using AngleSharp.Dom;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using Zugzwang.Application.Interfaces;
+using Zugzwang.Domain.Entities;
+using Zugzwang.Domain.Enums;
+using Zugzwang.SharedUI.Components;
+
+namespace Zugzwang.Tests.Screens;
+
+public class PlayerScreenTests
+{
+    private static void Type(IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> cut, string label, string value)
+        => cut.FindComponents<MudTextField<string>>().Single(f => f.Instance.Label == label).Find("input").Change(value);
+
+    private static void Click(IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> cut, string text)
+        => cut.FindAll("button").Single(b => b.TextContent.Trim() == text).Click();
+
+    [Fact]
+    public async Task Standings_show_the_ranking_with_the_tournament_tiebreaks()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await ctx.Db.CreateTournamentAsync(5, t => t.TiebreakRules = [TiebreakType.Buchholz]);
+        ctx.RenderProviders();
+        var view = ctx.Render<StandingsView>(p => p.Add(x => x.Tournament, t));
+        Assert.Contains("Le classement sera disponible apres la premiere ronde.", view.Markup);
+
+        // a, b, c, d, e : c (JOUEUR04) et d (JOUEUR03) ont 1 point, c a le meilleur Buchholz (3 contre 1).
+        var r = t.Registrations.OrderBy(x => x.PairingNumber).ToList();
+        var (a, b, c, d, e) = (r[0], r[1], r[3], r[2], r[4]);
+        Game G(TournamentRegistration w, TournamentRegistration bl, GameResult res) =>
+            new() { WhiteRegistrationId = w.Id, BlackRegistrationId = bl.Id, Result = res };
+        await using (var db = await ctx.Db.Factory.CreateDbContextAsync())
+        {
+            db.Rounds.AddRange(
+                new Round { TournamentId = t.Id, RoundNumber = 1, Status = RoundStatus.Completed, ByeRegistrationId = e.Id,
+                    Games = [G(a, b, GameResult.WhiteWin), G(c, d, GameResult.WhiteWin)] },
+                new Round { TournamentId = t.Id, RoundNumber = 2, Status = RoundStatus.Completed, ByeRegistrationId = d.Id,
+                    Games = [G(a, c, GameResult.WhiteWin), G(b, e, GameResult.BlackWin)] });
+            await db.SaveChangesAsync();
+        }
+        t = (await ctx.Services.GetRequiredService<ITournamentRepository>().GetByIdWithAllDataAsync(t.Id))!;
+        view = ctx.Render<StandingsView>(p => p.Add(x => x.Tournament, t));
+
+        var headers = view.FindAll("thead th").Select(h => h.TextContent.Trim()).ToList();
+        var (pts, buch) = (headers.IndexOf("Pts"), headers.IndexOf("Buch."));
+        var rows = view.FindAll("tbody tr").Select(row => row.QuerySelectorAll("td").Select(td => td.TextContent.Trim()).ToList()).ToList();
+        Assert.Equal(new[] { a, e, c, d, b }.Select(x => x.Player.FullName), rows.Select(x => x[1]));
+        Assert.Equal(["2", "2", "1", "1", "0"], rows.Select(x => x[pts]));
+        Assert.Equal(["1", "0", "3", "1", "4"], rows.Select(x => x[buch]));
+        Assert.Contains("Apres 2 ronde(s) — 5 joueurs", view.Markup);
+    }
+
+    [Fact]
+    public async Task Add_player_dialog_returns_the_players_picked_for_registration()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await ctx.Db.CreateTournamentAsync(1);
+        var repo = ctx.Services.GetRequiredService<IPlayerRepository>();
+        foreach (var (last, first) in new[] { ("MARTIN", "Paul"), ("MARTINEZ", "Ana"), ("BERNARD", "Luc") })
+            await repo.AddAsync(new Player { LastName = last, FirstName = first });
+        var available = (await repo.GetAllAsync()).Where(p => t.Registrations.All(r => r.PlayerId != p.Id)).ToList();
+
+        var (cut, dialog) = await ctx.ShowDialogAsync(new DialogParameters<AddPlayerDialog>
+            { { x => x.AvailablePlayers, available }, { x => x.TournamentName, t.Name } });
+        Assert.Contains("Tapez un nom, un club ou un ID FIDE", cut.Markup);
+        Assert.True(cut.FindAll("button").Single(x => x.TextContent.Contains("Inscrire (0)")).HasAttribute("disabled"));
+
+        var search = cut.FindComponents<MudTextField<string>>().Single().Find("input");
+        search.Input("zzz");
+        Assert.Contains("Aucun resultat. Vous pouvez saisir un joueur manuellement.", cut.Markup);
+        search.Input("mar");
+        var rows = cut.FindAll("tbody tr");
+        Assert.Equal(2, rows.Count);
+        rows.Single(x => x.TextContent.Contains("MARTIN Paul")).QuerySelector("input[type=checkbox]")!.Change(true);
+        Click(cut, "Inscrire (1)");
+
+        var result = await dialog.Result;
+        var ids = Assert.IsType<List<Guid>>(result!.Data);
+        Assert.Equal(1, await ctx.Services.GetRequiredService<ITournamentService>().RegisterPlayersAsync(t.Id, ids));
+        var names = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!.Registrations.Select(x => x.Player.FullName);
+        Assert.Equal(["JOUEUR01 Test", "MARTIN Paul"], names.Order());
+    }
+
+    [Fact]
+    public async Task Player_edit_dialog_checks_names_and_identifiers_before_adding_a_player()
+    {
+        await using var ctx = new ScreenTestContext();
+        var repo = ctx.Services.GetRequiredService<IPlayerRepository>();
+        await repo.AddAsync(new Player { LastName = "Carlsen", FirstName = "Magnus", FideId = "1503014" });
+        var (cut, dialog) = await ctx.ShowDialogAsync(new DialogParameters<PlayerEditDialog>());
+
+        Click(cut, "Ajouter");
+        Assert.Contains("Le nom et le prenom sont obligatoires.", cut.Markup);
+
+        Type(cut, "Nom", "Dupont");
+        Type(cut, "Prenom", "Jean");
+        Click(cut, "Ajouter");
+        Assert.Contains("Saisie manuelle sans identifiant", cut.Markup);
+        Click(cut, "Annuler et rechercher");
+
+        Type(cut, "ID FIDE", " 1503014 ");
+        Click(cut, "Ajouter");
+        Assert.Contains("Un joueur avec le meme ID FIDE 1503014 existe deja : CARLSEN Magnus.", cut.Markup);
+        Assert.Single(await repo.GetAllAsync());
+
+        Type(cut, "ID FIDE", "20600001");
+        cut.FindComponents<MudNumericField<int?>>().Single(f => f.Instance.Label == "Elo standard FIDE").Find("input").Change("1850");
+        Click(cut, "Ajouter");
+
+        Assert.Equal(true, (await dialog.Result)!.Data);
+        var saved = (await repo.GetAllAsync()).Single(p => p.LastName == "Dupont");
+        Assert.Equal(("Jean", "20600001", 1850), (saved.FirstName, saved.FideId, saved.EloStandard));
+    }
+
+    [Fact]
+    public async Task Player_edit_dialog_saves_changes_and_carries_the_new_elo_into_unstarted_tournaments()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await ctx.Db.CreateTournamentAsync(2);
+        var player = t.Registrations.Single(r => r.PairingNumber == 1).Player;
+        var (cut, dialog) = await ctx.ShowDialogAsync(new DialogParameters<PlayerEditDialog> { { x => x.ExistingPlayer, player } });
+
+        Type(cut, "Club", "Echiquier Nantais");
+        cut.FindComponents<MudNumericField<int?>>().Single(f => f.Instance.Label == "Elo standard FIDE").Find("input").Change("2300");
+        Click(cut, "Enregistrer");
+
+        Assert.Equal(true, (await dialog.Result)!.Data);
+        Assert.Contains("Joueur modifie. Elo mis a jour dans 1 tournoi(s) non commence(s).", cut.Markup);
+        var reread = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!.Registrations.Single(r => r.PairingNumber == 1);
+        Assert.Equal(("Echiquier Nantais", 2300, 2300), (reread.Player.Club, reread.Player.EloStandard, reread.EloAtRegistration));
+    }
+}
