@@ -1,5 +1,5 @@
-using AngleSharp.Dom;
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using Zugzwang.Application.Interfaces;
@@ -11,10 +11,10 @@ namespace Zugzwang.Tests.Screens;
 
 public class PlayerScreenTests
 {
-    private static void Type(IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> cut, string label, string value)
+    private static void Type(IRenderedComponent<IComponent> cut, string label, string value)
         => cut.FindComponents<MudTextField<string>>().Single(f => f.Instance.Label == label).Find("input").Change(value);
 
-    private static void Click(IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> cut, string text)
+    private static void Click(IRenderedComponent<IComponent> cut, string text)
         => cut.FindAll("button").Single(b => b.TextContent.Trim() == text).Click();
 
     [Fact]

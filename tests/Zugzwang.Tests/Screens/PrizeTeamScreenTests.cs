@@ -1,0 +1,114 @@
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using Zugzwang.Application.Interfaces;
+using Zugzwang.Domain.Entities;
+using Zugzwang.Domain.Enums;
+using Zugzwang.SharedUI.Components;
+
+namespace Zugzwang.Tests.Screens;
+
+public class PrizeTeamScreenTests
+{
+    private static AngleSharp.Dom.IElement Field<TField>(IRenderedComponent<IComponent> cut, string label)
+        where TField : MudBaseInput<decimal>
+        => cut.FindComponents<TField>().Single(f => f.Instance.Label == label).Find("input");
+
+    private static void Click(IRenderedComponent<IComponent> cut, string text)
+        => cut.FindAll("button").Single(b => b.TextContent.Trim() == text).Click();
+
+    [Fact]
+    public async Task Prize_setup_dialog_sets_the_prize_pool_within_its_bounds()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await ctx.Db.CreateTournamentAsync(3, t => t.DefaultFeeAmount = 20m);
+        foreach (var r in t.Registrations.Where(r => r.PairingNumber <= 2)) r.IsPaid = true;
+        await ctx.Db.Tournaments.UpdateAsync(t);
+        var prizes = ctx.Services.GetRequiredService<IPrizeService>();
+        var fees = ctx.Services.GetRequiredService<IRegistrationFeeService>();
+        var setup = await prizes.GetOrCreateSetupAsync(t.Id);
+        var pool = await fees.GetPrizePoolSummaryAsync(t.Id);
+
+        var (cut, dialog) = await ctx.ShowDialogAsync(new DialogParameters<PrizeSetupDialog>
+        {
+            { x => x.Setup, setup }, { x => x.TotalPaidFees, pool.TotalPaidFees },
+            { x => x.PaidCount, pool.PaidCount }, { x => x.TotalRegistrations, pool.TotalRegistrations },
+        });
+        Assert.Contains("Inscriptions (2/3)", cut.Markup);
+        Assert.Contains("<strong>40 EUR</strong>", cut.Markup);
+
+        Field<MudNumericField<decimal>>(cut, "Redistribution des inscriptions").Input("150"); // borné à 100 %
+        Field<MudNumericField<decimal>>(cut, "Contributions externes (sponsors)").Input("100");
+        cut.FindComponents<MudNumericField<int>>().Single().Find("input").Change("0");           // au moins 1 joueur
+        cut.FindComponents<MudSwitch<bool>>()[0].Find("input").Change(true);
+        Assert.Contains("<strong>140 EUR</strong>", cut.Markup);
+        Assert.Contains("Un joueur peut remporter un prix général ET un prix de catégorie.", string.Concat(cut.Nodes.Select(n => n.TextContent)));
+        Click(cut, "Enregistrer");
+
+        Assert.False((await dialog.Result)!.Canceled);
+        await prizes.SaveSetupAsync(setup);
+        var saved = (await prizes.GetSetupAsync(t.Id))!;
+        Assert.Equal((100m, 100m, 1, true), (saved.RedistributionPercent, saved.ExternalContributions, saved.MinPlayersPerCategory, saved.AllowCumulation));
+        Assert.Equal(140m, (await fees.GetPrizePoolSummaryAsync(t.Id)).PrizePool);
+    }
+
+    [Fact]
+    public async Task Fees_editor_rules_override_the_default_fee_each_player_owes()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await ctx.Db.CreateTournamentAsync(3);
+        ctx.RenderProviders();
+        var cut = ctx.Render<FeesEditor>(p => p
+            .Add(x => x.FeeRules, t.FeeRules)
+            .Add(x => x.DefaultFeeAmount, t.DefaultFeeAmount)
+            .Add(x => x.DefaultFeeAmountChanged, v => t.DefaultFeeAmount = v));
+        Assert.Contains("Aucune regle. Le tarif par defaut sera applique a tous les joueurs.", cut.Markup);
+
+        Field<MudNumericField<decimal>>(cut, "Tarif par defaut").Change("20");
+        Click(cut, "Ajouter une regle");
+        var label = cut.FindComponents<MudTextField<string>>().Single().Find("input");
+        label.Change("x");
+        label.Change("");
+        Assert.Contains("Le libelle est obligatoire", cut.Markup);
+        label.Change("Tarif unique");
+        Field<MudNumericField<decimal>>(cut, "Montant").Change("15");
+
+        var rule = Assert.Single(t.FeeRules);
+        Assert.Equal(("Tarif unique", FeeRuleType.Default, 15m, 20m), (rule.Label, rule.RuleType, rule.Amount, t.DefaultFeeAmount));
+        await ctx.Db.Tournaments.UpdateAsync(t);
+        Assert.Equal(45m, (await ctx.Services.GetRequiredService<IRegistrationFeeService>().GetPrizePoolSummaryAsync(t.Id)).TotalExpectedFees);
+    }
+
+    [Fact]
+    public async Task Team_edit_dialog_creates_a_club_team_with_its_boards()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await ctx.Db.CreateTournamentAsync(3, t =>
+            (t.IsTeamTournament, t.TeamSize, t.TeamCompositionMode) = (true, 2, TeamCompositionMode.Club));
+        var regs = t.Registrations.OrderBy(r => r.PairingNumber).ToList();
+        var (cut, dialog) = await ctx.ShowDialogAsync(new DialogParameters<TeamEditDialog>
+        {
+            { x => x.Tournament, t }, { x => x.AllRegistrations, t.Registrations },
+            { x => x.NextClubNumberByClub, new Dictionary<string, int> { ["echiquier nantais"] = 2 } },
+        });
+        Assert.True(cut.FindAll("button").Single(b => b.TextContent.Trim() == "Creer l'equipe").HasAttribute("disabled"));
+
+        Task Board(int index, Guid id) => cut.InvokeAsync(() => cut.FindComponents<MudSelect<Guid?>>()[index].Instance.SelectOption((Guid?)id));
+        await Board(0, regs[1].Id);
+        Click(cut, "Creer l'equipe");
+        Assert.Contains("Le nom du club est obligatoire.", cut.Markup);
+
+        cut.FindComponents<MudTextField<string>>().Single().Find("input").Change("Echiquier Nantais");
+        await Board(1, regs[2].Id);
+        Assert.Contains("1 equipe(s) deja inscrite(s) pour ce club. Suggestion : 2.", cut.Markup);
+        Click(cut, "Creer l'equipe");
+
+        Assert.False((await dialog.Result)!.Canceled);
+        var team = Assert.Single(await ctx.Services.GetRequiredService<ITeamRepository>().GetByTournamentAsync(t.Id));
+        Assert.Equal(("Echiquier Nantais 2", 2, 2150), (team.Name, team.ClubNumber, team.AverageEloAtRegistration));
+        var seats = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!.Registrations.OrderBy(r => r.PairingNumber)
+            .Select(r => (r.TeamId, r.BoardNumber));
+        Assert.Equal([(null, null), (team.Id, 1), (team.Id, 2)], seats);
+    }
+}
