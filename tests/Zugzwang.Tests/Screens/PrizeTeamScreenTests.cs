@@ -81,6 +81,18 @@ public class PrizeTeamScreenTests
     }
 
     [Fact]
+    public async Task Fees_editor_title_rule_keeps_the_titles_chosen()
+    {
+        await using var ctx = new ScreenTestContext();
+        var rules = new List<RegistrationFeeRule> { new() { Label = "Titrés", RuleType = FeeRuleType.FideTitleConcerned } };
+        ctx.RenderProviders();
+        var cut = ctx.Render<FeesEditor>(p => p.Add(x => x.FeeRules, rules));
+        var titles = cut.FindComponent<MudSelect<FideTitle>>();
+        await cut.InvokeAsync(() => titles.Instance.SelectedValuesChanged.InvokeAsync([FideTitle.GM, FideTitle.IM]));
+        Assert.Equal([FideTitle.GM, FideTitle.IM], rules[0].MatchingTitles);
+    }
+
+    [Fact]
     public async Task Team_edit_dialog_creates_a_club_team_with_its_boards()
     {
         await using var ctx = new ScreenTestContext();
