@@ -51,7 +51,7 @@ public partial class DuplicateCleanupDialog
 
     private async Task MergeAll()
     {
-        var ok = await DialogService.ShowMessageBox(
+        var ok = await DialogService.ShowMessageBoxAsync(
             "Fusionner les doublons",
             $"Rattacher {_mergeableFicheCount} fiche(s) en doublon a la fiche existante du meme joueur ? " +
             $"Leurs inscriptions seront transferees et les fiches en double supprimees.",
@@ -89,7 +89,7 @@ public partial class DuplicateCleanupDialog
 
     private async Task DeleteDead()
     {
-        var ok = await DialogService.ShowMessageBox(
+        var ok = await DialogService.ShowMessageBoxAsync(
             "Supprimer les fiches inutilisees",
             $"Supprimer definitivement {_deadIds.Count} fiche(s) sans code FFE/FIDE ni inscription ?",
             yesText: "Supprimer", cancelText: "Annuler");

@@ -215,8 +215,8 @@ public class FeesEditor : ComponentBase
                 b.OpenComponent<MudSelect<FideTitle>>(0);
                 b.AddComponentParameter(1, "Label", "Titres concernes");
                 b.AddComponentParameter(2, "MultiSelection", true);
-                b.AddComponentParameter(3, "SelectedValues", (IEnumerable<FideTitle>)_titleSelections[index]);
-                b.AddComponentParameter(4, "SelectedValuesChanged", EventCallback.Factory.Create<IEnumerable<FideTitle>>(this, (IEnumerable<FideTitle> v) => OnTitleSelectionChanged(index, v)));
+                b.AddComponentParameter(3, "SelectedValues", (IReadOnlyCollection<FideTitle>)_titleSelections[index]);
+                b.AddComponentParameter(4, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<FideTitle>>(this, (IReadOnlyCollection<FideTitle> v) => OnTitleSelectionChanged(index, v)));
                 b.AddComponentParameter(5, "Variant", Variant.Outlined);
                 b.AddComponentParameter(6, "Margin", Margin.Dense);
                 b.AddAttribute(7, "ChildContent", (RenderFragment)(items =>

@@ -401,7 +401,7 @@ public class PlayerEditDialog : ComponentBase
                 "Recommande : utiliser le bouton 'Rechercher' (FFE + FIDE) pour importer ses donnees officielles.\n\n" +
                 "Continuer l'enregistrement sans identifiant ?";
 
-            var confirmed = await DialogService.ShowMessageBox(
+            var confirmed = await DialogService.ShowMessageBoxAsync(
                 "Saisie manuelle sans identifiant",
                 confirmMessage,
                 yesText: "Continuer quand meme",

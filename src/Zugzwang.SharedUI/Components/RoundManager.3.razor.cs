@@ -270,7 +270,7 @@ public partial class RoundManager : ComponentBase
 
     private async Task DeleteCurrentRound(Round round)
     {
-        var confirm = await DialogService.ShowMessageBox("Supprimer l'appariement",
+        var confirm = await DialogService.ShowMessageBoxAsync("Supprimer l'appariement",
             $"Supprimer l'appariement de la ronde {round.RoundNumber} ? Cette action est irreversible.",
             "Supprimer", null, "Annuler");
         if (confirm != true) return;
@@ -317,7 +317,7 @@ public partial class RoundManager : ComponentBase
                     ? $"{names} n'a pas ete pointe(e)."
                     : $"{notCheckedIn.Count} joueur(s) non pointe(s) : {names}";
 
-                var confirm = await DialogService.ShowMessageBox(
+                var confirm = await DialogService.ShowMessageBoxAsync(
                     "Joueurs non pointes",
                     $"{msg}\n\nVoulez-vous les retirer du tournoi avant de lancer l'appariement ?",
                     yesText: "Retirer et continuer",

@@ -387,7 +387,7 @@ public class UserManagementPanel : ComponentBase
 
     private async Task DeleteUser(AuthUserInfo user)
     {
-        var confirm = await DialogService.ShowMessageBox(
+        var confirm = await DialogService.ShowMessageBoxAsync(
             "Supprimer le compte",
             $"Etes-vous sur de vouloir supprimer le compte '{user.DisplayName}' ({user.UserName}) ? Cette action est irreversible.",
             yesText: "Supprimer", cancelText: "Annuler");
