@@ -71,8 +71,8 @@ public class PlayerScreenTests
         search.Input("zzz");
         Assert.Contains("Aucun resultat. Vous pouvez saisir un joueur manuellement.", cut.Markup);
         search.Input("mar");
+        cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("tbody tr").Count));
         var rows = cut.FindAll("tbody tr");
-        Assert.Equal(2, rows.Count);
         rows.Single(x => x.TextContent.Contains("MARTIN Paul")).QuerySelector("input[type=checkbox]")!.Change(true);
         Click(cut, "Inscrire (1)");
 
