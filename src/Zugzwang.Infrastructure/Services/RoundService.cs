@@ -37,6 +37,8 @@ public class RoundService : IRoundService
             return await GenerateRoundRobinAsync(db, tournament, active, next, ct);
         if (tournament.TotalRounds > 0 && next > tournament.TotalRounds)
             return Done("Toutes les rondes ont été jouées.");
+        if (tournament.IsTeamTournament && tournament.Teams.Count > 0)
+            return await GenerateTeamRoundAsync(db, tournament, next, ct);
 
         var byes = active.Where(r => r.RequestedByes.Contains(next)).ToList();
         var cards = BuildCards(tournament, active.Except(byes), next);
@@ -77,6 +79,63 @@ public class RoundService : IRoundService
         db.Rounds.AddRange(rounds);
         await db.SaveChangesAsync(ct);
         return new RoundServiceResult { Success = true, Round = rounds[0] };
+    }
+
+    /// <summary>
+    /// Ronde d'un tournoi par équipes : une fiche par équipe (points de match, Elo moyen, couleur au premier
+    /// échiquier, équipes déjà rencontrées) appariée par le moteur, catégorie par catégorie. L'échiquier i d'une
+    /// équipe joue l'échiquier i de l'autre, couleurs alternées, tables numérotées à la suite d'une rencontre
+    /// à l'autre ; une équipe sans adversaire dans sa catégorie ne joue pas la ronde.
+    /// </summary>
+    private static async Task<RoundServiceResult> GenerateTeamRoundAsync(
+        ZugzwangDbContext db, Tournament tournament, int next, CancellationToken ct)
+    {
+        var scores = TeamStandingsHelper.Compute(tournament).ToDictionary(s => s.TeamId, s => s.TeamScore);
+        var teams = tournament.Teams;
+        var cards = teams.Select((t, i) => new PlayerPairingCard
+        {
+            RegistrationId = t.Id, PairingNumber = i + 1, PlayerName = t.Name,
+            Score = scores.GetValueOrDefault(t.Id), Elo = t.AverageEloAtRegistration,
+        }).ToList();
+        foreach (var previous in tournament.Rounds.Where(r => r.RoundNumber < next))
+        {
+            var matches = TeamMatchGrouper.Build(tournament, previous);
+            foreach (var card in cards)
+            {
+                var match = matches.FirstOrDefault(m => m.TeamWhiteId == card.RegistrationId || m.TeamBlackId == card.RegistrationId);
+                card.HasHadBye |= match is null;
+                card.ColorHistory.Add(match is null ? null : match.TeamWhiteId == card.RegistrationId ? PieceColor.White : PieceColor.Black);
+                var opponent = cards.FirstOrDefault(c => c != card && (c.RegistrationId == match?.TeamWhiteId || c.RegistrationId == match?.TeamBlackId));
+                if (opponent is not null) card.OpponentPairingNumbers.Add(opponent.PairingNumber);
+            }
+        }
+
+        var size = tournament.TeamSize ?? teams.Max(t => t.Members.Count);
+        var round = new Round { TournamentId = tournament.Id, RoundNumber = next, Status = RoundStatus.Paired };
+        var result = new RoundServiceResult { Success = true, Round = round };
+        var offset = 0;
+        foreach (var category in cards.GroupBy(c => teams[c.PairingNumber - 1].CategoryName).Where(g => g.Count() > 1))
+        {
+            var pairing = PairingEngineOptions.CreateEngine().GeneratePairings(new PairingContext { Players = category.ToList() });
+            if (!pairing.IsValid)
+                return new RoundServiceResult { Errors = pairing.Errors, Warnings = pairing.Warnings };
+            result.Warnings.AddRange(pairing.Warnings);
+            foreach (var match in pairing.Pairings.OrderBy(p => p.Board))
+            {
+                var white = teams[match.WhitePairingNumber - 1].Members.OrderBy(m => m.BoardNumber ?? 0);
+                var black = teams[match.BlackPairingNumber - 1].Members.OrderBy(m => m.BoardNumber ?? 0);
+                round.Games.AddRange(white.Zip(black).Select((p, i) => new Game
+                {
+                    Board = offset + i + 1,
+                    WhiteRegistrationId = i % 2 == 0 ? p.First.Id : p.Second.Id,
+                    BlackRegistrationId = i % 2 == 0 ? p.Second.Id : p.First.Id,
+                }));
+                offset += size;
+            }
+        }
+        db.Rounds.Add(round);
+        await db.SaveChangesAsync(ct);
+        return result;
     }
 
     private static Round NewRound(Guid tournamentId, int number, PairingResult pairing, Dictionary<int, Guid> ids) => new()

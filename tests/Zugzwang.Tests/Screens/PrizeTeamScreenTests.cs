@@ -5,7 +5,9 @@ using MudBlazor;
 using Zugzwang.Application.Interfaces;
 using Zugzwang.Domain.Entities;
 using Zugzwang.Domain.Enums;
+using Zugzwang.Infrastructure.Services;
 using Zugzwang.SharedUI.Components;
+using Zugzwang.Tests.Tournaments;
 
 namespace Zugzwang.Tests.Screens;
 
@@ -122,5 +124,60 @@ public class PrizeTeamScreenTests
         var seats = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!.Registrations.OrderBy(r => r.PairingNumber)
             .Select(r => (r.TeamId, r.BoardNumber));
         Assert.Equal([(null, null), (team.Id, 1), (team.Id, 2)], seats);
+    }
+
+    /// <summary>Tournoi par équipes de 2, une équipe par catégorie donnée ; l'échiquier 1 de chaque équipe est son joueur le moins bien classé.</summary>
+    private static async Task<Tournament> TeamTournamentAsync(ScreenTestContext ctx, params string?[] categories)
+    {
+        var t = await ctx.Db.CreateTournamentAsync(2 * categories.Length, t => (t.IsTeamTournament, t.TeamSize) = (true, 2));
+        var teams = ctx.Services.GetRequiredService<ITeamRepository>();
+        for (var k = 0; k < categories.Length; k++)
+        {
+            var team = new Team { TournamentId = t.Id, Name = $"Equipe {k + 1}", CategoryName = categories[k], AverageEloAtRegistration = 2000 - 10 * k };
+            await teams.AddAsync(team);
+            await teams.UpdateMembershipAsync([(t.Registrations[k].Id, team.Id, 2), (t.Registrations[k + categories.Length].Id, team.Id, 1)]);
+        }
+        return (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!;
+    }
+
+    [Fact]
+    public async Task Team_rounds_pair_each_team_once_on_grouped_boards_without_rematch()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await TeamTournamentAsync(ctx, null, null, null, null);
+        var rounds = new RoundService(ctx.Db.Factory);
+        for (var n = 1; n <= 2; n++)
+            await RoundServiceTests.PlayAndCloseAsync(rounds, (await rounds.GeneratePairingsAsync(t.Id)).Round!);
+
+        t = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!;
+        var teamOf = t.Registrations.ToDictionary(r => r.Id, r => r.TeamId!.Value);
+        var meetings = new List<HashSet<Guid>>();
+        foreach (var round in t.Rounds)
+        {
+            // Échiquiers 1-2 puis 3-4 : chacun à sa place dans l'équipe, couleurs inversées au second.
+            Assert.Equal([1, 2, 3, 4], round.Games.Select(g => g.Board));
+            Assert.All(round.Games, g => Assert.True(t.PlayerInTeamAt(g.WhiteRegistrationId, g.Board) is not null && t.PlayerInTeamAt(g.BlackRegistrationId, g.Board) is not null));
+            var boards = round.Games.Select(g => (White: teamOf[g.WhiteRegistrationId], Black: teamOf[g.BlackRegistrationId])).ToList();
+            Assert.Equal([(boards[0].Black, boards[0].White), (boards[2].Black, boards[2].White)], [boards[1], boards[3]]);
+            meetings.AddRange([[boards[0].White, boards[0].Black], [boards[2].White, boards[2].Black]]);
+        }
+        Assert.Equal(4, meetings.Take(2).SelectMany(m => m).Distinct().Count());
+        Assert.Equal(4, meetings.Skip(2).SelectMany(m => m).Distinct().Count());
+        Assert.DoesNotContain(meetings.Skip(2), m => meetings.Take(2).Any(m.SetEquals));
+
+        var view = ctx.Render<TeamStandingsView>(p => p.Add(x => x.Tournament, t));
+        Assert.Equal(["2", "2", "2", "2"], view.FindAll("tbody tr").Select(r => r.Children[4].TextContent));
+    }
+
+    [Fact]
+    public async Task Team_alone_in_its_category_sits_the_round_out()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await TeamTournamentAsync(ctx, "Jeunes", "Open", "Open");
+        var round = (await new RoundService(ctx.Db.Factory).GeneratePairingsAsync(t.Id)).Round!;
+
+        var lone = t.Teams.Single(x => x.CategoryName == "Jeunes").Members.Select(m => m.Id).ToList();
+        Assert.Equal(2, round.Games.Count);
+        Assert.DoesNotContain(round.Games, g => lone.Contains(g.WhiteRegistrationId) || lone.Contains(g.BlackRegistrationId));
     }
 }

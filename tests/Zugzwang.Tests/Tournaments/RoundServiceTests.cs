@@ -7,7 +7,7 @@ namespace Zugzwang.Tests.Tournaments;
 
 public class RoundServiceTests
 {
-    private static async Task PlayAndCloseAsync(RoundService rounds, Round round, GameResult result = GameResult.WhiteWin)
+    internal static async Task PlayAndCloseAsync(RoundService rounds, Round round, GameResult result = GameResult.WhiteWin)
     {
         foreach (var game in round.Games)
             Assert.True((await rounds.RecordResultAsync(game.Id, result)).Success);
