@@ -3,7 +3,7 @@ using Zugzwang.Domain.Enums;
 namespace Zugzwang.Domain.PairingEngine;
 
 /// <summary>
-/// Moteur suisse simple (mode « Stable » / « Legacy ») : joueurs classes par score puis numero
+/// Moteur suisse simple (mode « Stable » / « Legacy ») : joueurs classes par score, Elo puis numero
 /// d'appariement, dans chaque groupe de score la moitie haute contre la moitie basse, jamais de
 /// revanche (retour arriere si besoin), un seul exempt, couleurs par ColorAssigner.
 /// </summary>
@@ -20,6 +20,7 @@ public class SwissPairingEngine : IPairingEngine
         var result = new PairingResult();
         var ranked = context.Players
             .OrderByDescending(p => p.Score)
+            .ThenByDescending(p => p.Elo)
             .ThenBy(p => p.PairingNumber)
             .ToList();
 

@@ -101,7 +101,7 @@ public class BergerGridView : ComponentBase
                 }
             }
 
-            if (round.ByeRegistrationId.HasValue && scores.ContainsKey(round.ByeRegistrationId.Value))
+            if (round.ByeRegistrationId.HasValue && completedRounds.Contains(round) && scores.ContainsKey(round.ByeRegistrationId.Value))
                 scores[round.ByeRegistrationId.Value] += 1m;
         }
 

@@ -80,6 +80,15 @@ public class PairingEngineTests
     }
 
     [Fact]
+    public void Le_moteur_stable_donne_l_exempt_au_moins_bien_classe_a_l_Elo_quel_que_soit_l_ordre_d_inscription()
+    {
+        var players = Players(3);
+        foreach (var p in players) p.Elo = 1300 + 100 * p.PairingNumber; // le 1er inscrit a l'Elo le plus bas
+        var result = new SwissPairingEngine().GeneratePairings(new PairingContext { Players = players });
+        Assert.Equal(1, result.ByePlayerPairingNumber);
+    }
+
+    [Fact]
     public void Le_mode_choisit_le_moteur()
     {
         var saved = PairingEngineOptions.Mode;

@@ -53,6 +53,34 @@ public class PlayerScreenTests
     }
 
     [Fact]
+    public async Task Berger_grid_points_match_the_standings_before_and_after_a_round()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await ctx.Db.CreateTournamentAsync(5, t => t.IsRoundRobin = true);
+        var rounds = ctx.Services.GetRequiredService<IRoundService>();
+        await rounds.GeneratePairingsAsync(t.Id); // toutes les rondes, un exempt par ronde
+        var repo = ctx.Services.GetRequiredService<ITournamentRepository>();
+        t = (await repo.GetByIdWithAllDataAsync(t.Id))!;
+        ctx.RenderProviders();
+        Assert.All(Points(ctx.Render<BergerGridView>(p => p.Add(x => x.Tournament, t))).Values, pts => Assert.Equal("0", pts));
+
+        var first = t.Rounds.Single(r => r.RoundNumber == 1);
+        foreach (var game in first.Games) await rounds.RecordResultAsync(game.Id, GameResult.WhiteWin);
+        await rounds.CompleteRoundAsync(first.Id);
+        t = (await repo.GetByIdWithAllDataAsync(t.Id))!;
+        Assert.Equal(Points(ctx.Render<StandingsView>(p => p.Add(x => x.Tournament, t))),
+            Points(ctx.Render<BergerGridView>(p => p.Add(x => x.Tournament, t))));
+    }
+
+    /// <summary>Colonne « Pts » d'un tableau de classement, par nom de joueur.</summary>
+    private static Dictionary<string, string> Points(IRenderedComponent<IComponent> view)
+    {
+        var pts = view.FindAll("thead th").Select(h => h.TextContent.Trim()).ToList().IndexOf("Pts");
+        return view.FindAll("tbody tr").Select(row => row.QuerySelectorAll("td").Select(td => td.TextContent.Trim()).ToList())
+            .ToDictionary(x => x[1], x => x[pts]);
+    }
+
+    [Fact]
     public async Task Add_player_dialog_returns_the_players_picked_for_registration()
     {
         await using var ctx = new ScreenTestContext();

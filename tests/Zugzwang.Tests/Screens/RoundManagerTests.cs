@@ -1,6 +1,11 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Zugzwang.Application.Interfaces;
+using Zugzwang.Domain.Entities;
 using Zugzwang.Domain.Enums;
 using Zugzwang.SharedUI.Components;
+using Zugzwang.SharedUI.Pages;
 
 namespace Zugzwang.Tests.Screens;
 
@@ -33,5 +38,91 @@ public class RoundManagerTests
         var game = round.Games.Single(g => g.Board == 1);
         cut.WaitForAssertion(() => Assert.Equal(GameResult.BlackWin,
             ctx.Db.Tournaments.GetByIdWithAllDataAsync(tournament.Id).Result!.Rounds[0].Games.Single(g => g.Id == game.Id).Result));
+    }
+
+    /// <summary>Ronde suivante appariée, ses résultats saisis par échiquier, puis close si <paramref name="complete"/>.</summary>
+    private static async Task PlayRoundAsync(ScreenTestContext ctx, Guid id, bool complete, params GameResult[] results)
+    {
+        var rounds = ctx.Services.GetRequiredService<IRoundService>();
+        var round = (await rounds.GeneratePairingsAsync(id)).Round!;
+        foreach (var (game, result) in round.Games.OrderBy(g => g.Board).Zip(results))
+            await rounds.RecordResultAsync(game.Id, result);
+        if (complete) await rounds.CompleteRoundAsync(round.Id);
+    }
+
+    /// <summary>Page du tournoi ouverte sur l'onglet « Rondes », les fournisseurs MudBlazor rendus à côté.</summary>
+    private static (IRenderedComponent<IComponent> Host, IRenderedComponent<Tournoi> Page) OpenRoundsTab(ScreenTestContext ctx, Guid id)
+    {
+        var host = ctx.RenderProviders();
+        var page = ctx.Render<Tournoi>(p => p.Add(x => x.Id, id));
+        page.WaitForAssertion(() => page.FindAll(".mud-tab").First(t => t.TextContent.Trim() == "Rondes").Click());
+        return (host, page);
+    }
+
+    private static void Click(IRenderedComponent<IComponent> cut, string text) =>
+        cut.WaitForAssertion(() => cut.FindAll("button").First(b => b.TextContent.Trim() == text).Click());
+
+    /// <summary>« Cloturer R1 » puis « Terminer » dans la confirmation.</summary>
+    private static void CloseRound1((IRenderedComponent<IComponent> Host, IRenderedComponent<Tournoi> Page) screen)
+    {
+        Click(screen.Page, "Cloturer R1");
+        Click(screen.Host, "Terminer");
+    }
+
+    private static void AssertShownRound(IRenderedComponent<Tournoi> page, int number) =>
+        page.WaitForAssertion(() => Assert.Contains($"Ronde n° {number}", page.Find(".round-tab.active").TextContent));
+
+    [Fact]
+    public async Task Generating_round_2_through_the_page_shows_round_2()
+    {
+        await using var ctx = new ScreenTestContext();
+        var tournament = await ctx.Db.CreateTournamentAsync(4, t => t.EnableCheckIn = false);
+        await PlayRoundAsync(ctx, tournament.Id, true, GameResult.WhiteWin, GameResult.Draw);
+        var (_, page) = OpenRoundsTab(ctx, tournament.Id);
+
+        Click(page, "Ronde 2");
+        AssertShownRound(page, 2);
+        Assert.Contains("Cloturer R2", page.Markup);
+    }
+
+    [Fact]
+    public async Task A_round_robin_shows_its_open_round_on_opening_and_after_closing_round_1()
+    {
+        await using var ctx = new ScreenTestContext();
+        var tournament = await ctx.Db.CreateTournamentAsync(4, t => (t.IsRoundRobin, t.EnableCheckIn) = (true, false));
+        await PlayRoundAsync(ctx, tournament.Id, false, GameResult.WhiteWin, GameResult.Draw); // les 3 rondes appariées
+        var screen = OpenRoundsTab(ctx, tournament.Id);
+
+        AssertShownRound(screen.Page, 1);
+        CloseRound1(screen);
+        AssertShownRound(screen.Page, 2);
+    }
+
+    [Fact]
+    public async Task Closing_a_round_stores_prize_awards_that_include_it_and_a_bye_requested_then_reads_as_requested()
+    {
+        await using var ctx = new ScreenTestContext();
+        var tournament = await ctx.Db.CreateTournamentAsync(4, t => t.EnableCheckIn = false);
+        var prizes = ctx.Services.GetRequiredService<IPrizeService>();
+        var setup = await prizes.GetOrCreateSetupAsync(tournament.Id);
+        var general = await prizes.AddCategoryAsync(new PrizeCategory
+            { TournamentPrizeSetupId = setup.Id, Name = "Général", Prizes = [new Prize { Rank = 1, Amount = 100m }] });
+        // Échiquier 1 : le n° 3 bat le n° 1 ; seul à 1 point, il prend le 1er prix.
+        await PlayRoundAsync(ctx, tournament.Id, false, GameResult.BlackWin, GameResult.Draw);
+        var screen = OpenRoundsTab(ctx, tournament.Id);
+
+        CloseRound1(screen);
+        var third = tournament.Registrations.Single(r => r.PairingNumber == 3).Id;
+        screen.Page.WaitForAssertion(() =>
+        {
+            using var db = ctx.Db.Factory.CreateDbContext();
+            Assert.Equal(third, db.PrizeAwards.Single(a => a.PrizeId == general.Prizes[0].Id).RegistrationId);
+        });
+
+        // Gestion des BYE : le BYE demandé pour la ronde 2 s'y lit aussitôt (un second clic l'annulerait).
+        Click(screen.Page, "BYE");
+        Click(screen.Host, "BYE");
+        screen.Host.WaitForAssertion(() => Assert.Contains("R2 demande", screen.Host.Find(".mud-dialog").TextContent));
+        Assert.Contains(screen.Host.FindAll(".mud-dialog button"), b => b.TextContent.Trim() == "Annuler");
     }
 }
