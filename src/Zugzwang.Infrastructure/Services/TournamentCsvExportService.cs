@@ -53,6 +53,7 @@ public class TournamentCsvExportService : ITournamentCsvExportService
             ];
             sb.AppendJoin(',', fields.Select(f => f.Contains(',') || f.Contains('"') ? $"\"{f.Replace("\"", "\"\"")}\"" : f)).Append('\n');
         }
+        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
         await File.WriteAllTextAsync(outputPath, sb.ToString(), new UTF8Encoding(true), ct);
         return outputPath;
     }

@@ -45,6 +45,7 @@ public class TrfExportService : ITrfExportService
         foreach (var row in doc.Players.OrderByDescending(p => p.Points).ThenBy(p => p.StartRank))
             row.Rank = rank++;
 
+        Directory.CreateDirectory(Path.GetDirectoryName(outputPath)!);
         await File.WriteAllTextAsync(outputPath, doc.ToString(), new UTF8Encoding(false), ct);
         return outputPath;
     }

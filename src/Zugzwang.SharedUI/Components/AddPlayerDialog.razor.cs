@@ -15,6 +15,7 @@ public class AddPlayerDialog : ComponentBase, IDisposable
     [Inject] private IPlayerRepository PlayerRepo { get; set; } = null!;
     [Inject] private IDialogService DialogService { get; set; } = null!;
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
+    [Inject] private Zugzwang.Application.Services.FfeApiFallbackNotifier FallbackNotifier { get; set; } = null!;
 
     [CascadingParameter] IMudDialogInstance MudDialog { get; set; } = null!;
 
@@ -412,6 +413,7 @@ public class AddPlayerDialog : ComponentBase, IDisposable
             if (ReferenceEquals(cts, _searchCts))
             {
                 _onlineLoading = false;
+                Helpers.FfeApiFallbackNotice.Show(Snackbar, FallbackNotifier);
                 StateHasChanged();
             }
         }

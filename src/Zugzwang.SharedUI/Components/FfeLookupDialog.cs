@@ -13,6 +13,7 @@ public partial class FfeLookupDialog : ComponentBase
 {
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
     [Inject] private IFfeService FfeService { get; set; } = null!;
+    [Inject] private Zugzwang.Application.Services.FfeApiFallbackNotifier FallbackNotifier { get; set; } = null!;
     [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = null!;
 
     private string _lastName = "";
@@ -52,6 +53,7 @@ public partial class FfeLookupDialog : ComponentBase
         {
             _loading = false;
             _searched = true;
+            Helpers.FfeApiFallbackNotice.Show(Snackbar, FallbackNotifier);
             StateHasChanged();
         }
     }

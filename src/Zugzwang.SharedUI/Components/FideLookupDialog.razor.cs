@@ -12,6 +12,7 @@ public class FideLookupDialog : ComponentBase
     [CascadingParameter] private IMudDialogInstance MudDialog { get; set; } = null!;
     [Inject] private ISnackbar Snackbar { get; set; } = null!;
     [Inject] private IFideService FideService { get; set; } = null!;
+    [Inject] private Zugzwang.Application.Services.FfeApiFallbackNotifier FallbackNotifier { get; set; } = null!;
 
     private string _query = "";
     private string _lastQuery = "";
@@ -268,6 +269,7 @@ public class FideLookupDialog : ComponentBase
         {
             _loading = false;
             _searched = true;
+            Helpers.FfeApiFallbackNotice.Show(Snackbar, FallbackNotifier);
             StateHasChanged();
         }
     }

@@ -331,6 +331,34 @@ public class PlayerEditDialog : ComponentBase
             var src = u.Source == "FFE+FIDE" ? "FFE + FIDE" : u.Source;
             Snackbar.Add($"{Player.FormatName(u.LastName, u.FirstName)} importe depuis {src}.", Severity.Success);
         }
+        else if (result?.Canceled == false && result.Data is List<UnifiedPlayerDto> club)
+            await ImportClubPlayers(club);
+    }
+
+    /// <summary>Import de club : les joueurs choisis sont ajoutes a la base (sans inscription), comme dans AddPlayerDialog.</summary>
+    private async Task ImportClubPlayers(List<UnifiedPlayerDto> dtos)
+    {
+        int imported = 0, alreadyHere = 0;
+        foreach (var dto in dtos)
+        {
+            if (await PlayerRepo.FindDuplicateAsync(dto.FideId, dto.FfeId) is not null)
+            {
+                alreadyHere++;
+                continue;
+            }
+            var player = Helpers.UnifiedPlayerMapper.ToPlayer(dto);
+            try
+            {
+                await PlayerRepo.AddAsync(player);
+                imported++;
+            }
+            catch (Exception ex)
+            {
+                Snackbar.Add($"Erreur import {player.FullName} : {ex.Message}", Severity.Error);
+            }
+        }
+        Snackbar.Add($"{imported} joueur(s) ajoute(s) a la base, {alreadyHere} deja present(s).", Severity.Success);
+        MudDialog.Close(DialogResult.Ok(true));
     }
 
     private void ApplyUnifiedData(UnifiedPlayerDto dto)

@@ -25,6 +25,7 @@ public class PlayerSearchDialog : ComponentBase
     [Inject] private ISnackbar Snackbar { get; set; } = default!;
     [Inject] private IFfeService FfeService { get; set; } = default!;
     [Inject] private IPlayerSearchService SearchService { get; set; } = default!;
+    [Inject] private Zugzwang.Application.Services.FfeApiFallbackNotifier FallbackNotifier { get; set; } = default!;
 
     [Parameter] public string? InitialQuery { get; set; }
     [Parameter] public int CurrentRegistrationCount { get; set; } = -1;
@@ -645,6 +646,7 @@ public class PlayerSearchDialog : ComponentBase
         finally
         {
             _loading = false;
+            Helpers.FfeApiFallbackNotice.Show(Snackbar, FallbackNotifier);
             StateHasChanged();
         }
     }
@@ -677,6 +679,7 @@ public class PlayerSearchDialog : ComponentBase
         {
             _loading = false;
             _searched = true;
+            Helpers.FfeApiFallbackNotice.Show(Snackbar, FallbackNotifier);
             StateHasChanged();
         }
     }
@@ -739,6 +742,7 @@ public class PlayerSearchDialog : ComponentBase
         {
             _loading = false;
             _searched = true;
+            Helpers.FfeApiFallbackNotice.Show(Snackbar, FallbackNotifier);
             StateHasChanged();
         }
     }
@@ -802,6 +806,7 @@ public class PlayerSearchDialog : ComponentBase
                     _enriching = false;
                     _enrichCts?.Dispose();
                     _enrichCts = null;
+                    Helpers.FfeApiFallbackNotice.Show(Snackbar, FallbackNotifier);
                     StateHasChanged();
                 }
                 Snackbar.Add(

@@ -461,6 +461,13 @@ public class StandingsView : ComponentBase
         builder.AddComponentParameter(29, "ValueChanged",
             EventCallback.Factory.Create<string>(this, (string value) => { _search = value; }));
         builder.CloseComponent();
+
+        builder.OpenComponent<MudButton>(45);
+        builder.AddComponentParameter(46, "Variant", Variant.Outlined);
+        builder.AddComponentParameter(47, "StartIcon", Icons.Material.Filled.Print);
+        builder.AddComponentParameter(48, "OnClick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ExportStandings(standings)));
+        builder.AddAttribute(49, "ChildContent", (RenderFragment)(label => label.AddContent(50, "Imprimer")));
+        builder.CloseComponent();
         builder.CloseElement();
 
         builder.OpenComponent<MudTable<StandingRow>>(30);

@@ -8,6 +8,7 @@ using Zugzwang.Domain.Enums;
 using Zugzwang.Infrastructure.Services;
 using Zugzwang.SharedUI.Components;
 using Zugzwang.SharedUI.Enums;
+using Zugzwang.SharedUI.Pages;
 using Zugzwang.Tests.ImportExport;
 
 namespace Zugzwang.Tests.Screens;
@@ -104,6 +105,42 @@ public class ImportExportDialogTests
         var lines = await System.IO.File.ReadAllLinesAsync(path);
         Assert.Contains("022 Lyon", lines);
         Assert.Contains("102 ARBITRE Anne", lines);
+    }
+
+    /// <summary>Page du tournoi rendue, le dossier d'export pointant vers un dossier temporaire qui n'existe pas encore.</summary>
+    private static async Task<(IRenderedComponent<IComponent> Host, IRenderedComponent<Tournoi> Page, string Folder)> TournamentPageAsync(ScreenTestContext ctx)
+    {
+        var tournament = await TrfTests.SmallTournamentAsync(ctx.Db);
+        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"), "Zugzwang");
+        ctx.Services.GetRequiredService<IExportService>().ExportFolder = folder;
+        var host = ctx.RenderProviders();
+        var page = ctx.Render<Tournoi>(p => p.Add(x => x.Id, tournament.Id));
+        page.WaitForAssertion(() => Assert.Equal("Open d'été", page.Find("h4").TextContent.Trim()), Wait);
+        return (host, page, folder);
+    }
+
+    [Fact]
+    public async Task The_standings_tab_prints_a_pdf_with_the_players_names()
+    {
+        await using var ctx = new ScreenTestContext();
+        var (_, page, folder) = await TournamentPageAsync(ctx);
+        page.FindAll(".mud-tab").First(t => t.TextContent.Trim() == "Classement").Click();
+        page.WaitForAssertion(() => Click(page, "Imprimer"), Wait);
+
+        var text = PdfTests.PageText(File.ReadAllBytes(Assert.Single(Directory.GetFiles(folder, "*.pdf"))));
+        Assert.All(["DUPONT Jean", "MARTIN Léa", "DURAND Paul", "LEROY Zoé", "FAURE Marc"], name => Assert.Contains($"({name})", text));
+    }
+
+    [Fact]
+    public async Task The_players_csv_is_exported_into_an_export_folder_not_yet_created()
+    {
+        await using var ctx = new ScreenTestContext();
+        var (host, page, folder) = await TournamentPageAsync(ctx);
+        Click(page, "Exporter en CSV");
+
+        var path = Path.Combine(folder, "Open d'été.csv");
+        host.WaitForAssertion(() => Assert.Contains($"Liste des joueurs exportée : {path}", host.Markup), Wait);
+        Assert.Equal(TournamentCsvExportService.Header, File.ReadLines(path).First());
     }
 
     [Fact]

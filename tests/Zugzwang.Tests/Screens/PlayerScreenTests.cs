@@ -5,12 +5,27 @@ using MudBlazor;
 using Zugzwang.Application.Interfaces;
 using Zugzwang.Domain.Entities;
 using Zugzwang.Domain.Enums;
+using Zugzwang.Infrastructure.Services;
 using Zugzwang.SharedUI.Components;
+using Zugzwang.SharedUI.Pages;
+using Zugzwang.Tests.PlayerData;
 
 namespace Zugzwang.Tests.Screens;
 
-public class PlayerScreenTests
+public class PlayerScreenTests(PlayerDataStandIns host) : IClassFixture<PlayerDataStandIns>
 {
+    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+    /// <summary>Contexte des écrans dont les recherches FFE / FIDE vont aux stand-ins démarrés dans le processus.</summary>
+    private ScreenTestContext WithStandIns(FfeApiOptions api)
+    {
+        var ctx = new ScreenTestContext();
+        ctx.Services.AddSingleton(api);
+        ctx.Services.AddSingleton(new FfeSiteOptions { BaseUrl = host.Url + "/ffe-site/" });
+        ctx.Services.AddSingleton(host.Fide());
+        return ctx;
+    }
+
     private static void Type(IRenderedComponent<IComponent> cut, string label, string value)
         => cut.FindComponents<MudTextField<string>>().Single(f => f.Instance.Label == label).Find("input").Change(value);
 
@@ -130,5 +145,51 @@ public class PlayerScreenTests
         Assert.Contains("Joueur modifie. Elo mis a jour dans 1 tournoi(s) non commence(s).", cut.Markup);
         var reread = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!.Registrations.Single(r => r.PairingNumber == 1);
         Assert.Equal(("Echiquier Nantais", 2300, 2300), (reread.Player.Club, reread.Player.EloStandard, reread.EloAtRegistration));
+    }
+
+    [Fact]
+    public async Task The_player_page_refreshes_the_rating_from_the_FIDE()
+    {
+        await using var ctx = WithStandIns(host.ApiOptions(false));
+        var sophie = new Player { LastName = "BERNARD", FirstName = "Sophie", FideId = "600222", EloStandard = 2100 };
+        await ctx.Db.Players.AddAsync(sophie);
+        var providers = ctx.RenderProviders();
+        var page = ctx.Render<FicheJoueur>(p => p.Add(x => x.Id, sophie.Id));
+        page.WaitForAssertion(() => Click(page, "Actualiser l'Elo FIDE"), Wait);
+
+        providers.WaitForAssertion(() => Assert.Contains("Elo mis à jour : 2205 (standard).", providers.Markup), Wait);
+        var reread = (await ctx.Db.Players.GetByIdAsync(sophie.Id))!;
+        Assert.Equal((2205, (int?)2150, (int?)2190), (reread.EloStandard, reread.EloRapid, reread.EloBlitz));
+    }
+
+    [Fact]
+    public async Task A_club_imported_from_the_new_player_dialog_is_stored_in_the_player_base()
+    {
+        await using var ctx = WithStandIns(host.ApiOptions(false));
+        var (cut, dialog) = await ctx.ShowDialogAsync(new DialogParameters<PlayerEditDialog>());
+        Click(cut, "Rechercher");
+        cut.WaitForAssertion(() => Type(cut, "Nom du club FFE", "marseill"), Wait);
+        Click(cut, "Rechercher un club");
+        cut.WaitForAssertion(() => Click(cut, "Charger"), Wait);
+        cut.WaitForAssertion(() => cut.Find("thead input[type=checkbox]").Change(true), Wait);
+        Click(cut, "Importer la selection (2)");
+
+        Assert.Equal(true, (await dialog.Result.WaitAsync(Wait))!.Data);
+        var stored = (await ctx.Db.Players.GetAllAsync()).OrderBy(p => p.LastName).Select(p => (p.FullName, p.NationalId, p.FideId));
+        Assert.Equal([("GARCIA Hugo", "S55555", "600555"), ("MOREAU Camille", "R44444", "600444")], stored);
+    }
+
+    [Fact]
+    public async Task A_refused_FFE_API_shows_the_fallback_notice_once()
+    {
+        await using var ctx = WithStandIns(host.ApiOptions(true, apiKey: null));   // l'API répond 401
+        var (cut, _) = await ctx.ShowDialogAsync<PlayerSearchDialog>();
+        Type(cut, "Nom du joueur (ou ID FIDE)", "Bernard");
+        Click(cut, "Rechercher");
+
+        cut.WaitForAssertion(() => Assert.Contains("BERNARD", cut.Find("tbody").TextContent), Wait);
+        var notice = Assert.Single(cut.FindAll(".mud-snackbar"), s => s.TextContent.Contains("API FFE indisponible"));
+        Assert.Contains("401", notice.TextContent);
+        Assert.Contains("recherche effectuée sur le site de la FFE", notice.TextContent);
     }
 }
