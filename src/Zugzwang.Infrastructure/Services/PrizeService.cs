@@ -91,6 +91,7 @@ public class PrizeService : IPrizeService
 
         var prizeIds = setup.Categories.SelectMany(c => c.Prizes).Select(p => p.Id).ToList();
         var existing = await db.PrizeAwards.Where(a => prizeIds.Contains(a.PrizeId)).ToListAsync(ct);
+        if (setup.IsFinalized) return existing; // dotation finalisée : les attributions enregistrées restent telles quelles
         db.PrizeAwards.RemoveRange(existing.Where(a => !a.IsManualOverride));
         var manual = existing.Where(a => a.IsManualOverride).ToList();
         var awarded = manual.Select(a => a.RegistrationId).ToHashSet();

@@ -5,6 +5,7 @@ namespace Zugzwang.Infrastructure.Sync;
 public sealed class SessionAutoPublisher : IDisposable, IPeriodicTaskStatus
 {
     private readonly ISyncService _sync;
+    private readonly ITournamentRepository _tournaments;
     private readonly Guid _tournamentId;
     private readonly CancellationTokenSource _cts = new();
     private bool _enabled = false;
@@ -14,9 +15,10 @@ public sealed class SessionAutoPublisher : IDisposable, IPeriodicTaskStatus
     private DateTime? _lastRunUtc;
     private DateTime _anchorUtc = DateTime.UtcNow;
     private PeriodicTaskState _runState = PeriodicTaskState.Idle;
-    public SessionAutoPublisher(ISyncService sync, Guid tournamentId)
+    public SessionAutoPublisher(ISyncService sync, Guid tournamentId, ITournamentRepository tournaments)
     {
         _sync = sync;
+        _tournaments = tournaments;
         _tournamentId = tournamentId;
         _ = RunAsync(_cts.Token);
     }
@@ -53,6 +55,12 @@ public sealed class SessionAutoPublisher : IDisposable, IPeriodicTaskStatus
                     if (!_sync.IsConfigured) continue;
                     if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()) continue;
                     _lastRunUtc = DateTime.UtcNow;
+                    // Comme ExternalAutoRefreshTimer : un tournoi retiré de la publication n'est pas envoyé.
+                    if (await _tournaments.GetByIdAsync(_tournamentId, ct) is not { IsPublishable: true })
+                    {
+                        _runState = PeriodicTaskState.Disabled;
+                        continue;
+                    }
                     _runState = PeriodicTaskState.Running;
                     var result = await _sync.SyncTournamentAsync(_tournamentId, ct);
                     _runState = result.Success ? PeriodicTaskState.Success : PeriodicTaskState.Failed;

@@ -87,13 +87,14 @@ public partial class RoundManager : ComponentBase
 
             Tournament.IsPublishable = publish;
             await TournamentRepo.UpdateAsync(Tournament);
-            if (!publish)
+            // Le retrait est envoyé aussi : la ligne en ligne passe à IsPublishable = 0.
+            var result = await SyncService.SyncTournamentAsync(Tournament.Id);
+            if (!publish && (result.Success || !SyncService.IsConfigured))
             {
                 Snackbar.Add("Publication annulee.", Severity.Info);
                 return;
             }
-            var result = await SyncService.SyncTournamentAsync(Tournament.Id);
-            Snackbar.Add(result.Success ? "Tournoi publie." : $"Publication impossible : {result.ErrorMessage}",
+            Snackbar.Add(result.Success ? "Tournoi publie." : result.ErrorMessage!,
                 result.Success ? Severity.Success : Severity.Warning);
         }
         catch (Exception ex) { Snackbar.Add($"Erreur : {ex.Message}", Severity.Error); }

@@ -2,6 +2,8 @@ using System.Reflection;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using MudBlazor;
+using Zugzwang.Application.Interfaces;
 using Zugzwang.Domain.Entities;
 using Zugzwang.SharedUI.Components;
 using Zugzwang.SharedUI.Pages;
@@ -68,6 +70,33 @@ public class PageTests
         // Section des rondes : RoundManager s'affiche.
         page.FindAll(".mud-tab").First(t => t.TextContent.Trim() == "Rondes").Click();
         page.WaitForAssertion(() => page.FindComponent<RoundManager>());
+    }
+
+    [Fact]
+    public async Task A_tournament_created_with_online_results_allowed_shows_the_online_proposals()
+    {
+        await using var ctx = new ScreenTestContext();
+        Player[] players = [new() { LastName = "ALPHA", FirstName = "Anne" }, new() { LastName = "BRAVO", FirstName = "Bruno" }];
+        await ctx.Db.Players.AddRangeAsync(players);
+        ctx.RenderProviders();
+
+        var home = ctx.Render<Accueil>();
+        Click(home, "Nouveau tournoi");
+        home.Find("input").Change("Open en ligne");
+        home.FindComponents<MudSwitch<bool>>().Single(s => s.Instance.Label == "Résultats proposés en ligne").Find("input").Change(true);
+        await home.InvokeAsync(() => home.FindComponent<MudSelect<decimal>>().Instance.SelectOption(0m));
+        Click(home, "Créer le tournoi");
+        var nav = ctx.Services.GetRequiredService<NavigationManager>();
+        home.WaitForAssertion(() => Assert.Contains("/tournoi/", nav.Uri));
+        var id = Guid.Parse(nav.Uri[(nav.Uri.LastIndexOf('/') + 1)..]);
+        var created = (await ctx.Db.Tournaments.GetByIdAsync(id))!;
+        Assert.Equal((true, 0m), (created.AllowOnlineResultEntry, created.RequestedByeScore));
+
+        await ctx.Services.GetRequiredService<ITournamentService>().RegisterPlayersAsync(id, players.Select(p => p.Id).ToList());
+        await ctx.Services.GetRequiredService<IRoundService>().GeneratePairingsAsync(id);
+        var tournament = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(id))!;
+        var rounds = ctx.Render<RoundManager>(p => p.Add(x => x.Tournament, tournament).Add(x => x.CanManage, true));
+        Assert.Contains("Charger les propositions", rounds.Markup);
     }
 
     [Fact]

@@ -1,5 +1,6 @@
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using Zugzwang.Application.Interfaces;
@@ -51,6 +52,45 @@ public class PrizeTeamScreenTests
         var saved = (await prizes.GetSetupAsync(t.Id))!;
         Assert.Equal((100m, 100m, 1, true), (saved.RedistributionPercent, saved.ExternalContributions, saved.MinPlayersPerCategory, saved.AllowCumulation));
         Assert.Equal(140m, (await fees.GetPrizePoolSummaryAsync(t.Id)).PrizePool);
+    }
+
+    [Fact]
+    public async Task Prize_setup_dialog_adds_a_category_with_two_prizes_awarded_when_the_round_is_closed()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await ctx.Db.CreateTournamentAsync(4, t => t.EnableCheckIn = false);
+        var (cut, dialog) = await ctx.ShowDialogAsync(new DialogParameters<PrizeSetupDialog>
+        {
+            { x => x.Setup, await ctx.Services.GetRequiredService<IPrizeService>().GetOrCreateSetupAsync(t.Id) },
+        });
+        Click(cut, "Ajouter une catégorie");
+        Click(cut, "Ajouter un prix");
+        Click(cut, "Ajouter un prix");
+        cut.FindComponents<MudTextField<string>>().Single(f => f.Instance.Label == "Catégorie").Find("input").Change("Général");
+        var amounts = cut.FindComponents<MudNumericField<decimal?>>();
+        amounts[0].Find("input").Change("100");
+        amounts[1].Find("input").Change("50");
+        Click(cut, "Enregistrer");
+        Assert.False((await dialog.Result)!.Canceled);
+
+        // Ronde 1 jouée (le mieux classé gagne chaque partie), puis close depuis RoundManager.
+        var rounds = ctx.Services.GetRequiredService<IRoundService>();
+        await rounds.GeneratePairingsAsync(t.Id);
+        t = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!;
+        var seed = t.Registrations.ToDictionary(r => r.Id, r => r.PairingNumber);
+        foreach (var g in t.Rounds[0].Games)
+            await rounds.RecordResultAsync(g.Id, seed[g.WhiteRegistrationId] < seed[g.BlackRegistrationId] ? GameResult.WhiteWin : GameResult.BlackWin);
+        t = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!;
+        var manager = ctx.Render<RoundManager>(p => p.Add(x => x.Tournament, t).Add(x => x.CanManage, true));
+        Click(manager, "Cloturer R1");
+        cut.WaitForAssertion(() => Click(cut, "Terminer"));
+
+        manager.WaitForAssertion(() =>
+        {
+            using var db = ctx.Db.Factory.CreateDbContext();
+            Assert.Equal<(int, decimal?)>([(1, 100m), (2, 50m)], db.PrizeAwards.AsEnumerable()
+                .Select(a => (seed[a.RegistrationId], a.AmountAwarded)).OrderBy(a => a.Item1));
+        });
     }
 
     [Fact]

@@ -1,15 +1,22 @@
 using Bunit;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.Extensions.DependencyInjection;
 using MudBlazor;
 using Zugzwang.Application.Interfaces;
 using Zugzwang.Domain.Enums;
 using Zugzwang.Domain.PairingEngine;
+using Zugzwang.Infrastructure.Auth;
 using Zugzwang.Infrastructure.Sync;
 using Zugzwang.SharedUI.Components;
 using Zugzwang.SharedUI.Pages;
 using Zugzwang.Tests.Sync;
 using Zugzwang.Turso.Identity;
+
+// DesktopAuthStateProvider & co. sont marqués « windows » : hors Windows, le stand-in ProtectedData les fait tourner.
+#pragma warning disable CA1416
 
 namespace Zugzwang.Tests.Screens;
 
@@ -91,5 +98,30 @@ public class SettingsAndUsersTests
         providers.WaitForAssertion(() => providers.FindAll("button").Single(b => b.TextContent.Trim() == "Supprimer").Click(), Wait);
         Shows("Compte 'arbitre1' supprime.");
         Assert.DoesNotContain(await auth.GetAllUsersAsync(), u => u.Id == created.Id);
+    }
+
+    [Fact]
+    public async Task Signing_out_where_the_user_name_shows_brings_back_the_login_screen()
+    {
+        await using var ctx = new ScreenTestContext();
+        // La vraie session locale et la vraie autorisation, comme MainWindow les câble.
+        ctx.Services.AddAuthorizationCore();
+        ctx.Services.AddSingleton<IAuthorizationService, DefaultAuthorizationService>();
+        ctx.Services.AddSingleton<IAuthorizationPolicyProvider, DefaultAuthorizationPolicyProvider>();
+        ctx.Services.AddSingleton<AuthenticationStateProvider>(sp => sp.GetRequiredService<DesktopAuthStateProvider>());
+        ctx.Services.GetRequiredService<DesktopAuthStateProvider>().MarkUserAsAuthenticated(new SessionData
+            { UserId = "u1", UserName = "arbitre1", DisplayName = "Jean Arbitre", Role = "Arbitre", ExpiresUtc = DateTime.UtcNow.AddHours(1) });
+
+        var app = ctx.Render<LoginOverlay>(p => p.Add(x => x.ChildContent, b =>
+        {
+            b.OpenComponent<MainLayout>(0);
+            b.AddComponentParameter(1, nameof(MainLayout.Body), (RenderFragment)(page => page.AddContent(0, "Page")));
+            b.CloseComponent();
+        }));
+        Assert.Equal("arbitre1", app.Find(".zg-user-pill").TextContent);
+        app.FindAll("button").Single(b => b.TextContent.Trim() == "Se déconnecter").Click();
+
+        app.WaitForAssertion(() => Assert.Contains("Connexion requise", app.Markup), Wait);
+        Assert.Null(new LocalSessionStore().Load());
     }
 }

@@ -10,7 +10,7 @@ public class SessionAutoPublisherTests
     {
         await using var host = await SyncTestHost.StartAsync();
         var t = await host.AddPlayedTournamentAsync();
-        using var publisher = new SessionAutoPublisher(host.Get<ISyncService>(), t.Id);
+        using var publisher = new SessionAutoPublisher(host.Get<ISyncService>(), t.Id, host.Get<ITournamentRepository>());
         Assert.Equal(PeriodicTaskState.Disabled, publisher.State);
         Assert.Null(publisher.NextRunUtc);
 

@@ -56,6 +56,7 @@ public sealed class SyncTestHost : IAsyncDisposable
         services.AddLogging();
         services.AddSingleton(_local.Factory);
         services.AddTransient<IPlayerRepository, PlayerRepository>();
+        services.AddTransient<ITournamentRepository, TournamentRepository>();
         services.AddTransient<IRoundService, RoundService>();
         services.AddSingleton(settings);
         services.AddSingleton(Client);

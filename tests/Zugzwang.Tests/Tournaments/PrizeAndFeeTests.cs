@@ -70,6 +70,27 @@ public class PrizeAndFeeTests
     }
 
     [Fact]
+    public async Task A_finalized_setup_keeps_its_stored_awards()
+    {
+        using var db = new TestDatabase();
+        var tournament = await db.CreateTournamentAsync(3);
+        var prizes = new PrizeService(db.Factory);
+        var setup = await prizes.GetOrCreateSetupAsync(tournament.Id);
+        await prizes.AddCategoryAsync(Category(setup.Id, "Général", 0, 100m));
+        var r = tournament.Registrations.Select(x => x.Id).ToList();
+        Task<List<PrizeAward>> Calculate(params int[] order) => prizes.CalculateAwardsAsync(tournament.Id,
+            order.Select((i, rank) => new PlayerStanding(r[i], Guid.NewGuid(), rank + 1, 3 - rank, 2000, null, Gender.Male, FideTitle.None, null)).ToList(),
+            tournament.StartDate, AgeCategorySystem.Ffe);
+        await Calculate(0, 1, 2);
+
+        setup.IsFinalized = true;
+        await prizes.SaveSetupAsync(setup);
+        Assert.Equal(r[0], Assert.Single(await Calculate(2, 1, 0)).RegistrationId);
+        await using var context = await db.Factory.CreateDbContextAsync();
+        Assert.Equal(r[0], (await context.PrizeAwards.SingleAsync()).RegistrationId);
+    }
+
+    [Fact]
     public void Fee_is_set_by_the_first_matching_rule()
     {
         var fees = new RegistrationFeeService(null!);

@@ -15,6 +15,9 @@ public class MainLayout : LayoutComponentBase
     [Inject]
     private IDialogService DialogService { get; set; } = default!;
 
+    [Inject]
+    private Zugzwang.Application.Interfaces.IAuthService AuthService { get; set; } = default!;
+
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
         __builder.OpenComponent<MudBlazor.MudThemeProvider>(0);
@@ -57,6 +60,13 @@ public class MainLayout : LayoutComponentBase
             __builder2.AddAttribute(30, "class", "zg-user-pill");
             __builder2.AddContent(31, context.User.Identity?.Name);
             __builder2.CloseElement();
+            __builder2.OpenComponent<MudBlazor.MudButton>(40);
+            __builder2.AddComponentParameter(41, "Variant", Variant.Text);
+            __builder2.AddComponentParameter(42, "Size", Size.Small);
+            __builder2.AddComponentParameter(43, "StartIcon", Icons.Material.Filled.Logout);
+            __builder2.AddComponentParameter(44, "OnClick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => AuthService.LogoutAsync()));
+            __builder2.AddAttribute(45, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)(label => label.AddContent(46, "Se déconnecter")));
+            __builder2.CloseComponent();
         }));
         __builder.CloseComponent();
         __builder.CloseElement();
