@@ -33,18 +33,20 @@ public class RoundService : IRoundService
         var active = tournament.Registrations.Where(r => r.Status == RegistrationStatus.Active)
             .OrderBy(r => r.PairingNumber).ToList();
         var next = tournament.Rounds.Select(r => r.RoundNumber).DefaultIfEmpty(0).Max() + 1;
+        var teams = tournament.IsTeamTournament && tournament.Teams.Count > 0;
         if (tournament.IsRoundRobin)
-            return await GenerateRoundRobinAsync(db, tournament, active, next, ct);
+            return teams ? await GenerateTeamRoundRobinAsync(db, tournament, next, ct)
+                : await GenerateRoundRobinAsync(db, tournament, active, next, ct);
         if (tournament.TotalRounds > 0 && next > tournament.TotalRounds)
             return Done("Toutes les rondes ont été jouées.");
-        if (tournament.IsTeamTournament && tournament.Teams.Count > 0)
+        if (teams)
             return await GenerateTeamRoundAsync(db, tournament, next, ct);
 
         var byes = active.Where(r => r.RequestedByes.Contains(next)).ToList();
         var cards = BuildCards(tournament, active.Except(byes), next);
         var pairing = PairingEngineOptions.CreateEngine().GeneratePairings(new PairingContext { Players = cards });
         if (!pairing.IsValid)
-            return new RoundServiceResult { Errors = pairing.Errors, Warnings = pairing.Warnings };
+            return Unpaired(pairing);
 
         var ids = cards.ToDictionary(c => c.PairingNumber, c => c.RegistrationId);
         var round = NewRound(tournament.Id, next, pairing, ids);
@@ -69,8 +71,7 @@ public class RoundService : IRoundService
     private static async Task<RoundServiceResult> GenerateRoundRobinAsync(
         ZugzwangDbContext db, Tournament tournament, List<TournamentRegistration> players, int next, CancellationToken ct)
     {
-        var cycle = players.Count % 2 == 0 ? players.Count - 1 : players.Count;
-        var tables = BergerTable.Generate(players.Count, tournament.TotalRounds >= 2 * cycle);
+        var tables = BergerTables(tournament, players.Count);
         if (next > tables.Count) return Done("Toutes les rondes sont déjà appariées.");
 
         var ids = players.Select((r, i) => (r.Id, Number: i + 1)).ToDictionary(x => x.Number, x => x.Id);
@@ -81,45 +82,91 @@ public class RoundService : IRoundService
         return new RoundServiceResult { Success = true, Round = rounds[0] };
     }
 
+    /// <summary>Tables de Berger de <paramref name="count"/> joueurs ou équipes ; aller-retour quand le tournoi prévoit deux cycles.</summary>
+    private static List<PairingResult> BergerTables(Tournament tournament, int count) =>
+        BergerTable.Generate(count, tournament.TotalRounds >= 2 * (count % 2 == 0 ? count - 1 : count));
+
+    /// <summary>
+    /// Équipes appariables, catégorie par catégorie (au moins deux équipes), chacune numérotée par Elo moyen
+    /// décroissant comme les inscriptions : à score égal, la mieux classée passe devant.
+    /// </summary>
+    private static List<List<Team>> TeamCategories(Tournament tournament) => tournament.Teams
+        .OrderByDescending(t => t.AverageEloAtRegistration)
+        .GroupBy(t => t.CategoryName).Select(g => g.ToList()).Where(g => g.Count > 1).ToList();
+
     /// <summary>
     /// Ronde d'un tournoi par équipes : une fiche par équipe (points de match, Elo moyen, couleur au premier
-    /// échiquier, équipes déjà rencontrées) appariée par le moteur, catégorie par catégorie. L'échiquier i d'une
-    /// équipe joue l'échiquier i de l'autre, couleurs alternées, tables numérotées à la suite d'une rencontre
-    /// à l'autre ; une équipe sans adversaire dans sa catégorie ne joue pas la ronde.
+    /// échiquier, équipes déjà rencontrées) appariée par le moteur, catégorie par catégorie ; une équipe
+    /// sans adversaire dans sa catégorie ne joue pas la ronde.
     /// </summary>
     private static async Task<RoundServiceResult> GenerateTeamRoundAsync(
         ZugzwangDbContext db, Tournament tournament, int next, CancellationToken ct)
     {
         var scores = TeamStandingsHelper.Compute(tournament).ToDictionary(s => s.TeamId, s => s.TeamScore);
-        var teams = tournament.Teams;
-        var cards = teams.Select((t, i) => new PlayerPairingCard
+        var warnings = new List<string>();
+        var pairings = new List<(PairingResult, List<Team>)>();
+        foreach (var teams in TeamCategories(tournament))
         {
-            RegistrationId = t.Id, PairingNumber = i + 1, PlayerName = t.Name,
-            Score = scores.GetValueOrDefault(t.Id), Elo = t.AverageEloAtRegistration,
-        }).ToList();
-        foreach (var previous in tournament.Rounds.Where(r => r.RoundNumber < next))
-        {
-            var matches = TeamMatchGrouper.Build(tournament, previous);
-            foreach (var card in cards)
+            var cards = teams.Select((t, i) => new PlayerPairingCard
             {
-                var match = matches.FirstOrDefault(m => m.TeamWhiteId == card.RegistrationId || m.TeamBlackId == card.RegistrationId);
-                card.HasHadBye |= match is null;
-                card.ColorHistory.Add(match is null ? null : match.TeamWhiteId == card.RegistrationId ? PieceColor.White : PieceColor.Black);
-                var opponent = cards.FirstOrDefault(c => c != card && (c.RegistrationId == match?.TeamWhiteId || c.RegistrationId == match?.TeamBlackId));
-                if (opponent is not null) card.OpponentPairingNumbers.Add(opponent.PairingNumber);
+                RegistrationId = t.Id, PairingNumber = i + 1, PlayerName = t.Name,
+                Score = scores.GetValueOrDefault(t.Id), Elo = t.AverageEloAtRegistration,
+            }).ToList();
+            foreach (var previous in tournament.Rounds.Where(r => r.RoundNumber < next))
+            {
+                var matches = TeamMatchGrouper.Build(tournament, previous);
+                foreach (var card in cards)
+                {
+                    var match = matches.FirstOrDefault(m => m.TeamWhiteId == card.RegistrationId || m.TeamBlackId == card.RegistrationId);
+                    card.HasHadBye |= match is null;
+                    card.ColorHistory.Add(match is null ? null : match.TeamWhiteId == card.RegistrationId ? PieceColor.White : PieceColor.Black);
+                    var opponent = cards.FirstOrDefault(c => c != card && (c.RegistrationId == match?.TeamWhiteId || c.RegistrationId == match?.TeamBlackId));
+                    if (opponent is not null) card.OpponentPairingNumbers.Add(opponent.PairingNumber);
+                }
             }
+            var pairing = PairingEngineOptions.CreateEngine().GeneratePairings(new PairingContext { Players = cards });
+            if (!pairing.IsValid)
+                return Unpaired(pairing);
+            warnings.AddRange(pairing.Warnings);
+            pairings.Add((pairing, teams));
         }
 
-        var size = tournament.TeamSize ?? teams.Max(t => t.Members.Count);
-        var round = new Round { TournamentId = tournament.Id, RoundNumber = next, Status = RoundStatus.Paired };
-        var result = new RoundServiceResult { Success = true, Round = round };
+        var round = NewTeamRound(tournament, next, pairings);
+        db.Rounds.Add(round);
+        await db.SaveChangesAsync(ct);
+        return new RoundServiceResult { Success = true, Round = round, Warnings = warnings };
+    }
+
+    /// <summary>
+    /// Toutes-rondes par équipes : les tables de Berger de chaque catégorie apparient ses équipes (numérotées
+    /// comme en suisse), toutes les rondes restantes d'un coup ; l'équipe exempte ne joue pas la ronde.
+    /// </summary>
+    private static async Task<RoundServiceResult> GenerateTeamRoundRobinAsync(
+        ZugzwangDbContext db, Tournament tournament, int next, CancellationToken ct)
+    {
+        var categories = TeamCategories(tournament).Select(teams => (Tables: BergerTables(tournament, teams.Count), Teams: teams)).ToList();
+        var count = categories.Select(c => c.Tables.Count).DefaultIfEmpty(0).Max();
+        if (next > count) return Done("Toutes les rondes sont déjà appariées.");
+
+        var rounds = Enumerable.Range(next, count - next + 1).Select(n => NewTeamRound(tournament, n,
+            categories.Where(c => n <= c.Tables.Count).Select(c => (c.Tables[n - 1], c.Teams)))).ToList();
+        tournament.TotalRounds = count;
+        db.Rounds.AddRange(rounds);
+        await db.SaveChangesAsync(ct);
+        return new RoundServiceResult { Success = true, Round = rounds[0] };
+    }
+
+    /// <summary>
+    /// Ronde par équipes d'après l'appariement des équipes de chaque catégorie (numéros = rang dans la liste) :
+    /// l'échiquier i d'une équipe joue l'échiquier i de l'autre, couleurs alternées, tables numérotées à la
+    /// suite d'une rencontre à l'autre.
+    /// </summary>
+    private static Round NewTeamRound(Tournament tournament, int number, IEnumerable<(PairingResult Pairing, List<Team> Teams)> categories)
+    {
+        var size = tournament.TeamSize ?? tournament.Teams.Max(t => t.Members.Count);
+        var round = new Round { TournamentId = tournament.Id, RoundNumber = number, Status = RoundStatus.Paired };
         var offset = 0;
-        foreach (var category in cards.GroupBy(c => teams[c.PairingNumber - 1].CategoryName).Where(g => g.Count() > 1))
-        {
-            var pairing = PairingEngineOptions.CreateEngine().GeneratePairings(new PairingContext { Players = category.ToList() });
-            if (!pairing.IsValid)
-                return new RoundServiceResult { Errors = pairing.Errors, Warnings = pairing.Warnings };
-            result.Warnings.AddRange(pairing.Warnings);
+        foreach (var (pairing, teams) in categories)
             foreach (var match in pairing.Pairings.OrderBy(p => p.Board))
             {
                 var white = teams[match.WhitePairingNumber - 1].Members.OrderBy(m => m.BoardNumber ?? 0);
@@ -132,10 +179,7 @@ public class RoundService : IRoundService
                 }));
                 offset += size;
             }
-        }
-        db.Rounds.Add(round);
-        await db.SaveChangesAsync(ct);
-        return result;
+        return round;
     }
 
     private static Round NewRound(Guid tournamentId, int number, PairingResult pairing, Dictionary<int, Guid> ids) => new()
@@ -301,6 +345,10 @@ public class RoundService : IRoundService
         await db.SaveChangesAsync(ct);
         return result;
     }
+
+    /// <summary>Appariement impossible : la raison du moteur (souvent un simple avertissement) devient l'erreur affichée.</summary>
+    private static RoundServiceResult Unpaired(PairingResult pairing) =>
+        new() { Errors = [.. pairing.Errors, .. pairing.Warnings] };
 
     private static RoundServiceResult Fail(string error) => new() { Errors = { error } };
 

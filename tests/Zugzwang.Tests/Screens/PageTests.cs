@@ -73,7 +73,7 @@ public class PageTests
     }
 
     [Fact]
-    public async Task A_tournament_created_with_online_results_allowed_shows_the_online_proposals()
+    public async Task A_tournament_created_with_online_results_allowed_and_a_team_category_stores_them_and_shows_the_online_proposals()
     {
         await using var ctx = new ScreenTestContext();
         Player[] players = [new() { LastName = "ALPHA", FirstName = "Anne" }, new() { LastName = "BRAVO", FirstName = "Bruno" }];
@@ -85,12 +85,18 @@ public class PageTests
         home.Find("input").Change("Open en ligne");
         home.FindComponents<MudSwitch<bool>>().Single(s => s.Instance.Label == "Résultats proposés en ligne").Find("input").Change(true);
         await home.InvokeAsync(() => home.FindComponent<MudSelect<decimal>>().Instance.SelectOption(0m));
+        // Tournoi par équipes : une catégorie Elo d'équipes, sans Elo max.
+        home.FindComponents<MudSwitch<bool>>().Single(s => s.Instance.Label == "Tournoi par équipes").Find("input").Change(true);
+        Click(home, "Ajouter une catégorie");
+        home.FindComponents<MudTextField<string>>().Single(f => f.Instance.Label == "Nom").Find("input").Change("Régionale");
+        home.FindComponents<MudNumericField<int>>().Single(f => f.Instance.Label == "Elo min").Find("input").Change("1500");
         Click(home, "Créer le tournoi");
         var nav = ctx.Services.GetRequiredService<NavigationManager>();
         home.WaitForAssertion(() => Assert.Contains("/tournoi/", nav.Uri));
         var id = Guid.Parse(nav.Uri[(nav.Uri.LastIndexOf('/') + 1)..]);
         var created = (await ctx.Db.Tournaments.GetByIdAsync(id))!;
         Assert.Equal((true, 0m), (created.AllowOnlineResultEntry, created.RequestedByeScore));
+        Assert.Equal([new EloCategoryRange("Régionale", 1500, null)], created.TeamEloCategories);
 
         await ctx.Services.GetRequiredService<ITournamentService>().RegisterPlayersAsync(id, players.Select(p => p.Id).ToList());
         await ctx.Services.GetRequiredService<IRoundService>().GeneratePairingsAsync(id);

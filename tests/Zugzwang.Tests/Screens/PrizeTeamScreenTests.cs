@@ -45,7 +45,7 @@ public class PrizeTeamScreenTests
         Field<MudNumericField<decimal>>(cut, "Contributions externes (sponsors)").Input("100");
         cut.FindComponents<MudNumericField<int>>().Single().Find("input").Change("0");           // au moins 1 joueur
         cut.FindComponents<MudSwitch<bool>>()[0].Find("input").Change(true);
-        Assert.Contains("<strong>140 EUR</strong>", cut.Markup);
+        cut.WaitForAssertion(() => Assert.Contains("<strong>140 EUR</strong>", cut.Markup)); // rendu après l'événement (MudBlazor 9)
         Assert.Contains("Un joueur peut remporter un prix général ET un prix de catégorie.", string.Concat(cut.Nodes.Select(n => n.TextContent)));
         Click(cut, "Enregistrer");
 
@@ -207,6 +207,54 @@ public class PrizeTeamScreenTests
 
         var view = ctx.Render<TeamStandingsView>(p => p.Add(x => x.Tournament, t));
         Assert.Equal(["2", "2", "2", "2"], view.FindAll("tbody tr").Select(r => r.Children[4].TextContent));
+    }
+
+    private static (Guid, Guid) Pair(Guid a, Guid b) => a.CompareTo(b) < 0 ? (a, b) : (b, a);
+
+    /// <summary>Les rencontres d'une ronde par équipes : la paire d'équipes de chaque partie.</summary>
+    private static HashSet<(Guid, Guid)> TeamMatches(Tournament t, Round round)
+    {
+        var teamOf = t.Registrations.ToDictionary(r => r.Id, r => r.TeamId!.Value);
+        return round.Games.Select(g => Pair(teamOf[g.WhiteRegistrationId], teamOf[g.BlackRegistrationId])).ToHashSet();
+    }
+
+    [Fact]
+    public async Task Team_round_1_pairs_the_teams_by_average_rating_not_by_creation_order()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await TeamTournamentAsync(ctx, null, null, null, null);
+        // « Coupe » : Bron A (2023), Bron B (1623), Garde A (1880), Garde B (1545), créées dans cet ordre.
+        var ids = t.Teams.OrderBy(x => x.Name).Select(x => x.Id).ToList();
+        using (var db = ctx.Db.Factory.CreateDbContext())
+        {
+            foreach (var (id, elo) in ids.Zip([2023, 1623, 1880, 1545]))
+                db.Teams.Single(x => x.Id == id).AverageEloAtRegistration = elo;
+            db.SaveChanges();
+        }
+        var round = (await new RoundService(ctx.Db.Factory).GeneratePairingsAsync(t.Id)).Round!;
+
+        // Rangées par Elo : Bron A, Garde A, Bron B, Garde B ; 1-3 et 2-4.
+        Assert.True(TeamMatches(t, round).SetEquals([Pair(ids[0], ids[1]), Pair(ids[2], ids[3])]));
+    }
+
+    [Fact]
+    public async Task Team_round_robin_gives_each_team_one_match_a_round_and_every_pair_once()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await TeamTournamentAsync(ctx, null, null, null, null);
+        using (var db = ctx.Db.Factory.CreateDbContext())
+        {
+            db.Tournaments.Single(x => x.Id == t.Id).IsRoundRobin = true;
+            db.SaveChanges();
+        }
+        Assert.True((await new RoundService(ctx.Db.Factory).GeneratePairingsAsync(t.Id)).Success);
+
+        t = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!;
+        Assert.Equal([1, 2, 3], t.Rounds.Select(r => r.RoundNumber));
+        var matches = t.Rounds.Select(r => TeamMatches(t, r)).ToList();
+        Assert.All(matches, m => Assert.Equal(4, m.SelectMany(p => new[] { p.Item1, p.Item2 }).Distinct().Count()));
+        Assert.Equal(6, matches.SelectMany(m => m).Distinct().Count());
+        Assert.All(t.Rounds, r => Assert.Equal([1, 2, 3, 4], r.Games.Select(g => g.Board)));
     }
 
     [Fact]

@@ -102,7 +102,7 @@ public class RoundManagerTests
     }
 
     [Fact]
-    public async Task Closing_a_round_stores_prize_awards_that_include_it_and_a_bye_requested_then_reads_as_requested()
+    public async Task Closing_a_round_stores_prize_awards_that_include_it_and_byes_requested_then_read_as_requested()
     {
         await using var ctx = new ScreenTestContext();
         var tournament = await ctx.Db.CreateTournamentAsync(4, t => t.EnableCheckIn = false);
@@ -127,6 +127,28 @@ public class RoundManagerTests
         Click(screen.Host, "BYE");
         screen.Host.WaitForAssertion(() => Assert.Contains("R2 demande", screen.Host.Find(".mud-dialog").TextContent));
         Assert.Contains(screen.Host.FindAll(".mud-dialog button"), b => b.TextContent.Trim() == "Annuler");
+
+        // Un second BYE dans la même ouverture se lit aussi comme demandé.
+        Click(screen.Host, "BYE");
+        screen.Host.WaitForAssertion(() => Assert.Equal(2,
+            screen.Host.FindAll(".mud-dialog .mud-chip").Count(c => c.TextContent.Contains("R2 demande"))));
+    }
+
+    [Fact]
+    public async Task A_round_that_cannot_be_paired_shows_the_engine_reason()
+    {
+        await using var ctx = new ScreenTestContext();
+        var tournament = await ctx.Db.CreateTournamentAsync(4, t => t.EnableCheckIn = false);
+        await PlayRoundAsync(ctx, tournament.Id, true, GameResult.WhiteWin, GameResult.WhiteWin);
+        // Les joueurs de l'échiquier 2 demandent un BYE pour la ronde 2 : restent ceux de l'échiquier 1, déjà opposés.
+        var rounds = ctx.Services.GetRequiredService<IRoundService>();
+        var board2 = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(tournament.Id))!.Rounds[0].Games.Single(g => g.Board == 2);
+        await rounds.RequestByeAsync(board2.WhiteRegistrationId, 2);
+        await rounds.RequestByeAsync(board2.BlackRegistrationId, 2);
+        var (host, page) = OpenRoundsTab(ctx, tournament.Id);
+
+        Click(page, "Ronde 2");
+        host.WaitForAssertion(() => Assert.Contains("n'ont pas pu etre apparies", host.Find(".mud-snackbar").TextContent));
     }
 
     [Fact]
@@ -142,7 +164,7 @@ public class RoundManagerTests
             (await host.Client.QueryAsync($"SELECT \"{column}\" FROM \"Tournaments\" WHERE \"Id\" = ?", [t.Id]))[0][column];
         Assert.Equal(1L, await Online("IsPublishable"));
 
-        ctx.RenderProviders();
+        var providers = ctx.RenderProviders();
         var cut = ctx.Render<RoundManager>(p => p.Add(x => x.Tournament, t).Add(x => x.CanManage, true));
         await cut.FindComponents<MudSwitch<bool>>().Single(s => s.Instance.Label == "ANNULER la publication").Find("input")
             .ChangeAsync(new ChangeEventArgs { Value = false });
@@ -156,5 +178,13 @@ public class RoundManagerTests
             await Task.Delay(1000);
         Assert.Equal(PeriodicTaskState.Disabled, publisher.State);
         Assert.Equal("Open test", await Online("Name"));
+
+        // « Publier » de la page du tournoi le rend d'abord publiable, comme l'interrupteur.
+        ctx.Services.GetRequiredService<SyncSettingsStore>().Load().SkipPublishConfirmation = true;
+        var page = ctx.Render<Tournoi>(p => p.Add(x => x.Id, t.Id));
+        Click(page, "Publier");
+        providers.WaitForAssertion(() => Assert.Contains("Tournoi publié.", providers.Markup), TimeSpan.FromSeconds(10));
+        Assert.Equal(1L, await Online("IsPublishable"));
+        Assert.True((await ctx.Db.Tournaments.GetByIdAsync(t.Id))!.IsPublishable);
     }
 }
