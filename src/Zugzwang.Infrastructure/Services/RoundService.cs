@@ -105,6 +105,7 @@ public class RoundService : IRoundService
         var scores = TeamStandingsHelper.Compute(tournament).ToDictionary(s => s.TeamId, s => s.TeamScore);
         var warnings = new List<string>();
         var pairings = new List<(PairingResult, List<Team>)>();
+        var history = tournament.Rounds.Where(r => r.RoundNumber < next).Select(r => TeamMatchGrouper.Build(tournament, r)).ToList();
         foreach (var teams in TeamCategories(tournament))
         {
             var cards = teams.Select((t, i) => new PlayerPairingCard
@@ -112,9 +113,8 @@ public class RoundService : IRoundService
                 RegistrationId = t.Id, PairingNumber = i + 1, PlayerName = t.Name,
                 Score = scores.GetValueOrDefault(t.Id), Elo = t.AverageEloAtRegistration,
             }).ToList();
-            foreach (var previous in tournament.Rounds.Where(r => r.RoundNumber < next))
+            foreach (var matches in history)
             {
-                var matches = TeamMatchGrouper.Build(tournament, previous);
                 foreach (var card in cards)
                 {
                     var match = matches.FirstOrDefault(m => m.TeamWhiteId == card.RegistrationId || m.TeamBlackId == card.RegistrationId);

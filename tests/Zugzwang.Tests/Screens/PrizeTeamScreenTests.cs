@@ -209,13 +209,11 @@ public class PrizeTeamScreenTests
         Assert.Equal(["2", "2", "2", "2"], view.FindAll("tbody tr").Select(r => r.Children[4].TextContent));
     }
 
-    private static (Guid, Guid) Pair(Guid a, Guid b) => a.CompareTo(b) < 0 ? (a, b) : (b, a);
-
     /// <summary>Les rencontres d'une ronde par équipes : la paire d'équipes de chaque partie.</summary>
     private static HashSet<(Guid, Guid)> TeamMatches(Tournament t, Round round)
     {
         var teamOf = t.Registrations.ToDictionary(r => r.Id, r => r.TeamId!.Value);
-        return round.Games.Select(g => Pair(teamOf[g.WhiteRegistrationId], teamOf[g.BlackRegistrationId])).ToHashSet();
+        return round.Games.Select(g => RoundServiceTests.Key(teamOf[g.WhiteRegistrationId], teamOf[g.BlackRegistrationId])).ToHashSet();
     }
 
     [Fact]
@@ -234,7 +232,7 @@ public class PrizeTeamScreenTests
         var round = (await new RoundService(ctx.Db.Factory).GeneratePairingsAsync(t.Id)).Round!;
 
         // Rangées par Elo : Bron A, Garde A, Bron B, Garde B ; 1-3 et 2-4.
-        Assert.True(TeamMatches(t, round).SetEquals([Pair(ids[0], ids[1]), Pair(ids[2], ids[3])]));
+        Assert.True(TeamMatches(t, round).SetEquals([RoundServiceTests.Key(ids[0], ids[1]), RoundServiceTests.Key(ids[2], ids[3])]));
     }
 
     [Fact]

@@ -14,7 +14,7 @@ public class RoundServiceTests
         Assert.True((await rounds.CompleteRoundAsync(round.Id)).Success);
     }
 
-    private static (Guid, Guid) Key(Guid a, Guid b) => a.CompareTo(b) < 0 ? (a, b) : (b, a);
+    internal static (Guid, Guid) Key(Guid a, Guid b) => a.CompareTo(b) < 0 ? (a, b) : (b, a);
 
     private static HashSet<(Guid, Guid)> Meetings(IEnumerable<Round> rounds) => rounds.SelectMany(r => r.Games)
         .Select(g => Key(g.WhiteRegistrationId, g.BlackRegistrationId)).ToHashSet();
