@@ -30,15 +30,20 @@ public class SwissPairingEngine : IPairingEngine
             return result;
         }
 
-        if (ranked.Count % 2 == 1 && ByeAllocator.SelectByePlayer(ranked) is { } byePlayer)
+        // Exempt : celui de ByeAllocator ; si le reste ne peut s'apparier sans revanche, le suivant
+        // en remontant le classement parmi ceux qui n'ont pas encore ete exempts.
+        List<PlayerPairingCard?> byeCandidates = ranked.Count % 2 == 0 ? [null]
+            : [.. ranked.Where(p => !p.HasHadBye).Reverse().Prepend(ByeAllocator.SelectByePlayer(ranked)).Distinct()];
+        var pairs = new List<(PlayerPairingCard Top, PlayerPairingCard Opponent)>();
+        var budget = SearchBudget;
+        var byeIndex = byeCandidates.FindIndex(bye => PairAll(ranked.Where(p => p != bye).ToList(), pairs, ref budget));
+        if (byeCandidates[Math.Max(byeIndex, 0)] is { } byePlayer)
         {
             ranked.Remove(byePlayer);
             result.ByePlayerPairingNumber = byePlayer.PairingNumber;
         }
 
-        var pairs = new List<(PlayerPairingCard Top, PlayerPairingCard Opponent)>();
-        var budget = SearchBudget;
-        if (!PairAll(ranked, pairs, ref budget))
+        if (byeIndex < 0)
         {
             pairs.Clear();
             var unpaired = PairGreedily(ranked, pairs);

@@ -89,6 +89,20 @@ public class PairingEngineTests
     }
 
     [Fact]
+    public void Le_moteur_stable_remonte_l_exempt_quand_le_dernier_laisserait_une_revanche()
+    {
+        // BLANC 1 point a deja joue LEGRAND ; FAURE exempt laisserait BLANC - LEGRAND.
+        var blanc = new PlayerPairingCard { PairingNumber = 5, PlayerName = "BLANC", Elo = 1735, Score = 1, OpponentPairingNumbers = [3] };
+        var legrand = new PlayerPairingCard { PairingNumber = 3, PlayerName = "LEGRAND", Elo = 2060, OpponentPairingNumbers = [5] };
+        var faure = new PlayerPairingCard { PairingNumber = 4, PlayerName = "FAURE", Elo = 1985, OpponentPairingNumbers = [2] };
+        var result = new SwissPairingEngine().GeneratePairings(new PairingContext { Players = [blanc, legrand, faure] });
+        Assert.Equal(3, result.ByePlayerPairingNumber);
+        var game = Assert.Single(result.Pairings);
+        Assert.Equal([4, 5], new[] { game.WhitePairingNumber, game.BlackPairingNumber }.Order());
+        Assert.Empty(result.Warnings);
+    }
+
+    [Fact]
     public void Le_mode_choisit_le_moteur()
     {
         var saved = PairingEngineOptions.Mode;
