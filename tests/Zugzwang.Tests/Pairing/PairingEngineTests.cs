@@ -175,6 +175,21 @@ public class PairingEngineTests
         Assert.Contains(result.Pairings, g => new[] { g.WhitePairingNumber, g.BlackPairingNumber }.Order().SequenceEqual([1, 14]));
     }
 
+    [Fact]
+    public void Echange_simple_le_plus_proche_d_abord()
+    {
+        // J01 a deja joue J04-J06, J02 J05-J06 : S1/S2 et l'echange J03-J04 echouent ;
+        // J03-J05 (ecart 2) passe avant J02-J05 (ecart 3).
+        var players = Players(6);
+        foreach (var p in players)
+            With(p, 1, "");
+        players[0].OpponentPairingNumbers = [4, 5, 6];
+        players[1].OpponentPairingNumbers = [5, 6];
+        var result = new DutchPairingEngine().GeneratePairings(new PairingContext { Players = players });
+        Assert.Equal([[1, 3], [2, 4], [5, 6]], result.Pairings
+            .Select(g => new[] { g.WhitePairingNumber, g.BlackPairingNumber }.Order().ToArray()).OrderBy(g => g[0]));
+    }
+
     [Theory]
     [InlineData(6, false, 5)]
     [InlineData(5, false, 5)]

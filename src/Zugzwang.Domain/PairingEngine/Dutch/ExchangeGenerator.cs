@@ -37,7 +37,7 @@ public static class ExchangeGenerator
         {
             for (int s2Index = 0; s2Index < s2Skip; s2Index++)
             {
-                int distance = Math.Abs((s1.Count - 1) - s1Index - s2Index) + 1;
+                int distance = Math.Abs((s1.Count - 1) - s1Index + s2Index) + 1;
                 candidates.Add((s1Index, s2Index, distance));
             }
         }
