@@ -28,12 +28,14 @@ public class TursoAppSettingsService
 
     public async System.Threading.Tasks.Task SetAsync(string key, string? value, CancellationToken ct = default)
     {
-        await _client.ExecuteAsync(
-            "DELETE FROM \"AppSettings\" WHERE \"Key\" = ?",
-            new object[] { key }, ct);
-        await _client.ExecuteAsync(
-            "INSERT INTO \"AppSettings\" (\"Key\",\"Value\",\"UpdatedAt\") VALUES (?,?,?)",
-            new object?[] { key, value, DateTime.UtcNow.ToString("o") }, ct);
+        // Suppression et insertion dans un même lot (une transaction) : un échec laisse l'ancienne valeur.
+        await _client.ExecuteBatchAsync(new (string, object[]?)[]
+        {
+            ("DELETE FROM \"AppSettings\" WHERE \"Key\" = ?",
+            new object[] { key }),
+            ("INSERT INTO \"AppSettings\" (\"Key\",\"Value\",\"UpdatedAt\") VALUES (?,?,?)",
+            new object?[] { key, value, DateTime.UtcNow.ToString("o") })
+        }, ct);
     }
 
     public async System.Threading.Tasks.Task<bool?> GetBoolAsync(string key, CancellationToken ct = default)

@@ -53,23 +53,24 @@ public class TursoHttpClient : IDisposable
 
     /// <summary>
     /// Execute a batch of statements inside a single transaction.
+    /// Each statement, then COMMIT, runs only if the previous step succeeded; otherwise ROLLBACK.
     /// </summary>
     public async System.Threading.Tasks.Task ExecuteBatchAsync(
         IEnumerable<(string sql, object[]? args)> statements, CancellationToken ct = default)
     {
-        var requests = new List<TursoRequest>();
+        var steps = new List<TursoBatchStep>();
 
-        requests.Add(new TursoRequest("execute", new TursoStatement("PRAGMA foreign_keys = OFF", null)));
-        requests.Add(new TursoRequest("execute", new TursoStatement("BEGIN", null)));
+        steps.Add(new TursoBatchStep(new TursoStatement("PRAGMA foreign_keys = OFF", null), null));
+        steps.Add(new TursoBatchStep(new TursoStatement("BEGIN", null), null));
 
         foreach (var (sql, args) in statements)
-            requests.Add(new TursoRequest("execute", new TursoStatement(sql, BuildArgs(args))));
+            steps.Add(new TursoBatchStep(new TursoStatement(sql, BuildArgs(args)), new TursoCondition("ok", steps.Count - 1)));
 
-        requests.Add(new TursoRequest("execute", new TursoStatement("COMMIT", null)));
-        requests.Add(new TursoRequest("execute", new TursoStatement("PRAGMA foreign_keys = ON", null)));
-        requests.Add(new TursoRequest("close", null));
+        steps.Add(new TursoBatchStep(new TursoStatement("COMMIT", null), new TursoCondition("ok", steps.Count - 1)));
+        steps.Add(new TursoBatchStep(new TursoStatement("ROLLBACK", null), new TursoCondition("not", null, new TursoCondition("ok", steps.Count - 1))));
+        steps.Add(new TursoBatchStep(new TursoStatement("PRAGMA foreign_keys = ON", null), null));
 
-        await SendPipelineAsync(requests, ct);
+        await SendPipelineAsync(new[] { new TursoRequest("batch", null, new TursoBatch(steps)), new TursoRequest("close", null) }, ct);
     }
 
     /// <summary>
@@ -102,7 +103,7 @@ public class TursoHttpClient : IDisposable
         IEnumerable<TursoRequest> requests, CancellationToken ct)
     {
         var pipeline = new { requests = requests.ToArray() };
-        var response = await _http.PostAsJsonAsync(_pipelineUrl, pipeline, _jsonOptions, ct);
+        using var response = await _http.PostAsJsonAsync(_pipelineUrl, pipeline, _jsonOptions, ct);
         if (!response.IsSuccessStatusCode)
         {
             var body = await response.Content.ReadAsStringAsync(ct);
@@ -120,6 +121,8 @@ public class TursoHttpClient : IDisposable
             if (r.Type == "ok" && r.Response?.Result != null)
             {
                 var qr = r.Response.Result;
+                if (qr.StepErrors?.FirstOrDefault(e => e != null) is { } stepError)
+                    throw new TursoException(stepError.Message ?? "Turso error");
                 var columns = qr.Cols?.Select(c => c.Name).ToList() ?? new List<string>();
                 var dictRows = new List<Dictionary<string, object?>>();
 
@@ -216,7 +219,10 @@ public class TursoHttpClient : IDisposable
 
 // ─── Request/Response Models ────────────────────────────────────────────────
 
-public record TursoRequest(string Type, TursoStatement? Stmt);
+public record TursoRequest(string Type, TursoStatement? Stmt, TursoBatch? Batch = null);
+public record TursoBatch(List<TursoBatchStep> Steps);
+public record TursoBatchStep(TursoStatement Stmt, TursoCondition? Condition);
+public record TursoCondition(string Type, int? Step, TursoCondition? Cond = null);
 public record TursoStatement(string Sql, List<TursoArg>? Args);
 public record TursoArg(string Type, object? Value);
 
@@ -256,6 +262,7 @@ internal class TursoQueryResult
     public List<TursoCol>? Cols { get; set; }
     public List<List<TursoValue>>? Rows { get; set; }
     public int AffectedRowCount { get; set; }
+    public List<TursoPipelineError?>? StepErrors { get; set; }
 }
 
 internal class TursoCol

@@ -1,5 +1,5 @@
 // Stand-in du serveur Turso (libSQL) : ce n'est pas le vrai service. Il répond à l'API HTTP « pipeline »
-// (POST /v2/pipeline, jeton Bearer) en exécutant chaque requête « execute » sur un fichier SQLite local,
+// (POST /v2/pipeline, jeton Bearer) en exécutant chaque requête « execute » ou « batch » sur un fichier SQLite local,
 // et renvoie la forme JSON que lit src/Zugzwang.Turso/TursoHttpClient.cs.
 // Réglages : Turso:AuthToken (jeton attendu), Turso:DatabasePath (fichier SQLite, relatif au dossier du programme).
 using System.Globalization;
@@ -36,6 +36,7 @@ public static class TursoStandIn
                 results.Add(request?["type"]?.GetValue<string>() switch
                 {
                     "execute" => Execute(connection.Handle!, request["stmt"]!),
+                    "batch" => Batch(connection.Handle!, request["batch"]!),
                     "close" => Ok(new JsonObject { ["type"] = "close" }),
                     var type => Error($"Requête non prise en charge : {type}", "UNSUPPORTED_REQUEST")
                 });
@@ -90,6 +91,28 @@ public static class TursoStandIn
                 }
             });
         }
+    }
+
+    // Lot : chaque étape s'exécute si sa condition tient (« ok » : l'étape citée a réussi ; « not » : l'inverse).
+    private static JsonObject Batch(sqlite3 db, JsonNode batch)
+    {
+        var stepResults = new JsonArray();
+        var stepErrors = new JsonArray();
+        bool Holds(JsonNode? condition) => condition == null || (condition["type"]!.GetValue<string>() == "not"
+            ? !Holds(condition["cond"])
+            : stepResults[condition["step"]!.GetValue<int>()] != null);
+
+        foreach (var step in batch["steps"]!.AsArray())
+        {
+            var outcome = Holds(step!["condition"]) ? Execute(db, step["stmt"]!) : null;
+            stepResults.Add(outcome?["response"]?["result"]?.DeepClone());
+            stepErrors.Add(outcome?["error"]?.DeepClone());
+        }
+        return Ok(new JsonObject
+        {
+            ["type"] = "batch",
+            ["result"] = new JsonObject { ["step_results"] = stepResults, ["step_errors"] = stepErrors }
+        });
     }
 
     private static void Bind(sqlite3_stmt statement, int index, JsonNode arg)

@@ -34,14 +34,18 @@ public class TursoUserStore :
 
     public async Task<IdentityResult> UpdateAsync(ZugzwangUser user, CancellationToken ct)
     {
+        // Le compte n'est écrit que s'il n'a pas changé depuis son chargement (jeton de concurrence lu alors).
+        var loadedStamp = user.ConcurrencyStamp;
         user.ConcurrencyStamp = Guid.NewGuid().ToString();
-        await _client.ExecuteAsync(
-            """UPDATE "AspNetUsers" SET "UserName"=?,"NormalizedUserName"=?,"Email"=?,"NormalizedEmail"=?,"EmailConfirmed"=?,"PasswordHash"=?,"SecurityStamp"=?,"ConcurrencyStamp"=?,"LockoutEnd"=?,"LockoutEnabled"=?,"AccessFailedCount"=?,"DisplayName"=? WHERE "Id"=?""",
+        var result = await _client.ExecuteAsync(
+            """UPDATE "AspNetUsers" SET "UserName"=?,"NormalizedUserName"=?,"Email"=?,"NormalizedEmail"=?,"EmailConfirmed"=?,"PasswordHash"=?,"SecurityStamp"=?,"ConcurrencyStamp"=?,"LockoutEnd"=?,"LockoutEnabled"=?,"AccessFailedCount"=?,"DisplayName"=? WHERE "Id"=? AND "ConcurrencyStamp"=?""",
             [user.UserName, user.NormalizedUserName, (object?)user.Email ?? DBNull.Value, (object?)user.NormalizedEmail ?? DBNull.Value,
              user.EmailConfirmed ? 1 : 0, (object?)user.PasswordHash ?? DBNull.Value, user.SecurityStamp, user.ConcurrencyStamp,
              (object?)user.LockoutEnd?.ToString("o") ?? DBNull.Value, user.LockoutEnabled ? 1 : 0, user.AccessFailedCount,
-             user.DisplayName, user.Id], ct);
-        return IdentityResult.Success;
+             user.DisplayName, user.Id, loadedStamp], ct);
+        return result.AffectedRowCount == 0
+            ? IdentityResult.Failed(new IdentityErrorDescriber().ConcurrencyFailure())
+            : IdentityResult.Success;
     }
 
     public async Task<IdentityResult> DeleteAsync(ZugzwangUser user, CancellationToken ct)

@@ -36,6 +36,11 @@ public class TursoOnlineTests : IDisposable
         Assert.Equal("cle-ffe", await settings.GetAsync(TursoAppSettingsService.FfeApiKeyKey));
         Assert.True(await settings.GetBoolAsync(TursoAppSettingsService.FfeApiEnabledKey));
 
+        // Une instruction en échec annule tout le lot : la première insertion n'est pas validée.
+        const string insert = """INSERT INTO "AppSettings" ("Key","Value","UpdatedAt") VALUES ('lot','1','2026')""";
+        await Assert.ThrowsAsync<TursoException>(() => client.ExecuteBatchAsync([(insert, null), (insert, null)]));
+        Assert.Null(await settings.GetAsync("lot"));
+
         // Identity comme MainWindow la câble : magasins Turso, AddIdentityCore + rôles, puis le seed.
         var services = new ServiceCollection();
         services.AddLogging();
@@ -54,6 +59,11 @@ public class TursoOnlineTests : IDisposable
         Assert.False(await users.CheckPasswordAsync(admin, "mauvais"));
         Assert.Equal(["Admin"], await users.GetRolesAsync(admin));
         Assert.Equal([admin.Id], (await users.GetUsersInRoleAsync("Admin")).Select(u => u.Id));
+
+        // Deux chargements du même compte : la mise à jour sur le jeton de concurrence périmé échoue.
+        var copy = await users.FindByNameAsync("admin");
+        Assert.True((await users.UpdateAsync(admin)).Succeeded);
+        Assert.False((await users.UpdateAsync(copy!)).Succeeded);
     }
 
     [Fact]
