@@ -22,4 +22,7 @@ public interface ITournamentRepository
 
     /// <summary>Supprime un joueur d'un tournoi (registration uniquement, le joueur reste en base).</summary>
     Task DeleteRegistrationAsync(Guid registrationId, CancellationToken ct = default);
+
+    /// <summary>Supprime des parties (celles qu'un site n'a plus, à la synchronisation d'un tournoi importé).</summary>
+    Task DeleteGamesAsync(List<Guid> gameIds, CancellationToken ct = default);
 }

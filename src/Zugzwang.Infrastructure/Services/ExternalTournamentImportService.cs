@@ -71,6 +71,7 @@ public class ExternalTournamentImportService(
             regs[ep.StartRank] = reg;
         }
 
+        var stale = new List<Guid>();
         foreach (var er in s.Rounds)
         {
             var round = t.Rounds.FirstOrDefault(r => r.RoundNumber == er.RoundNumber);
@@ -78,6 +79,7 @@ public class ExternalTournamentImportService(
                 t.Rounds.Add(round = new Round { TournamentId = t.Id, RoundNumber = er.RoundNumber });
             round.Status = er.IsCompleted ? RoundStatus.Completed : RoundStatus.Paired;
             round.ByeRegistrationId = er.ByeStartRanks.Select(b => (Guid?)regs[b].Id).FirstOrDefault();
+            var onSite = new List<Game>();
             foreach (var g in er.Games)
             {
                 var (white, black) = (regs[g.WhiteStartRank].Id, regs[g.BlackStartRank].Id);
@@ -85,12 +87,17 @@ public class ExternalTournamentImportService(
                 if (game is null)
                     round.Games.Add(game = new Game { RoundId = round.Id, Board = g.Board, WhiteRegistrationId = white, BlackRegistrationId = black });
                 game.Result = TrfImportService.ToGameResult(g.Result, TournamentTranslator.Mirror(g.Result));
+                onSite.Add(game);
             }
+            // Les parties que le site n'a plus (ronde réappariée, couleurs changées) sont retirées.
+            stale.AddRange(round.Games.Except(onSite).Select(x => x.Id));
+            round.Games.RemoveAll(x => !onSite.Contains(x));
         }
         t.TotalRounds = Math.Max(t.TotalRounds, s.TotalRounds);
         t.LastExternalSyncAt = DateTime.UtcNow;
         if (created.Count > 0) await players.AddRangeAsync(created, ct);
         await tournaments.UpdateAsync(t, ct);
+        await tournaments.DeleteGamesAsync(stale, ct);
     }
 
     private Task<ExternalTournamentSnapshot> FetchAsync(string url, CancellationToken ct)

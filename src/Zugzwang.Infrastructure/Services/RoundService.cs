@@ -169,8 +169,8 @@ public class RoundService : IRoundService
         foreach (var (pairing, teams) in categories)
             foreach (var match in pairing.Pairings.OrderBy(p => p.Board))
             {
-                var white = teams[match.WhitePairingNumber - 1].Members.OrderBy(m => m.BoardNumber ?? 0);
-                var black = teams[match.BlackPairingNumber - 1].Members.OrderBy(m => m.BoardNumber ?? 0);
+                var white = teams[match.WhitePairingNumber - 1].Members.OrderBy(m => m.BoardNumber ?? 0).Take(size);
+                var black = teams[match.BlackPairingNumber - 1].Members.OrderBy(m => m.BoardNumber ?? 0).Take(size);
                 round.Games.AddRange(white.Zip(black).Select((p, i) => new Game
                 {
                     Board = offset + i + 1,

@@ -46,7 +46,7 @@ public static partial class TournamentTranslator
     /// <summary>Résultat vu des Blancs (code TRF) → résultat vu des Noirs.</summary>
     public static char Mirror(char white) => white switch
     {
-        '1' => '0', '0' => '1', '+' => '-', '-' => '+', var same => same,
+        '1' => '0', '0' => '1', '+' => '-', '-' => '+', 'W' => 'L', 'L' => 'W', var same => same,
     };
 
     /// <summary>Joueurs et rondes d'un fichier TRF, sous la forme de l'instantané (résultats vus des Blancs).</summary>

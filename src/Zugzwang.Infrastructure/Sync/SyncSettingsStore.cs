@@ -54,7 +54,7 @@ public class SyncSettingsStore
         {
             try
             {
-                var doc = JsonDocument.Parse(File.ReadAllText(_appSettingsPath));
+                using var doc = JsonDocument.Parse(File.ReadAllText(_appSettingsPath));
                 if (doc.RootElement.TryGetProperty("Turso", out var turso))
                 {
                     url = turso.TryGetProperty("Url", out var u) ? u.GetString() : null;

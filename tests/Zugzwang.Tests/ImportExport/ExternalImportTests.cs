@@ -43,14 +43,18 @@ public class ExternalImportTests
         Assert.Equal(TournamentType.Rapid, (await db.Tournaments.GetByIdAsync(ffeId))!.TournamentType);
         Assert.Equal(id, (await service.PreviewAsync(ChessResultsUrl)).ExistingTournamentId);
 
-        // Synchroniser : le résultat effacé localement revient du site.
+        // Synchroniser : le résultat effacé localement revient du site ; la partie aux couleurs changées est remplacée.
         var game = t.Rounds.Single(r => r.RoundNumber == 2).Games.Single(g => g.Result == GameResult.WhiteWinsByForfeit);
         game.Result = GameResult.NotPlayed;
+        var swapped = t.Rounds[0].Games[0];
+        (swapped.WhiteRegistration, swapped.BlackRegistration, swapped.WhiteRegistrationId, swapped.BlackRegistrationId) =
+            (swapped.BlackRegistration, swapped.WhiteRegistration, swapped.BlackRegistrationId, swapped.WhiteRegistrationId);
         await db.Tournaments.UpdateAsync(t);
         await service.RefreshAsync(id);
         t = (await db.Tournaments.GetByIdWithAllDataAsync(id))!;
         Assert.Equal(GameResult.WhiteWinsByForfeit, t.Rounds[1].Games.Single(g => g.Id == game.Id).Result);
         Assert.Equal((4, 12, 7), (t.Rounds.Count, t.Rounds.Sum(r => r.Games.Count), t.Registrations.Count));
+        Assert.DoesNotContain(t.Rounds[0].Games, g => g.Id == swapped.Id);
         Assert.NotNull(t.LastExternalSyncAt);
 
         await Assert.ThrowsAsync<NotSupportedException>(() => service.PreviewAsync("https://example.org/tournoi"));

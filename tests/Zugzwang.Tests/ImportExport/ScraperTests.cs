@@ -7,10 +7,11 @@ namespace Zugzwang.Tests.ImportExport;
 
 public class ScraperTests
 {
-    private static async Task<(WebApplication App, string Root)> StartStandInAsync()
+    private static async Task<(WebApplication App, string Root)> StartStandInAsync(Action<WebApplication>? map = null)
     {
         var app = StubHost.Build(["--urls", "http://127.0.0.1:0"]);
         TournamentPagesStandIn.Map(app);
+        map?.Invoke(app);
         await app.StartAsync();
         return (app, app.Urls.First());
     }
@@ -43,8 +44,13 @@ public class ScraperTests
     [Fact]
     public async Task ChessResults_scraper_reads_the_page_and_its_trf_export()
     {
-        var (app, root) = await StartStandInAsync();
+        // En-tête aux libellés répétés (deux « Date », deux vides) : le premier compte, le fichier TRF vient du stand-in.
+        const string twice = "<table class=\"CRs1\"><tr><td>Date</td><td>2025/01/04</td></tr><tr><td>Date</td><td>2025/02/01</td></tr>"
+            + "<tr><td></td><td>a</td></tr><tr><td></td><td>b</td></tr></table><a href=\"/chess-results/tnr987654.aspx?lan=1&amp;prt=7\">TRF</a>";
+        var (app, root) = await StartStandInAsync(a => a.MapGet("/doubles/tnr1.aspx", () => twice));
         await using var _ = app;
+        var doubled = await new ChessResultsTournamentScraper(baseUrl: root + "/doubles/").FetchAsync(new Uri("https://chess-results.com/tnr1.aspx"));
+        Assert.Equal((new DateOnly(2025, 1, 4), 7), (doubled.StartDate, doubled.Players.Count));
         var scraper = new ChessResultsTournamentScraper(baseUrl: root + "/chess-results/");
         var url = new Uri("https://s2.chess-results.com/tnr987654.aspx?lan=1&art=1");
 

@@ -1,4 +1,5 @@
 using System.Text;
+using Zugzwang.Application.DTOs;
 using Zugzwang.Domain.Entities;
 using Zugzwang.Domain.Enums;
 using Zugzwang.Infrastructure.Services;
@@ -102,6 +103,17 @@ public class TrfTests
         var created = (await db.Players.GetAllAsync()).Single(p => p.LastName == "NOUVEAU");
         Assert.Equal((1700, (int?)null, Gender.Female), (created.EloBlitz!.Value, created.EloStandard, created.Gender));
         Assert.Equal(GameResult.WhiteWin, t.Rounds.Single().Games.Single().Result);
+    }
+
+    [Fact]
+    public async Task Snapshot_unrated_loss_of_white_is_an_unrated_win_of_black()
+    {
+        using var db = new TestDatabase();
+        var trf = TournamentTranslator.ToTrf(new ExternalTournamentSnapshot { Source = "ffe", Url = "u", ExternalId = "1", Name = "Open",
+            TotalRounds = 1, Players = [new(1, "BLANC", "Jean"), new(2, "NOIR", "Luc")], Rounds = [new(1, true, [new(1, 1, 2, 'L')], [])] });
+        Assert.Equal([0d, 1d], trf.Players.Select(p => p.Points));
+        var id = await new TrfImportService(db.Tournaments, db.Players).ImportAsync(Stream(trf.ToString()), "u");
+        Assert.Equal(GameResult.BlackWin, (await db.Tournaments.GetByIdWithAllDataAsync(id))!.Rounds.Single().Games.Single().Result);
     }
 
     [Fact]

@@ -263,5 +263,6 @@ public class PlayerDataTests : IClassFixture<PlayerDataStandIns>
         public Task CancelCloudRemovalAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
         public Task<List<Guid>> GetPendingCloudRemovalsAsync(CancellationToken ct = default) => throw new NotSupportedException();
         public Task DeleteRegistrationAsync(Guid id, CancellationToken ct = default) => throw new NotSupportedException();
+        public Task DeleteGamesAsync(List<Guid> ids, CancellationToken ct = default) => throw new NotSupportedException();
     }
 }

@@ -209,6 +209,21 @@ public class PrizeTeamScreenTests
         Assert.Equal(["2", "2", "2", "2"], view.FindAll("tbody tr").Select(r => r.Children[4].TextContent));
     }
 
+    [Fact]
+    public async Task Team_round_leaves_out_the_reserves_beyond_the_team_size()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await TeamTournamentAsync(ctx, null, null);
+        using (var db = ctx.Db.Factory.CreateDbContext())
+        {
+            db.Tournaments.Single(x => x.Id == t.Id).TeamSize = 1; // l'échiquier 2 de chaque équipe est remplaçant
+            db.SaveChanges();
+        }
+        var game = Assert.Single((await new RoundService(ctx.Db.Factory).GeneratePairingsAsync(t.Id)).Round!.Games);
+        Assert.Equal(RoundServiceTests.Key(t.Registrations[2].Id, t.Registrations[3].Id),
+            RoundServiceTests.Key(game.WhiteRegistrationId, game.BlackRegistrationId));
+    }
+
     /// <summary>Les rencontres d'une ronde par équipes : la paire d'équipes de chaque partie.</summary>
     private static HashSet<(Guid, Guid)> TeamMatches(Tournament t, Round round)
     {

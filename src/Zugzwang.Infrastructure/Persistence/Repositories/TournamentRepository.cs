@@ -76,4 +76,10 @@ public class TournamentRepository : ITournamentRepository
         await using var db = await _factory.CreateDbContextAsync(ct);
         await db.TournamentRegistrations.Where(r => r.Id == registrationId).ExecuteDeleteAsync(ct);
     }
+
+    public async Task DeleteGamesAsync(List<Guid> gameIds, CancellationToken ct = default)
+    {
+        await using var db = await _factory.CreateDbContextAsync(ct);
+        await db.Games.Where(g => gameIds.Contains(g.Id)).ExecuteDeleteAsync(ct);
+    }
 }

@@ -32,7 +32,7 @@ public sealed partial class ChessResultsTournamentScraper : ScraperBase, IExtern
         var root = Root(url);
         var page = await GetHtmlAsync($"{root}tnr{id}.aspx?lan=1", ct);
         var rows = (page.DocumentNode.SelectNodes("//table[@class='CRs1']//tr") ?? Enumerable.Empty<HtmlAgilityPack.HtmlNode>())
-            .Select(tr => tr.SelectNodes("td")).Where(td => td is { Count: 2 })
+            .Select(tr => tr.SelectNodes("td")).Where(td => td is { Count: 2 }).DistinctBy(td => Text(td![0]))
             .ToDictionary(td => Text(td![0]), td => Text(td![1]));
         string? Row(string prefix) => rows.FirstOrDefault(kv => kv.Key.StartsWith(prefix)).Value;
 
