@@ -636,6 +636,8 @@ public class AddPlayerDialog : ComponentBase, IDisposable
             CloseButton = true,
             CloseOnEscapeKey = true
         };
+        // Joueurs deja en base avant la saisie, inscrits au tournoi compris (absents de _localPlayers)
+        var existingIds = (await PlayerRepo.GetAllAsync()).Select(p => p.Id).ToHashSet();
         var dialog = await DialogService.ShowAsync<PlayerEditDialog>("Nouveau joueur", dialogOptions);
         var result = await dialog.Result;
 
@@ -644,7 +646,6 @@ public class AddPlayerDialog : ComponentBase, IDisposable
 
         // Retrouver le(s) joueur(s) cree(s) par le dialogue
         var allPlayers = await PlayerRepo.GetAllAsync();
-        var existingIds = _localPlayers.Select(p => p.Id).ToHashSet();
         var newPlayers = allPlayers.Where(p => !existingIds.Contains(p.Id)).ToList();
 
         foreach (var np in newPlayers)

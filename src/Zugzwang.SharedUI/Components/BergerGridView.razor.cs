@@ -89,12 +89,12 @@ public class BergerGridView : ComponentBase
                 if (gamesPlayed.ContainsKey(blackId))
                     gamesPlayed[blackId]++;
 
-                if (playersById.TryGetValue(blackId, out var black) && black.GetTournamentElo() > 0)
+                if (playersById.ContainsKey(whiteId) && playersById.TryGetValue(blackId, out var black) && black.GetTournamentElo() > 0)
                 {
                     opponentElos[whiteId].Add(black.GetTournamentElo());
                     eloGames[whiteId].Add((black.GetTournamentElo(), game.WhiteScore));
                 }
-                if (playersById.TryGetValue(whiteId, out var white) && white.GetTournamentElo() > 0)
+                if (playersById.ContainsKey(blackId) && playersById.TryGetValue(whiteId, out var white) && white.GetTournamentElo() > 0)
                 {
                     opponentElos[blackId].Add(white.GetTournamentElo());
                     eloGames[blackId].Add((white.GetTournamentElo(), game.BlackScore));
@@ -112,7 +112,7 @@ public class BergerGridView : ComponentBase
                 return new RankedEntry(
                     r,
                     score,
-                    PerformanceCalculator.Calculate(score, gamesPlayed[r.Id], opponentElos[r.Id]),
+                    PerformanceCalculator.Calculate(score - completedRounds.Count(x => x.ByeRegistrationId == r.Id), gamesPlayed[r.Id], opponentElos[r.Id]),
                     EloCalculator.Calculate(r.GetTournamentElo(), eloGames[r.Id]));
             })
             .OrderByDescending(x => x.Score)

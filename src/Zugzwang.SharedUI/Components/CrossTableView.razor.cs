@@ -424,7 +424,7 @@ public class CrossTableView : ComponentBase
             Cumulative = cumulative.GetValueOrDefault(reg.Id),
             DirectEncounter = BS_DirectEncounter(reg.Id),
             Performance = PerformanceCalculator.Calculate(
-                scores.GetValueOrDefault(reg.Id),
+                oppMap[reg.Id].Sum(o => o.score), // points des parties jouees seulement, comme le nombre de parties
                 gamesPlayed.GetValueOrDefault(reg.Id),
                 oppElos.GetValueOrDefault(reg.Id, new())),
 

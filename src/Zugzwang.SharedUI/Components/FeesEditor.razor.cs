@@ -26,6 +26,7 @@ public class FeesEditor : ComponentBase
 
     // Editable state per rule (titles selection, dates)
     private List<HashSet<FideTitle>> _titleSelections = new();
+    private List<RegistrationFeeRule>? _syncedRules;
     private List<DateTime?> _beforeDates = new();
     private List<DateTime?> _afterDates = new();
 
@@ -341,8 +342,9 @@ public class FeesEditor : ComponentBase
     protected override void OnParametersSet()
     {
         // Sync local state with parameter
-        if (_titleSelections.Count != FeeRules.Count)
+        if (_syncedRules != FeeRules || _titleSelections.Count != FeeRules.Count)
         {
+            _syncedRules = FeeRules;
             _titleSelections = FeeRules.Select(r => new HashSet<FideTitle>(r.MatchingTitles ?? [])).ToList();
             _beforeDates = FeeRules.Select(r => r.BeforeDate?.ToDateTime(TimeOnly.MinValue)).ToList();
             _afterDates = FeeRules.Select(r => r.AfterDate?.ToDateTime(TimeOnly.MinValue)).ToList();

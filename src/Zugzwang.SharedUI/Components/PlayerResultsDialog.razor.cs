@@ -344,7 +344,7 @@ public class PlayerResultsDialog : ComponentBase
             });
         }
 
-        _performance = PerformanceCalculator.Calculate(cumulativeScore, realPlayCount, opponentEloValues);
+        _performance = PerformanceCalculator.Calculate(_results.Where(r => !r.IsBye).Sum(r => r.PointsScored), realPlayCount, opponentEloValues);
     }
 
     private static string FormatGameResult(GameResult result, bool isWhite) => result switch

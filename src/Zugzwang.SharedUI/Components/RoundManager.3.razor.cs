@@ -396,6 +396,12 @@ public partial class RoundManager : ComponentBase
         try
         {
             var result = await RoundService.RecordResultAsync(game.Id, newResult);
+            if (!result.Success)
+            {
+                foreach (var error in result.Errors)
+                    Snackbar.Add(error, Severity.Error);
+                return;
+            }
 
             game.Result = newResult;
 

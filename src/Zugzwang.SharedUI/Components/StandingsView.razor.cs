@@ -273,9 +273,9 @@ public class StandingsView : ComponentBase
             }
             elo.DirectEncounter = directEncounters;
 
-            // Performance & ΔElo
+            // Performance (points des parties jouees, sans les byes) & ΔElo
             elo.Performance = PerformanceCalculator.Calculate(
-                elo.Score,
+                directEncounters,
                 byeCounts[elo.RegistrationId],
                 ratingsAll[elo.RegistrationId]);
             elo.DeltaElo = EloCalculator.Calculate(

@@ -70,9 +70,9 @@ public class TeamStandingsView : ComponentBase
             builder.AddAttribute(6, "style", "display:flex;gap:6px;flex-wrap:wrap;");
 
             builder.OpenElement(7, "button");
-            builder.AddAttribute(8, "class", "zg-team-cat-chip " + (_selectedCategory is null ? "active" : ""));
+            builder.AddAttribute(8, "class", "zg-team-cat-chip " + (_selectedCategoryAll ? "active" : ""));
             builder.AddAttribute(9, "type", "button");
-            builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectCategory(null)));
+            builder.AddAttribute(10, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => SelectCategory(null, true)));
             builder.AddMarkupContent(11, "Toutes ");
             builder.OpenElement(12, "span");
             builder.AddAttribute(13, "class", "zg-team-cat-count");
@@ -84,7 +84,7 @@ public class TeamStandingsView : ComponentBase
             {
                 var label = cat ?? "Sans categorie";
                 var count = _standings.Count(s => s.CategoryName == cat);
-                var isActive = _selectedCategory == cat;
+                var isActive = !_selectedCategoryAll && _selectedCategory == cat;
 
                 builder.OpenElement(15, "button");
                 builder.AddAttribute(16, "class", "zg-team-cat-chip " + (isActive ? "active" : ""));
@@ -103,7 +103,7 @@ public class TeamStandingsView : ComponentBase
             builder.CloseElement();
         }
 
-        var showCategoryRank = _selectedCategory is null && _categories.Count > 1;
+        var showCategoryRank = _selectedCategoryAll && _categories.Count > 1;
         var rows = FilteredStandings.ToList();
 
         // Resume au-dessus du tableau.
@@ -277,14 +277,14 @@ public class TeamStandingsView : ComponentBase
     }
 
     private IEnumerable<TeamStanding> FilteredStandings =>
-        (_selectedCategoryAll || _selectedCategory is null)
+        _selectedCategoryAll
             ? _standings
             : _standings.Where(s => s.CategoryName == _selectedCategory);
 
-    private void SelectCategory(string? cat)
+    private void SelectCategory(string? cat, bool all = false)
     {
         _selectedCategory = cat;
-        _selectedCategoryAll = cat is null;
+        _selectedCategoryAll = all;
     }
 
     private static string FormatDecimal(decimal d)

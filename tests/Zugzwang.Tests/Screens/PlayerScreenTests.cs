@@ -87,12 +87,42 @@ public class PlayerScreenTests(PlayerDataStandIns host) : IClassFixture<PlayerDa
             Points(ctx.Render<BergerGridView>(p => p.Add(x => x.Tournament, t))));
     }
 
-    /// <summary>Colonne « Pts » d'un tableau de classement, par nom de joueur.</summary>
-    private static Dictionary<string, string> Points(IRenderedComponent<IComponent> view)
+    /// <summary>Colonne « Pts » (ou <paramref name="column"/>) d'un tableau de classement, par nom de joueur.</summary>
+    private static Dictionary<string, string> Points(IRenderedComponent<IComponent> view, string column = "Pts")
     {
-        var pts = view.FindAll("thead th").Select(h => h.TextContent.Trim()).ToList().IndexOf("Pts");
+        var pts = view.FindAll("thead th").Select(h => h.TextContent.Trim()).ToList().IndexOf(column);
         return view.FindAll("tbody tr").Select(row => row.QuerySelectorAll("td").Select(td => td.TextContent.Trim()).ToList())
             .ToDictionary(x => x[1], x => x[pts]);
+    }
+
+    [Fact]
+    public async Task Performance_counts_played_games_only_and_the_grid_bears_an_opponent_left_out_of_it()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await ctx.Db.CreateTournamentAsync(4);
+        var r = t.Registrations.OrderBy(x => x.PairingNumber).ToList();
+        Game G(TournamentRegistration w, TournamentRegistration bl, GameResult res) =>
+            new() { WhiteRegistrationId = w.Id, BlackRegistrationId = bl.Id, Result = res };
+        // JOUEUR03 : exempt en ronde 1, nulle contre JOUEUR01 (2180) en ronde 2 ; JOUEUR04 (n° 0, hors de la grille) perd contre JOUEUR02.
+        await using (var db = await ctx.Db.Factory.CreateDbContextAsync())
+        {
+            db.TournamentRegistrations.Single(x => x.Id == r[3].Id).PairingNumber = 0;
+            db.Rounds.AddRange(
+                new Round { TournamentId = t.Id, RoundNumber = 1, Status = RoundStatus.Completed, ByeRegistrationId = r[2].Id,
+                    Games = [G(r[0], r[1], GameResult.BlackWin)] },
+                new Round { TournamentId = t.Id, RoundNumber = 2, Status = RoundStatus.Completed,
+                    Games = [G(r[2], r[0], GameResult.Draw), G(r[3], r[1], GameResult.BlackWin)] });
+            await db.SaveChangesAsync();
+        }
+        t = (await ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id))!;
+        var host = ctx.RenderProviders();
+
+        Assert.Equal("2180", Points(ctx.Render<BergerGridView>(p => p.Add(x => x.Tournament, t)), "Perf")["JOUEUR03 Test"]);
+        Assert.Equal("2180", Points(ctx.Render<StandingsView>(p => p.Add(x => x.Tournament, t)), "Perf")["JOUEUR03 Test"]);
+        var cross = ctx.Render<CrossTableView>(p => p.Add(x => x.Tournament, t));
+        Assert.Equal("2180", Points(cross, "Perf")["JOUEUR03 Test"]);
+        cross.FindAll("tbody tr").Single(x => x.TextContent.Contains("JOUEUR03")).QuerySelector("button")!.Click();
+        host.WaitForAssertion(() => Assert.Contains("Perf : 2180", host.Find(".mud-dialog").TextContent));
     }
 
     [Fact]
@@ -109,6 +139,14 @@ public class PlayerScreenTests(PlayerDataStandIns host) : IClassFixture<PlayerDa
             { { x => x.AvailablePlayers, available }, { x => x.TournamentName, t.Name } });
         Assert.Contains("Tapez un nom, un club ou un ID FIDE", cut.Markup);
         Assert.True(cut.FindAll("button").Single(x => x.TextContent.Contains("Inscrire (0)")).HasAttribute("disabled"));
+
+        // Saisie manuelle : seul le joueur créé est coché, pas JOUEUR01 déjà inscrit.
+        Click(cut, "Saisir manuellement");
+        cut.WaitForAssertion(() => Type(cut, "Nom", "DUPONT"));
+        Type(cut, "Prenom", "Jean");
+        Type(cut, "ID FIDE", "20600001");
+        Click(cut, "Ajouter");
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("button"), x => x.TextContent.Trim() == "Inscrire (1)"));
 
         var search = cut.FindComponents<MudTextField<string>>().Single().Find("input");
         search.Input("zzz");

@@ -256,6 +256,32 @@ public class PrizeTeamScreenTests
     }
 
     [Fact]
+    public async Task Team_standings_no_category_chip_shows_the_uncategorised_teams_alone()
+    {
+        await using var ctx = new ScreenTestContext();
+        var view = ctx.Render<TeamStandingsView>(p => p.Add(x => x.Tournament, TeamTournamentAsync(ctx, "Open", null).Result));
+        view.FindAll("button").Single(b => b.TextContent.StartsWith("Sans categorie")).Click();
+
+        Assert.Contains("Equipe 2", Assert.Single(view.FindAll("tbody tr")).TextContent);
+        Assert.StartsWith("Sans categorie", Assert.Single(view.FindAll(".zg-team-cat-chip.active")).TextContent);
+    }
+
+    [Fact]
+    public async Task Round_manager_search_filters_the_games_of_team_matches()
+    {
+        await using var ctx = new ScreenTestContext();
+        var t = await TeamTournamentAsync(ctx, null, null);
+        await new RoundService(ctx.Db.Factory).GeneratePairingsAsync(t.Id);
+        ctx.RenderProviders();
+        var manager = ctx.Render<RoundManager>(p => p
+            .Add(x => x.Tournament, ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id).Result).Add(x => x.CanManage, true));
+        Assert.Equal(2, manager.FindAll(".pairing-card").Count);
+
+        manager.FindComponents<MudTextField<string>>().Single(f => f.Instance.Placeholder == "Rechercher par table ou nom...").Find("input").Input("2");
+        manager.WaitForAssertion(() => Assert.Equal(["pairing-card-2"], manager.FindAll(".pairing-card").Select(c => c.Id)));
+    }
+
+    [Fact]
     public async Task Team_alone_in_its_category_sits_the_round_out()
     {
         await using var ctx = new ScreenTestContext();

@@ -20,7 +20,7 @@ public class RoundManagerTests
     {
         await using var ctx = new ScreenTestContext();
         var tournament = await ctx.Db.CreateTournamentAsync(4, t => t.EnableCheckIn = false);
-        ctx.RenderProviders();
+        var host = ctx.RenderProviders();
         var changed = false;
         var cut = ctx.Render<RoundManager>(p => p
             .Add(x => x.Tournament, tournament)
@@ -41,6 +41,17 @@ public class RoundManagerTests
         var game = round.Games.Single(g => g.Board == 1);
         cut.WaitForAssertion(() => Assert.Equal(GameResult.BlackWin,
             ctx.Db.Tournaments.GetByIdWithAllDataAsync(tournament.Id).Result!.Rounds[0].Games.Single(g => g.Id == game.Id).Result));
+
+        // Partie de l'échiquier 2 disparue de la base : le refus du service s'affiche, l'écran ne la change pas.
+        var second = round.Games.Single(g => g.Board == 2);
+        using (var db = ctx.Db.Factory.CreateDbContext())
+        {
+            db.Games.Remove(db.Games.Single(g => g.Id == second.Id));
+            db.SaveChanges();
+        }
+        cut.Find("#pairing-card-2").QuerySelectorAll("button").First(b => b.TextContent.Trim() == "1-0").Click();
+        host.WaitForAssertion(() => Assert.Contains("Partie introuvable.", host.Markup));
+        Assert.Equal(GameResult.NotPlayed, second.Result);
     }
 
     /// <summary>Ronde suivante appariée, ses résultats saisis par échiquier, puis close si <paramref name="complete"/>.</summary>
