@@ -20,7 +20,8 @@ public partial class RoundManager : ComponentBase
                 .FirstOrDefault(g => g.Id == proposal.GameId);
             if (game == null) { _onlineProposals.Remove(proposal.GameId); return; }
 
-            await RoundService.RecordResultAsync(game.Id, proposal.ProposedResult);
+            var recorded = await RoundService.RecordResultAsync(game.Id, proposal.ProposedResult);
+            if (!recorded.Success) { foreach (var error in recorded.Errors) Snackbar.Add(error, Severity.Error); return; }
             game.Result = proposal.ProposedResult;
             await SubmissionPull.MarkConsumedAsync(proposal.Id);
             _onlineProposals.Remove(proposal.GameId);

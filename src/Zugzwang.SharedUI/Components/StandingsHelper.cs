@@ -79,7 +79,7 @@ public static class StandingsHelper
             decimal avgOppRating = oppElos.Count > 0 ? (decimal)oppElos.Average() : 0;
             decimal directEncounter = opps.Sum(o => o.PlayerRes);
             return (Reg: reg, Score: scores[reg.Id], Wins: wins[reg.Id],
-                Perf: PerformanceCalculator.Calculate(scores[reg.Id], gamesPlayed[reg.Id], opponentElos[reg.Id]),
+                Perf: PerformanceCalculator.Calculate(directEncounter, gamesPlayed[reg.Id], opponentElos[reg.Id]),
                 DeltaElo: EloCalculator.Calculate(reg.GetTournamentElo(), opponentEloAndResult[reg.Id]),
                 Buchholz: buchholz, BuchC1: buchholz - minOpp, MedianBuch: medianBuch, SB: sb,
                 Cumulative: cumulativeSum.GetValueOrDefault(reg.Id, 0m),
@@ -98,7 +98,7 @@ public static class StandingsHelper
                 TiebreakType.Wins => rows.ThenByDescending(r => r.Wins),
                 TiebreakType.AverageRatingOfOpponents => rows.ThenByDescending(r => r.AvgRatOpp),
                 TiebreakType.DirectEncounter => rows.ThenByDescending(r => r.DirectEncounter),
-                TiebreakType.PerformanceRating => rows.ThenByDescending(r => PerformanceCalculator.Calculate(r.Score, gamesPlayed[r.Reg.Id], opponentElos[r.Reg.Id]) ?? 0),
+                TiebreakType.PerformanceRating => rows.ThenByDescending(r => PerformanceCalculator.Calculate(r.DirectEncounter, gamesPlayed[r.Reg.Id], opponentElos[r.Reg.Id]) ?? 0),
                 TiebreakType.Rating => rows.ThenByDescending(r => r.Reg.GetTournamentElo()),
                 _ => rows
             };
@@ -303,7 +303,7 @@ public static class StandingsHelper
                 TiebreakType.Wins => ordered.ThenByDescending(r => wins[r.Id]),
                 TiebreakType.AverageRatingOfOpponents => ordered.ThenByDescending(r => avgRatingOpp[r.Id]),
                 TiebreakType.DirectEncounter => ordered.ThenByDescending(r => directEnc[r.Id]),
-                TiebreakType.PerformanceRating => ordered.ThenByDescending(r => PerformanceCalculator.Calculate(scores[r.Id], gamesPlayed[r.Id], opponentElos[r.Id]) ?? 0),
+                TiebreakType.PerformanceRating => ordered.ThenByDescending(r => PerformanceCalculator.Calculate(directEnc[r.Id], gamesPlayed[r.Id], opponentElos[r.Id]) ?? 0),
                 TiebreakType.Rating => ordered.ThenByDescending(r => r.GetTournamentElo()),
                 _ => ordered
             };
@@ -314,7 +314,7 @@ public static class StandingsHelper
         for (int i = 0; i < sortedList.Count; i++)
         {
             var reg = sortedList[i];
-            int? perf = PerformanceCalculator.Calculate(scores[reg.Id], gamesPlayed[reg.Id], opponentElos[reg.Id]);
+            int? perf = PerformanceCalculator.Calculate(directEnc[reg.Id], gamesPlayed[reg.Id], opponentElos[reg.Id]);
             double? deltaElo = EloCalculator.Calculate(reg.GetTournamentElo(), opponentEloAndResult[reg.Id]);
             result.Add(new PlayerStanding(
                 reg.Id, reg.PlayerId,
@@ -400,7 +400,9 @@ public static class StandingsHelper
                 Federation = reg.Player?.Federation,
                 Elo = reg.GetTournamentElo(),
                 Score = scores[reg.Id],
-                Performance = PerformanceCalculator.Calculate(scores[reg.Id], gamesPlayed[reg.Id], opponentElos[reg.Id]),
+                // Performance sur les seules parties jouees : sans les points d'exempt ni de bye demande
+                Performance = PerformanceCalculator.Calculate(scores[reg.Id] - rounds.Count(r => r.ByeRegistrationId == reg.Id)
+                    - rounds.Count(r => reg.RequestedByes.Contains(r.RoundNumber)) * tournament.RequestedByeScore, gamesPlayed[reg.Id], opponentElos[reg.Id]),
                 DeltaElo = EloCalculator.Calculate(reg.GetTournamentElo(), opponentEloAndResult[reg.Id]),
                 PrizeSymbols = prizeMap != null ? PrizeIconHelper.GetPdfSymbols(prizeMap, reg.Id) : ""
             };

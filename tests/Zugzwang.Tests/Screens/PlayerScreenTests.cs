@@ -123,6 +123,10 @@ public class PlayerScreenTests(PlayerDataStandIns host) : IClassFixture<PlayerDa
         Assert.Equal("2180", Points(cross, "Perf")["JOUEUR03 Test"]);
         cross.FindAll("tbody tr").Single(x => x.TextContent.Contains("JOUEUR03")).QuerySelector("button")!.Click();
         host.WaitForAssertion(() => Assert.Contains("Perf : 2180", host.Find(".mud-dialog").TextContent));
+        // De même pour les exports PDF (classement, grille) et les classements des prix.
+        Assert.Equal([2180, 2180, 2180], [StandingsHelper.ComputeStandingsData(t, 2, "B", "N").Single(s => s.RegistrationId == r[2].Id).Performance,
+            StandingsHelper.ComputeCrossTableData(t, 2, "B", "N").Single(s => s.RegistrationId == r[2].Id).Performance,
+            (int?)StandingsHelper.BuildPlayerStandings(t).Single(s => s.RegistrationId == r[2].Id).Performance]);
     }
 
     [Fact]

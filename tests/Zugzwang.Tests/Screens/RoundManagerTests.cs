@@ -163,6 +163,31 @@ public class RoundManagerTests
     }
 
     [Fact]
+    public async Task An_online_proposal_the_service_refuses_stays_pending()
+    {
+        await using var host = await SyncTestHost.StartAsync();
+        await using var ctx = new ScreenTestContext();
+        ctx.Services.AddSingleton(host.Get<SyncSettingsStore>());
+        var t = await ctx.Db.CreateTournamentAsync(2, t => (t.AllowOnlineResultEntry, t.EnableCheckIn) = (true, false));
+        var game = (await ctx.Services.GetRequiredService<IRoundService>().GeneratePairingsAsync(t.Id)).Round!.Games[0];
+        await host.Client.ExecuteAsync("INSERT INTO \"ResultSubmissions\" (\"Id\",\"TournamentId\",\"GameId\",\"ProposedResult\",\"SubmittedAt\") VALUES (?,?,?,?,?)",
+            [Guid.NewGuid(), t.Id, game.Id, (int)GameResult.Draw, DateTime.UtcNow]);
+        var providers = ctx.RenderProviders();
+        var cut = ctx.Render<RoundManager>(p => p.Add(x => x.Tournament, ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id).Result).Add(x => x.CanManage, true));
+        Click(cut, "Charger les propositions");
+
+        // Partie disparue de la base : « Valider » montre le refus et la proposition reste à valider.
+        using (var db = ctx.Db.Factory.CreateDbContext())
+        {
+            db.Games.Remove(db.Games.Single(g => g.Id == game.Id));
+            db.SaveChanges();
+        }
+        Click(cut, "Valider");
+        providers.WaitForAssertion(() => Assert.Contains("Partie introuvable.", providers.Markup));
+        Assert.Single(await ctx.Services.GetRequiredService<IResultSubmissionPull>().GetPendingAsync(t.Id));
+    }
+
+    [Fact]
     public async Task Unpublishing_sets_it_unpublishable_online_and_the_automatic_publication_leaves_it_alone()
     {
         await using var host = await SyncTestHost.StartAsync();
