@@ -29,8 +29,9 @@ public class PlayerScreenTests(PlayerDataStandIns host) : IClassFixture<PlayerDa
     private static void Type(IRenderedComponent<IComponent> cut, string label, string value)
         => cut.FindComponents<MudTextField<string>>().Single(f => f.Instance.Label == label).Find("input").Change(value);
 
+    /// <summary>Bouton cherché et cliqué sur le dispatcher du rendu : aucun rendu d'arrière-plan ne le périme entre les deux.</summary>
     private static void Click(IRenderedComponent<IComponent> cut, string text)
-        => cut.FindAll("button").Single(b => b.TextContent.Trim() == text).Click();
+        => cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent.Trim() == text).Click()).GetAwaiter().GetResult();
 
     [Fact]
     public async Task Standings_show_the_ranking_with_the_tournament_tiebreaks()

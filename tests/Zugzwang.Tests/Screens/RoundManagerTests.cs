@@ -49,7 +49,7 @@ public class RoundManagerTests
             db.Games.Remove(db.Games.Single(g => g.Id == second.Id));
             db.SaveChanges();
         }
-        cut.Find("#pairing-card-2").QuerySelectorAll("button").First(b => b.TextContent.Trim() == "1-0").Click();
+        await cut.InvokeAsync(() => cut.Find("#pairing-card-2").QuerySelectorAll("button").First(b => b.TextContent.Trim() == "1-0").Click());
         host.WaitForAssertion(() => Assert.Contains("Partie introuvable.", host.Markup));
         Assert.Equal(GameResult.NotPlayed, second.Result);
     }
