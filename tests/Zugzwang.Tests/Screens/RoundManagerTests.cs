@@ -20,7 +20,7 @@ public class RoundManagerTests
     {
         await using var ctx = new ScreenTestContext();
         var tournament = await ctx.Db.CreateTournamentAsync(4, t => t.EnableCheckIn = false);
-        ctx.RenderProviders();
+        var host = ctx.RenderProviders();
         var changed = false;
         var cut = ctx.Render<RoundManager>(p => p
             .Add(x => x.Tournament, tournament)
@@ -41,6 +41,17 @@ public class RoundManagerTests
         var game = round.Games.Single(g => g.Board == 1);
         cut.WaitForAssertion(() => Assert.Equal(GameResult.BlackWin,
             ctx.Db.Tournaments.GetByIdWithAllDataAsync(tournament.Id).Result!.Rounds[0].Games.Single(g => g.Id == game.Id).Result));
+
+        // Partie de l'échiquier 2 disparue de la base : le refus du service s'affiche, l'écran ne la change pas.
+        var second = round.Games.Single(g => g.Board == 2);
+        using (var db = ctx.Db.Factory.CreateDbContext())
+        {
+            db.Games.Remove(db.Games.Single(g => g.Id == second.Id));
+            db.SaveChanges();
+        }
+        await cut.InvokeAsync(() => cut.Find("#pairing-card-2").QuerySelectorAll("button").First(b => b.TextContent.Trim() == "1-0").Click());
+        host.WaitForAssertion(() => Assert.Contains("Partie introuvable.", host.Markup));
+        Assert.Equal(GameResult.NotPlayed, second.Result);
     }
 
     /// <summary>Ronde suivante appariée, ses résultats saisis par échiquier, puis close si <paramref name="complete"/>.</summary>
@@ -149,6 +160,31 @@ public class RoundManagerTests
 
         Click(page, "Ronde 2");
         host.WaitForAssertion(() => Assert.Contains("n'ont pas pu etre apparies", host.Find(".mud-snackbar").TextContent));
+    }
+
+    [Fact]
+    public async Task An_online_proposal_the_service_refuses_stays_pending()
+    {
+        await using var host = await SyncTestHost.StartAsync();
+        await using var ctx = new ScreenTestContext();
+        ctx.Services.AddSingleton(host.Get<SyncSettingsStore>());
+        var t = await ctx.Db.CreateTournamentAsync(2, t => (t.AllowOnlineResultEntry, t.EnableCheckIn) = (true, false));
+        var game = (await ctx.Services.GetRequiredService<IRoundService>().GeneratePairingsAsync(t.Id)).Round!.Games[0];
+        await host.Client.ExecuteAsync("INSERT INTO \"ResultSubmissions\" (\"Id\",\"TournamentId\",\"GameId\",\"ProposedResult\",\"SubmittedAt\") VALUES (?,?,?,?,?)",
+            [Guid.NewGuid(), t.Id, game.Id, (int)GameResult.Draw, DateTime.UtcNow]);
+        var providers = ctx.RenderProviders();
+        var cut = ctx.Render<RoundManager>(p => p.Add(x => x.Tournament, ctx.Db.Tournaments.GetByIdWithAllDataAsync(t.Id).Result).Add(x => x.CanManage, true));
+        Click(cut, "Charger les propositions");
+
+        // Partie disparue de la base : « Valider » montre le refus et la proposition reste à valider.
+        using (var db = ctx.Db.Factory.CreateDbContext())
+        {
+            db.Games.Remove(db.Games.Single(g => g.Id == game.Id));
+            db.SaveChanges();
+        }
+        Click(cut, "Valider");
+        providers.WaitForAssertion(() => Assert.Contains("Partie introuvable.", providers.Markup));
+        Assert.Single(await ctx.Services.GetRequiredService<IResultSubmissionPull>().GetPendingAsync(t.Id));
     }
 
     [Fact]
