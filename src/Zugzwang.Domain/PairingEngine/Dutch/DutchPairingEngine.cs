@@ -13,7 +13,7 @@ public class DutchPairingEngine : IPairingEngine
         var participants = context.Players
             .OrderByDescending(p => p.Score)
             .ThenByDescending(p => p.Elo)
-            .ThenBy(p => (int)p.Title)
+            .ThenBy(p => p.Title)
             .ThenBy(p => p.PlayerName)
             .ToList();
 
