@@ -116,7 +116,6 @@ public class DutchPairingEngine : IPairingEngine
     private static PairingAttemptResult PairRemainingFloaters(List<PlayerPairingCard> floaters)
     {
         var available = new HashSet<int>(floaters.Select(p => p.PairingNumber));
-        var playerLookup = floaters.ToDictionary(p => p.PairingNumber);
         var assignments = new List<PairingAssignment>();
 
         var sortedFloaters = floaters.OrderByDescending(p => p.Score).ThenByDescending(p => p.Elo).ToList();
