@@ -65,7 +65,7 @@ public class DutchPairingEngine : IPairingEngine
         // 5. Trier les paires par score descendant des deux joueurs, puis elo descendant
         var playerLookup = context.Players.ToDictionary(p => p.PairingNumber);
 
-        var pairingScores = allPairings.Select(p =>
+        var sortedPairings = allPairings.Select(p =>
         {
             playerLookup.TryGetValue(p.WhitePairingNumber, out var w);
             playerLookup.TryGetValue(p.BlackPairingNumber, out var b);
@@ -84,11 +84,11 @@ public class DutchPairingEngine : IPairingEngine
         var firstRoundTopColor = context.FirstRoundTopColor == PieceColor.White;
 
         // 6. Numeroter les tables et attribuer les couleurs
-        for (int i = 0; i < pairingScores.Count; i++)
+        for (int i = 0; i < sortedPairings.Count; i++)
         {
-            pairingScores[i].Board = i + 1;
+            sortedPairings[i].Board = i + 1;
 
-            var pairing = pairingScores[i];
+            var pairing = sortedPairings[i];
             bool whiteHasColor = playerLookup.TryGetValue(pairing.WhitePairingNumber, out var w)
                 && w.ColorHistory.Any(c => c != null);
             bool blackHasColor = playerLookup.TryGetValue(pairing.BlackPairingNumber, out var b)
@@ -102,7 +102,7 @@ public class DutchPairingEngine : IPairingEngine
             }
         }
 
-        result.Pairings = pairingScores;
+        result.Pairings = sortedPairings;
 
         if (downfloaters.Count > 1)
         {
