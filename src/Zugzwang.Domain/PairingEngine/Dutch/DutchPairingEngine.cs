@@ -127,14 +127,14 @@ public class DutchPairingEngine : IPairingEngine
 
             for (int j = i + 1; j < sortedFloaters.Count; j++)
             {
-                var pC = sortedFloaters[j];
-                if (!available.Contains(pC.PairingNumber)) continue;
-                if (pA.HasPlayedAgainst(pC.PairingNumber)) continue;
+                var pB = sortedFloaters[j];
+                if (!available.Contains(pB.PairingNumber)) continue;
+                if (pA.HasPlayedAgainst(pB.PairingNumber)) continue;
 
                 available.Remove(pA.PairingNumber);
-                available.Remove(pC.PairingNumber);
+                available.Remove(pB.PairingNumber);
 
-                var (white, black) = ColorAssigner.AssignColors(pA, pC);
+                var (white, black) = ColorAssigner.AssignColors(pA, pB);
                 assignments.Add(new PairingAssignment { WhitePairingNumber = white, BlackPairingNumber = black });
                 break;
             }
