@@ -81,7 +81,7 @@ public class DutchPairingEngine : IPairingEngine
 
 
 
-        var firstRoundTopColor = context.FirstRoundTopColor == PieceColor.White;
+        var topBoardWhite = context.FirstRoundTopColor == PieceColor.White;
 
         // 6. Numeroter les tables et attribuer les couleurs
         for (int i = 0; i < sortedPairings.Count; i++)
@@ -96,7 +96,7 @@ public class DutchPairingEngine : IPairingEngine
 
             if (!whiteHasColor && !blackHasColor)
             {
-                bool shouldSwap = (firstRoundTopColor && i % 2 == 1) || (!firstRoundTopColor && i % 2 == 0);
+                bool shouldSwap = (topBoardWhite && i % 2 == 1) || (!topBoardWhite && i % 2 == 0);
                 if (shouldSwap)
                     (pairing.WhitePairingNumber, pairing.BlackPairingNumber) = (pairing.BlackPairingNumber, pairing.WhitePairingNumber);
             }
