@@ -13,7 +13,7 @@ public class DutchPairingEngine : IPairingEngine
         var participants = context.Players
             .OrderByDescending(p => p.Score)
             .ThenByDescending(p => p.Elo)
-            .ThenBy(p => (int)p.Title)
+            .ThenBy(p => p.Title)
             .ThenBy(p => p.PlayerName)
             .ToList();
 
@@ -65,7 +65,7 @@ public class DutchPairingEngine : IPairingEngine
         // 5. Trier les paires par score descendant des deux joueurs, puis elo descendant
         var playerLookup = context.Players.ToDictionary(p => p.PairingNumber);
 
-        var pairingScores = allPairings.Select(p =>
+        var sortedPairings = allPairings.Select(p =>
         {
             playerLookup.TryGetValue(p.WhitePairingNumber, out var w);
             playerLookup.TryGetValue(p.BlackPairingNumber, out var b);
@@ -81,14 +81,14 @@ public class DutchPairingEngine : IPairingEngine
 
 
 
-        var firstRoundTopColor = context.FirstRoundTopColor == PieceColor.White;
+        var topBoardWhite = context.FirstRoundTopColor == PieceColor.White;
 
         // 6. Numeroter les tables et attribuer les couleurs
-        for (int i = 0; i < pairingScores.Count; i++)
+        for (int i = 0; i < sortedPairings.Count; i++)
         {
-            pairingScores[i].Board = i + 1;
+            sortedPairings[i].Board = i + 1;
 
-            var pairing = pairingScores[i];
+            var pairing = sortedPairings[i];
             bool whiteHasColor = playerLookup.TryGetValue(pairing.WhitePairingNumber, out var w)
                 && w.ColorHistory.Any(c => c != null);
             bool blackHasColor = playerLookup.TryGetValue(pairing.BlackPairingNumber, out var b)
@@ -96,13 +96,13 @@ public class DutchPairingEngine : IPairingEngine
 
             if (!whiteHasColor && !blackHasColor)
             {
-                bool shouldSwap = (firstRoundTopColor && i % 2 == 1) || (!firstRoundTopColor && i % 2 == 0);
+                bool shouldSwap = (topBoardWhite && i % 2 == 1) || (!topBoardWhite && i % 2 == 0);
                 if (shouldSwap)
                     (pairing.WhitePairingNumber, pairing.BlackPairingNumber) = (pairing.BlackPairingNumber, pairing.WhitePairingNumber);
             }
         }
 
-        result.Pairings = pairingScores;
+        result.Pairings = sortedPairings;
 
         if (downfloaters.Count > 1)
         {
@@ -116,7 +116,6 @@ public class DutchPairingEngine : IPairingEngine
     private static PairingAttemptResult PairRemainingFloaters(List<PlayerPairingCard> floaters)
     {
         var available = new HashSet<int>(floaters.Select(p => p.PairingNumber));
-        var playerLookup = floaters.ToDictionary(p => p.PairingNumber);
         var assignments = new List<PairingAssignment>();
 
         var sortedFloaters = floaters.OrderByDescending(p => p.Score).ThenByDescending(p => p.Elo).ToList();
@@ -128,14 +127,14 @@ public class DutchPairingEngine : IPairingEngine
 
             for (int j = i + 1; j < sortedFloaters.Count; j++)
             {
-                var pC = sortedFloaters[j];
-                if (!available.Contains(pC.PairingNumber)) continue;
-                if (pA.HasPlayedAgainst(pC.PairingNumber)) continue;
+                var pB = sortedFloaters[j];
+                if (!available.Contains(pB.PairingNumber)) continue;
+                if (pA.HasPlayedAgainst(pB.PairingNumber)) continue;
 
                 available.Remove(pA.PairingNumber);
-                available.Remove(pC.PairingNumber);
+                available.Remove(pB.PairingNumber);
 
-                var (white, black) = ColorAssigner.AssignColors(pA, pC);
+                var (white, black) = ColorAssigner.AssignColors(pA, pB);
                 assignments.Add(new PairingAssignment { WhitePairingNumber = white, BlackPairingNumber = black });
                 break;
             }
