@@ -71,10 +71,10 @@ public static class TeamMatchGrouper
             var first = games[0];
             if (!regToTeam.TryGetValue(first.WhiteRegistrationId, out var whiteTeamId)) continue;
             var otherId = whiteTeamId == kvp.Key.A ? kvp.Key.B : kvp.Key.A;
-            var twh = teamById.GetValueOrDefault(whiteTeamId);
-            var tbl = teamById.GetValueOrDefault(otherId);
-            var whiteMembers = twh?.Members.Select(m => m.Id).ToHashSet() ?? [];
-            var blackMembers = tbl?.Members.Select(m => m.Id).ToHashSet() ?? [];
+            var whiteTeam = teamById.GetValueOrDefault(whiteTeamId);
+            var blackTeam = teamById.GetValueOrDefault(otherId);
+            var whiteMembers = whiteTeam?.Members.Select(m => m.Id).ToHashSet() ?? [];
+            var blackMembers = blackTeam?.Members.Select(m => m.Id).ToHashSet() ?? [];
 
             var (pW, pB, _) = TeamMatchResultCalculator.Compute(games, whiteMembers, blackMembers);
             var outcome = TeamMatchResultCalculator.GetOutcome(games);
@@ -82,7 +82,7 @@ public static class TeamMatchGrouper
             var maxB = games.Max(g => g.Board);
             summaries.Add(new TeamMatchSummary(
                 whiteTeamId, otherId,
-                twh?.Name ?? "?", tbl?.Name ?? "?",
+                whiteTeam?.Name ?? "?", blackTeam?.Name ?? "?",
                 pW, pB, outcome, minB, maxB, games)
             {
                 Team1 = teamById[whiteTeamId], Team2 = teamById[otherId],
