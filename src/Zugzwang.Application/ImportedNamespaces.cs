@@ -12,21 +12,3 @@ namespace Zugzwang.Application.Results
     /// <summary>Marque l'espace de noms des résultats applicatifs.</summary>
     public static class NamespaceMarker;
 }
-
-namespace Zugzwang.Application.Presenters
-{
-    /// <summary>Marque l'espace de noms des présentateurs.</summary>
-    public static class NamespaceMarker;
-}
-
-namespace Zugzwang.Application.Features.Tournaments.Actions
-{
-    /// <summary>Marque l'espace de noms des actions sur les tournois.</summary>
-    public static class NamespaceMarker;
-}
-
-namespace Zugzwang.Application.Services.OnlineRegistration
-{
-    /// <summary>Marque l'espace de noms de l'inscription en ligne.</summary>
-    public static class NamespaceMarker;
-}
