@@ -50,8 +50,7 @@ public sealed class SessionAutoPublisher : IDisposable, IPeriodicTaskStatus
                 {
                     await timer.WaitForNextTickAsync(ct);
                     if (!_enabled) continue;
-                    var ref0 = _lastRunUtc ?? _anchorUtc;
-                    if (DateTime.UtcNow - ref0 < Interval) continue;
+                    if (DateTime.UtcNow - (_lastRunUtc ?? _anchorUtc) < Interval) continue;
                     if (!_sync.IsConfigured) continue;
                     if (!System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()) continue;
                     _lastRunUtc = DateTime.UtcNow;
