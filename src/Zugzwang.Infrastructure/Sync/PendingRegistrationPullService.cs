@@ -155,7 +155,7 @@ public class PendingRegistrationPullService : IPendingRegistrationPullService
                         continue;
                     }
 
-                    // 3) Classement EFFECTIF à la saisie (2026-07-07) : pour un tournoi
+                    // 3) Classement EFFECTIF à la saisie : pour un tournoi
                     //    rapide/blitz, partir du classement STANDARD de l'inscrit (saisi par
                     //    l'admin ou importé FIDE) et ne le remplacer que si l'inscrit a
                     //    réellement un classement rapide/blitz — jamais le classement FFE

@@ -8,7 +8,7 @@ namespace Zugzwang.Infrastructure.Sync;
 /// <summary>
 /// Lit la table Turso "ResultSubmissions" (alimentée par les joueurs via l'espace
 /// public) et marque les lignes consommées. L'application des résultats dans
-/// Game est faite par <see cref="ResultSubmissionApplier"/>, déjà existant.
+/// Game est faite par l'écran des rondes (RoundManager), proposition par proposition.
 ///
 /// Cf. Features/SPEC_INSCRIPTIONS_PROVISOIRES.md §3.4.
 /// </summary>
