@@ -491,9 +491,9 @@ public class PlayerEditDialog : ComponentBase
                 // commences dans lesquels le joueur est deja inscrit. Sans cet
                 // appel, l'ELO capture a l'inscription reste fige et fausse
                 // tous les appariements suivants.
-                var refreshedRounds = await PlayerRepo.RefreshUnpairedRegistrationsEloAsync(ExistingPlayer.Id);
-                Snackbar.Add(refreshedRounds > 0
-                    ? $"Joueur modifie. Elo mis a jour dans {refreshedRounds} tournoi(s) non commence(s)."
+                var refreshedRegistrations = await PlayerRepo.RefreshUnpairedRegistrationsEloAsync(ExistingPlayer.Id);
+                Snackbar.Add(refreshedRegistrations > 0
+                    ? $"Joueur modifie. Elo mis a jour dans {refreshedRegistrations} tournoi(s) non commence(s)."
                     : "Joueur modifie.",
                     Severity.Success);
             }

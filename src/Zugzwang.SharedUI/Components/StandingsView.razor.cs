@@ -156,14 +156,14 @@ public class StandingsView : ComponentBase
         }
 
         var opponentsHistory = new Dictionary<Guid, List<(Guid OpponentId, decimal Score)>>();
-        var byeCounts = new Dictionary<Guid, int>();
+        var gamesPlayed = new Dictionary<Guid, int>();
         var ratingsAll = new Dictionary<Guid, List<int>>();
         var eloHistory = new Dictionary<Guid, List<(int OppElo, decimal Score)>>();
 
         foreach (var id in rows.Keys)
         {
             opponentsHistory[id] = new List<(Guid, decimal)>();
-            byeCounts[id] = 0;
+            gamesPlayed[id] = 0;
             ratingsAll[id] = new List<int>();
             eloHistory[id] = new List<(int, decimal)>();
         }
@@ -182,7 +182,7 @@ public class StandingsView : ComponentBase
                     if (game.Result == GameResult.WhiteWin || game.Result == GameResult.WhiteWinsByForfeit)
                         w.Wins++;
                     opponentsHistory[game.WhiteRegistrationId].Add((game.BlackRegistrationId, game.WhiteScore));
-                    byeCounts[game.WhiteRegistrationId]++;
+                    gamesPlayed[game.WhiteRegistrationId]++;
                     cumMap[game.WhiteRegistrationId] += game.WhiteScore;
                     if (rows.TryGetValue(game.BlackRegistrationId, out var opp) && opp.Elo > 0)
                     {
@@ -196,7 +196,7 @@ public class StandingsView : ComponentBase
                     if (game.Result == GameResult.BlackWin || game.Result == GameResult.BlackWinsByForfeit)
                         b.Wins++;
                     opponentsHistory[game.BlackRegistrationId].Add((game.WhiteRegistrationId, game.BlackScore));
-                    byeCounts[game.BlackRegistrationId]++;
+                    gamesPlayed[game.BlackRegistrationId]++;
                     cumMap[game.BlackRegistrationId] += game.BlackScore;
                     if (rows.TryGetValue(game.WhiteRegistrationId, out var opp) && opp.Elo > 0)
                     {
@@ -230,9 +230,9 @@ public class StandingsView : ComponentBase
         }
 
         // Compute tiebreaks
-        foreach (var elo in rows.Values)
+        foreach (var row in rows.Values)
         {
-            var opps = opponentsHistory[elo.RegistrationId];
+            var opps = opponentsHistory[row.RegistrationId];
             decimal buch = 0;
             decimal minScore = decimal.MaxValue;
             foreach (var (oppId, _) in opps)
@@ -241,29 +241,29 @@ public class StandingsView : ComponentBase
                 buch += oppScore;
                 if (oppScore < minScore) minScore = oppScore;
             }
-            elo.Buchholz = buch;
+            row.Buchholz = buch;
 
             // Buchholz cut 1: somme - plus faible score
-            elo.BuchholzCut1 = opps.Count > 0 && minScore < decimal.MaxValue
+            row.BuchholzCut1 = opps.Count > 0 && minScore < decimal.MaxValue
                 ? buch - minScore
                 : buch;
 
             decimal sb = 0;
-            foreach (var (oppId, onScore) in opps)
+            foreach (var (oppId, myScore) in opps)
             {
                 var oppScore = rows.TryGetValue(oppId, out var oppRow) ? oppRow.Score : 0m;
-                sb += onScore * oppScore;
+                sb += myScore * oppScore;
             }
-            elo.SonnebornBerger = sb;
+            row.SonnebornBerger = sb;
 
             var scores = opps.Select(o => rows.TryGetValue(o.OpponentId, out var r) ? r.Score : 0m).OrderBy(s => s).ToList();
-            if (scores.Count >= 3) elo.MedianBuchholz = scores.Skip(1).Take(scores.Count - 2).Sum();
-            else elo.MedianBuchholz = scores.Sum();
+            if (scores.Count >= 3) row.MedianBuchholz = scores.Skip(1).Take(scores.Count - 2).Sum();
+            else row.MedianBuchholz = scores.Sum();
 
-            var oppRatings = ratingsAll.GetValueOrDefault(elo.RegistrationId, new());
-            elo.AverageRatingOfOpponents = oppRatings.Count > 0 ? (decimal)oppRatings.Average() : 0;
+            var oppRatings = ratingsAll.GetValueOrDefault(row.RegistrationId, new());
+            row.AverageRatingOfOpponents = oppRatings.Count > 0 ? (decimal)oppRatings.Average() : 0;
 
-            elo.Cumulative = cumAfterMap.GetValueOrDefault(elo.RegistrationId);
+            row.Cumulative = cumAfterMap.GetValueOrDefault(row.RegistrationId);
 
             // Direct Encounter: sum of points earned in played games
             decimal directEncounters = 0;
@@ -271,15 +271,15 @@ public class StandingsView : ComponentBase
             {
                 directEncounters += myScore;
             }
-            elo.DirectEncounter = directEncounters;
+            row.DirectEncounter = directEncounters;
 
             // Performance (points des parties jouees, sans les byes) & ΔElo
-            elo.Performance = PerformanceCalculator.Calculate(
+            row.Performance = PerformanceCalculator.Calculate(
                 directEncounters,
-                byeCounts[elo.RegistrationId],
-                ratingsAll[elo.RegistrationId]);
-            elo.DeltaElo = EloCalculator.Calculate(
-                elo.Elo, eloHistory[elo.RegistrationId]);
+                gamesPlayed[row.RegistrationId],
+                ratingsAll[row.RegistrationId]);
+            row.DeltaElo = EloCalculator.Calculate(
+                row.Elo, eloHistory[row.RegistrationId]);
         }
 
         // Tiebreak ordering via OrderBy chain
@@ -337,11 +337,11 @@ public class StandingsView : ComponentBase
 
                 var isWhite = game.WhiteRegistrationId == row.RegistrationId;
                 var oppId = isWhite ? game.BlackRegistrationId : game.WhiteRegistrationId;
-                var oppPairingNum = rankLookup.GetValueOrDefault(oppId, 0);
+                var oppRank = rankLookup.GetValueOrDefault(oppId, 0);
                 var colorStr = isWhite ? colorSymWhite : colorSymBlack;
                 decimal gameScore = isWhite ? game.WhiteScore : game.BlackScore;
                 var resultStr = gameScore == 1m ? "+" : gameScore == 0.5m ? "=" : "-";
-                row.RoundCells.Add($"{resultStr}{oppPairingNum}{colorStr}");
+                row.RoundCells.Add($"{resultStr}{oppRank}{colorStr}");
             }
         }
 
@@ -368,8 +368,8 @@ public class StandingsView : ComponentBase
         try
         {
             var isFrench = Tournament.Language == TournamentLanguage.French;
-            var sw = isFrench ? "B" : "W";
-            var sb = isFrench ? "N" : "B";
+            var whiteAbbr = isFrench ? "B" : "W";
+            var blackAbbr = isFrench ? "N" : "B";
 
             var data = standings.Select(s => new Zugzwang.Infrastructure.Services.PdfExportService.StandingData
             {
@@ -383,7 +383,7 @@ public class StandingsView : ComponentBase
             }).ToList();
 
             var path = Zugzwang.Infrastructure.Services.PdfExportService.ExportStandings(
-                Tournament, data, _selectedRound, sw, sb, ExportSvc.ExportFolder);
+                Tournament, data, _selectedRound, whiteAbbr, blackAbbr, ExportSvc.ExportFolder);
             ExportSvc.OpenFile(path);
             Snackbar.Add("PDF exporte et ouvert.", Severity.Success);
         }
