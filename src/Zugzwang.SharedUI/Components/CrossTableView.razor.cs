@@ -437,7 +437,7 @@ public class CrossTableView : ComponentBase
         decimal BS_Buchholz(Guid id)
         {
             decimal total = 0;
-            foreach (var o in oppMap[id]) { var oppId = o.oppId; total += scores.GetValueOrDefault(oppId); }
+            foreach (var o in oppMap[id]) { total += scores.GetValueOrDefault(o.oppId); }
             return total;
         }
 
@@ -448,8 +448,7 @@ public class CrossTableView : ComponentBase
             decimal total = 0; var min = decimal.MaxValue;
             foreach (var o in opps)
             {
-                var oppId = o.oppId;
-                var s = scores.GetValueOrDefault(oppId);
+                var s = scores.GetValueOrDefault(o.oppId);
                 total += s;
                 if (s < min) min = s;
             }
@@ -461,9 +460,7 @@ public class CrossTableView : ComponentBase
             decimal sb = 0;
             foreach (var o in oppMap[id])
             {
-                var oppId = o.oppId;
-                var mpFactor = o.score; // score obtenu contre cet adversaire
-                sb += mpFactor * scores.GetValueOrDefault(oppId);
+                sb += o.score * scores.GetValueOrDefault(o.oppId); // score obtenu contre cet adversaire
             }
             return sb;
         }

@@ -42,8 +42,7 @@ public partial class FfeLookupDialog : ComponentBase
 
         try
         {
-            var list = await FfeService.SearchByNameAsync(ln, _firstName.Trim());
-            _results = list;
+            _results = await FfeService.SearchByNameAsync(ln, _firstName.Trim());
         }
         catch (Exception ex)
         {

@@ -257,8 +257,7 @@ public class FideLookupDialog : ComponentBase
             }
             else
             {
-                var results = await FideService.SearchByNameAsync(q);
-                _results = results;
+                _results = await FideService.SearchByNameAsync(q);
             }
         }
         catch (Exception ex)

@@ -288,8 +288,7 @@ public static class StandingsHelper
             directEnc[reg.Id] = opps.Sum(o => o.PlayerRes);
         }
 
-        var baseOrdered = regs.OrderByDescending(r => scores[r.Id]);
-        IOrderedEnumerable<TournamentRegistration> ordered = baseOrdered;
+        IOrderedEnumerable<TournamentRegistration> ordered = regs.OrderByDescending(r => scores[r.Id]);
 
         foreach (var rule in tournament.TiebreakRules)
         {
