@@ -123,7 +123,7 @@ public class AddPlayerDialog : ComponentBase, IDisposable
         b.CloseElement();
 
         b.OpenComponent<MudTable<RegistrationCandidate>>(23);
-        b.AddComponentParameter(24, "Items", (IEnumerable<RegistrationCandidate>)_candidates);
+        b.AddComponentParameter(24, "Items", _candidates);
         b.AddComponentParameter(25, "MultiSelection", true);
         b.AddComponentParameter(26, "Hover", true);
         b.AddComponentParameter(27, "Dense", true);

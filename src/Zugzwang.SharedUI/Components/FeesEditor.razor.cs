@@ -216,7 +216,7 @@ public class FeesEditor : ComponentBase
                 b.OpenComponent<MudSelect<FideTitle>>(0);
                 b.AddComponentParameter(1, "Label", "Titres concernes");
                 b.AddComponentParameter(2, "MultiSelection", true);
-                b.AddComponentParameter(3, "SelectedValues", (IReadOnlyCollection<FideTitle>)_titleSelections[index]);
+                b.AddComponentParameter(3, "SelectedValues", _titleSelections[index]);
                 b.AddComponentParameter(4, "SelectedValuesChanged", EventCallback.Factory.Create<IReadOnlyCollection<FideTitle>>(this, (IReadOnlyCollection<FideTitle> v) => OnTitleSelectionChanged(index, v)));
                 b.AddComponentParameter(5, "Variant", Variant.Outlined);
                 b.AddComponentParameter(6, "Margin", Margin.Dense);
@@ -244,8 +244,8 @@ public class FeesEditor : ComponentBase
             {
                 b.OpenComponent<MudNumericField<int?>>(0);
                 b.AddComponentParameter(1, "Label", "Age maximum (inclus)");
-                b.AddComponentParameter(2, "Min", (int?)1);
-                b.AddComponentParameter(3, "Max", (int?)99);
+                b.AddComponentParameter(2, "Min", 1);
+                b.AddComponentParameter(3, "Max", 99);
                 b.AddComponentParameter(4, "Variant", Variant.Outlined);
                 b.AddComponentParameter(5, "Margin", Margin.Dense);
                 b.AddComponentParameter(6, "HelperText", "Age calcule a la date de debut du tournoi");

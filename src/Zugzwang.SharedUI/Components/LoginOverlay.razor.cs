@@ -76,7 +76,7 @@ public class LoginOverlay : ComponentBase
                 __builder3.AddAttribute(22, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder4) =>
                 {
                     __builder4.OpenComponent<MudBlazor.MudStack>(23);
-                    __builder4.AddComponentParameter(24, "AlignItems", (AlignItems?)AlignItems.Center);
+                    __builder4.AddComponentParameter(24, "AlignItems", AlignItems.Center);
                     __builder4.AddComponentParameter(25, "Spacing", 2);
                     __builder4.AddAttribute(26, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((__builder5) =>
                     {

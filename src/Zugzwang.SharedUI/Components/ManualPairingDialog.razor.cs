@@ -98,9 +98,9 @@ public class ManualPairingDialog : ComponentBase
             builder.AddAttribute(62, "class", "mt-3");
             builder.AddAttribute(63, "style", "display:flex;align-items:center;gap:8px;");
             builder.OpenComponent<MudChip<string>>(64);
-            builder.AddComponentParameter(65, nameof(MudChip<string>.Size), (Size?)Size.Small);
-            builder.AddComponentParameter(66, nameof(MudChip<string>.Color), (Color?)Color.Info);
-            builder.AddComponentParameter(67, nameof(MudChip<string>.Variant), (Variant?)Variant.Outlined);
+            builder.AddComponentParameter(65, nameof(MudChip<string>.Size), Size.Small);
+            builder.AddComponentParameter(66, nameof(MudChip<string>.Color), Color.Info);
+            builder.AddComponentParameter(67, nameof(MudChip<string>.Variant), Variant.Outlined);
             builder.AddAttribute(68, nameof(MudChip<string>.ChildContent), (RenderFragment)(b2 => b2.AddContent(69, "Exempt")));
             builder.CloseComponent();
             builder.AddContent(71, PlayerButton(_bye.Value));

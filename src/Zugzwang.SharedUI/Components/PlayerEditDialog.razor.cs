@@ -191,7 +191,7 @@ public class PlayerEditDialog : ComponentBase
         b.AddComponentParameter(2, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, OnBirthDateChanged));
         b.AddComponentParameter(3, "Label", _birthDateIsYearOnly ? "Annee de naissance (FIDE, mois inconnu)" : "Date de naissance");
         b.AddComponentParameter(4, "DateFormat", _birthDateIsYearOnly ? "yyyy" : "dd/MM/yyyy");
-        b.AddComponentParameter(5, "MaxDate", (DateTime?)DateTime.Today);
+        b.AddComponentParameter(5, "MaxDate", DateTime.Today);
         b.AddComponentParameter(6, "Variant", Variant.Outlined);
         b.AddComponentParameter(7, "Margin", Margin.Dense);
         b.AddComponentParameter(8, "HelperText", _birthDateIsYearOnly ? "Mois et jour inconnus (donnee FIDE)" : null);
@@ -257,8 +257,8 @@ public class PlayerEditDialog : ComponentBase
         b.OpenComponent<MudNumericField<int?>>(0);
         b.AddComponentParameter(1, "Label", label);
         b.AddComponentParameter(2, "HelperText", helperText);
-        b.AddComponentParameter(3, "Min", (int?)0);
-        b.AddComponentParameter(4, "Max", (int?)3000);
+        b.AddComponentParameter(3, "Min", 0);
+        b.AddComponentParameter(4, "Max", 3000);
         b.AddComponentParameter(5, "Variant", Variant.Outlined);
         b.AddComponentParameter(6, "Margin", Margin.Dense);
         b.AddComponentParameter(7, "Value", value);

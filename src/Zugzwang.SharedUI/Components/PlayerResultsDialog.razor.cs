@@ -53,9 +53,9 @@ public class PlayerResultsDialog : ComponentBase
         if (_reg?.GetTournamentElo() > 0)
         {
             builder.OpenComponent<MudChip<string>>(14);
-            builder.AddComponentParameter(15, "Size", (Size?)Size.Small);
-            builder.AddComponentParameter(16, "Color", (Color?)Color.Default);
-            builder.AddComponentParameter(17, "Variant", (Variant?)Variant.Outlined);
+            builder.AddComponentParameter(15, "Size", Size.Small);
+            builder.AddComponentParameter(16, "Color", Color.Default);
+            builder.AddComponentParameter(17, "Variant", Variant.Outlined);
             builder.AddAttribute(18, "ChildContent", (RenderFragment)(b =>
             {
                 b.AddContent(19, "Elo ");

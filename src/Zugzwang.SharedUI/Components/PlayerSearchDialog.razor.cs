@@ -86,9 +86,9 @@ public class PlayerSearchDialog : ComponentBase
             if (!ClubOnly)
             {
                 title.OpenComponent<MudChip<string>>(13);
-                title.AddComponentParameter(14, "Size", (Size?)Size.Small);
-                title.AddComponentParameter(15, "Variant", (Variant?)Variant.Outlined);
-                title.AddComponentParameter(16, "Color", (Color?)Color.Info);
+                title.AddComponentParameter(14, "Size", Size.Small);
+                title.AddComponentParameter(15, "Variant", Variant.Outlined);
+                title.AddComponentParameter(16, "Color", Color.Info);
                 title.AddAttribute(17, "ChildContent", (RenderFragment)(chip => chip.AddContent(18, "FFE + FIDE")));
                 title.CloseComponent();
             }
@@ -570,25 +570,25 @@ public class PlayerSearchDialog : ComponentBase
                 {
                     case "FFE+FIDE":
                         table.OpenComponent<MudChip<string>>(314);
-                        table.AddComponentParameter(315, "Size", (Size?)Size.Small);
-                        table.AddComponentParameter(316, "Color", (Color?)Color.Success);
-                        table.AddComponentParameter(317, "Variant", (Variant?)Variant.Filled);
+                        table.AddComponentParameter(315, "Size", Size.Small);
+                        table.AddComponentParameter(316, "Color", Color.Success);
+                        table.AddComponentParameter(317, "Variant", Variant.Filled);
                         table.AddAttribute(318, "ChildContent", (RenderFragment)(chip => chip.AddContent(319, "FFE+FIDE")));
                         table.CloseComponent();
                         break;
                     case "FFE":
                         table.OpenComponent<MudChip<string>>(320);
-                        table.AddComponentParameter(321, "Size", (Size?)Size.Small);
-                        table.AddComponentParameter(322, "Color", (Color?)Color.Primary);
-                        table.AddComponentParameter(323, "Variant", (Variant?)Variant.Outlined);
+                        table.AddComponentParameter(321, "Size", Size.Small);
+                        table.AddComponentParameter(322, "Color", Color.Primary);
+                        table.AddComponentParameter(323, "Variant", Variant.Outlined);
                         table.AddAttribute(324, "ChildContent", (RenderFragment)(chip => chip.AddContent(325, "FFE")));
                         table.CloseComponent();
                         break;
                     case "FIDE":
                         table.OpenComponent<MudChip<string>>(326);
-                        table.AddComponentParameter(327, "Size", (Size?)Size.Small);
-                        table.AddComponentParameter(328, "Color", (Color?)Color.Secondary);
-                        table.AddComponentParameter(329, "Variant", (Variant?)Variant.Outlined);
+                        table.AddComponentParameter(327, "Size", Size.Small);
+                        table.AddComponentParameter(328, "Color", Color.Secondary);
+                        table.AddComponentParameter(329, "Variant", Variant.Outlined);
                         table.AddAttribute(330, "ChildContent", (RenderFragment)(chip => chip.AddContent(331, "FIDE")));
                         table.CloseComponent();
                         break;

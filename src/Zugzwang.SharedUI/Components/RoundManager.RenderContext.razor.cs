@@ -56,8 +56,8 @@ public partial class RoundManager : ComponentBase
             if (byeCount > 0)
             {
                 __builder2.OpenComponent<MudChip<string>>(76);
-                __builder2.AddComponentParameter(77, "Size", (Size?)Size.Small);
-                __builder2.AddComponentParameter(78, "Color", (Color?)Color.Warning);
+                __builder2.AddComponentParameter(77, "Size", Size.Small);
+                __builder2.AddComponentParameter(78, "Color", Color.Warning);
                 __builder2.AddComponentParameter(79, "Class", "ml-1");
                 __builder2.AddAttribute(80, "ChildContent", cachedByeCountContent ?? (cachedByeCountContent = RenderByeCount
                 ));

@@ -234,7 +234,7 @@ public class Parametres : ComponentBase
         builder.OpenElement(17, "div");
         builder.AddAttribute(18, "class", "mt-3");
         builder.OpenComponent<SyncStatusIndicator>(19);
-        builder.AddComponentParameter(20, "Source", (IPeriodicTaskStatus)AutoRefresh);
+        builder.AddComponentParameter(20, "Source", AutoRefresh);
         builder.AddComponentParameter(21, "RunningLabel", "Rafraichissement en cours...");
         builder.AddComponentParameter(22, "LastLabel", "Dernier rafraichissement");
         builder.AddComponentParameter(23, "DisabledLabel", "Rafraichissement automatique desactive");
