@@ -20,62 +20,58 @@ public partial class RoundManager : ComponentBase
         public int byeCount;
         public RenderFragment cachedByeCountContent;
 
-        public RenderContext ()
+        internal void RenderProgress (RenderTreeBuilder builder)
         {
-        }
-
-        internal void RenderProgress (RenderTreeBuilder __builder2)
-        {
-            __builder2.AddMarkupContent(4, "\r\n    Progression : ");
-            __builder2.AddContent(5, completedRounds.Count);
-            __builder2.AddContent(6, " / ");
-            __builder2.AddContent(7, component.Tournament.TotalRounds > 0 ? component.Tournament.TotalRounds.ToString() : "?");
-            __builder2.AddMarkupContent(8, " rondes terminees\r\n    &nbsp;|&nbsp; ");
-            __builder2.AddContent(9, activePlayerCount);
-            __builder2.AddMarkupContent(10, " joueurs actifs\r\n");
+            builder.AddMarkupContent(4, "\r\n    Progression : ");
+            builder.AddContent(5, completedRounds.Count);
+            builder.AddContent(6, " / ");
+            builder.AddContent(7, component.Tournament.TotalRounds > 0 ? component.Tournament.TotalRounds.ToString() : "?");
+            builder.AddMarkupContent(8, " rondes terminees\r\n    &nbsp;|&nbsp; ");
+            builder.AddContent(9, activePlayerCount);
+            builder.AddMarkupContent(10, " joueurs actifs\r\n");
         }
 
         internal bool HasRequestedByeForNextRound (TournamentRegistration r) => r.RequestedByes.Contains(nextRoundNumber);
 
-        internal void RenderGenerateButtonLabel (RenderTreeBuilder __builder2)
+        internal void RenderGenerateButtonLabel (RenderTreeBuilder builder)
         {
             if (component.Tournament.IsRoundRobin)
             {
-                __builder2.AddContent(66, "Generer toutes les rondes");
+                builder.AddContent(66, "Generer toutes les rondes");
             }
             else
             {
-                __builder2.AddContent(67, "Ronde ");
-                __builder2.AddContent(68, nextRoundNumber);
+                builder.AddContent(67, "Ronde ");
+                builder.AddContent(68, nextRoundNumber);
             }
         }
 
-        internal void RenderByeTabLabel (RenderTreeBuilder __builder2)
+        internal void RenderByeTabLabel (RenderTreeBuilder builder)
         {
-            __builder2.AddMarkupContent(75, "\r\n                BYE ");
+            builder.AddMarkupContent(75, "\r\n                BYE ");
             if (byeCount > 0)
             {
-                __builder2.OpenComponent<MudChip<string>>(76);
-                __builder2.AddComponentParameter(77, "Size", Size.Small);
-                __builder2.AddComponentParameter(78, "Color", Color.Warning);
-                __builder2.AddComponentParameter(79, "Class", "ml-1");
-                __builder2.AddAttribute(80, "ChildContent", cachedByeCountContent ?? (cachedByeCountContent = RenderByeCount
+                builder.OpenComponent<MudChip<string>>(76);
+                builder.AddComponentParameter(77, "Size", Size.Small);
+                builder.AddComponentParameter(78, "Color", Color.Warning);
+                builder.AddComponentParameter(79, "Class", "ml-1");
+                builder.AddAttribute(80, "ChildContent", cachedByeCountContent ?? (cachedByeCountContent = RenderByeCount
                 ));
-                __builder2.CloseComponent();
+                builder.CloseComponent();
             }
         }
 
-        internal void RenderByeCount (RenderTreeBuilder __builder3)
+        internal void RenderByeCount (RenderTreeBuilder builder)
         {
-            __builder3.AddContent(81, byeCount);
+            builder.AddContent(81, byeCount);
         }
 
         internal Task CompleteSelectedRound () => component.CompleteRound(selectedRound!);
 
-        internal void RenderCompleteButtonLabel (RenderTreeBuilder __builder2)
+        internal void RenderCompleteButtonLabel (RenderTreeBuilder builder)
         {
-            __builder2.AddMarkupContent(89, "\r\n                    Cloturer R");
-            __builder2.AddContent(90, selectedRound!.RoundNumber);
+            builder.AddMarkupContent(89, "\r\n                    Cloturer R");
+            builder.AddContent(90, selectedRound!.RoundNumber);
         }
 
         internal Task DeleteSelectedRound () => component.DeleteCurrentRound(selectedRound!);
