@@ -41,6 +41,7 @@ public class PlayerSearchDialog : ComponentBase
     private string _loadingMessage = "Recherche en cours sur FFE et FIDE...";
     private List<UnifiedPlayerDto> _results = [];
     private const int PageSize = 50;
+    private const int MaxEloGap = 50;
     private int _clubPage = 1;
     private string _clubName = "";
     private bool _clubMode;
@@ -892,7 +893,7 @@ public class PlayerSearchDialog : ComponentBase
         return candidates
             .Where(c => c.EloStandard.HasValue && c.EloStandard.Value > 0)
             .Select(c => (player: c, diff: Math.Abs(c.EloStandard!.Value - ffeElo.Value)))
-            .Where(x => x.diff <= PageSize)
+            .Where(x => x.diff <= MaxEloGap)
             .OrderBy(x => x.diff)
             .Select(x => x.player)
             .FirstOrDefault();
