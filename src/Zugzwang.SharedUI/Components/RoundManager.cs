@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components.Web;
 using MudBlazor;
 using Zugzwang.Application.DTOs;
 using Zugzwang.Application.Interfaces;
-using Zugzwang.Application.Interfaces;
 using Zugzwang.Domain.Entities;
 using Zugzwang.Domain.Enums;
 using Zugzwang.Infrastructure.Sync;

@@ -37,7 +37,7 @@ public class Parametres : ComponentBase
     private bool _useFfeApi;
     private bool _useFideBetaEngine;
 
-    // Reglages e  afficher / sauvegarder (rafraichissement automatique),
+    // Reglages a afficher / sauvegarder (rafraichissement automatique),
     // charges du fichier local au demarrage.
     private SyncSettings _settings = new();
 
