@@ -11,7 +11,7 @@ public class UpdateNotifier : ComponentBase
 
     private bool _checked;
 
-    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder builder)
     {
     }
 
