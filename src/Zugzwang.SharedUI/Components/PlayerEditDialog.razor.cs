@@ -191,7 +191,7 @@ public class PlayerEditDialog : ComponentBase
         b.AddComponentParameter(2, "DateChanged", EventCallback.Factory.Create<DateTime?>(this, OnBirthDateChanged));
         b.AddComponentParameter(3, "Label", _birthDateIsYearOnly ? "Annee de naissance (FIDE, mois inconnu)" : "Date de naissance");
         b.AddComponentParameter(4, "DateFormat", _birthDateIsYearOnly ? "yyyy" : "dd/MM/yyyy");
-        b.AddComponentParameter(5, "MaxDate", (DateTime?)DateTime.Today);
+        b.AddComponentParameter(5, "MaxDate", DateTime.Today);
         b.AddComponentParameter(6, "Variant", Variant.Outlined);
         b.AddComponentParameter(7, "Margin", Margin.Dense);
         b.AddComponentParameter(8, "HelperText", _birthDateIsYearOnly ? "Mois et jour inconnus (donnee FIDE)" : null);
@@ -257,8 +257,8 @@ public class PlayerEditDialog : ComponentBase
         b.OpenComponent<MudNumericField<int?>>(0);
         b.AddComponentParameter(1, "Label", label);
         b.AddComponentParameter(2, "HelperText", helperText);
-        b.AddComponentParameter(3, "Min", (int?)0);
-        b.AddComponentParameter(4, "Max", (int?)3000);
+        b.AddComponentParameter(3, "Min", 0);
+        b.AddComponentParameter(4, "Max", 3000);
         b.AddComponentParameter(5, "Variant", Variant.Outlined);
         b.AddComponentParameter(6, "Margin", Margin.Dense);
         b.AddComponentParameter(7, "Value", value);
@@ -491,9 +491,9 @@ public class PlayerEditDialog : ComponentBase
                 // commences dans lesquels le joueur est deja inscrit. Sans cet
                 // appel, l'ELO capture a l'inscription reste fige et fausse
                 // tous les appariements suivants.
-                var refreshedRounds = await PlayerRepo.RefreshUnpairedRegistrationsEloAsync(ExistingPlayer.Id);
-                Snackbar.Add(refreshedRounds > 0
-                    ? $"Joueur modifie. Elo mis a jour dans {refreshedRounds} tournoi(s) non commence(s)."
+                var refreshedRegistrations = await PlayerRepo.RefreshUnpairedRegistrationsEloAsync(ExistingPlayer.Id);
+                Snackbar.Add(refreshedRegistrations > 0
+                    ? $"Joueur modifie. Elo mis a jour dans {refreshedRegistrations} tournoi(s) non commence(s)."
                     : "Joueur modifie.",
                     Severity.Success);
             }

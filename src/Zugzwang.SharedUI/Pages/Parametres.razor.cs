@@ -37,7 +37,7 @@ public class Parametres : ComponentBase
     private bool _useFfeApi;
     private bool _useFideBetaEngine;
 
-    // Reglages e  afficher / sauvegarder (rafraichissement automatique),
+    // Reglages a afficher / sauvegarder (rafraichissement automatique),
     // charges du fichier local au demarrage.
     private SyncSettings _settings = new();
 
@@ -234,7 +234,7 @@ public class Parametres : ComponentBase
         builder.OpenElement(17, "div");
         builder.AddAttribute(18, "class", "mt-3");
         builder.OpenComponent<SyncStatusIndicator>(19);
-        builder.AddComponentParameter(20, "Source", (IPeriodicTaskStatus)AutoRefresh);
+        builder.AddComponentParameter(20, "Source", AutoRefresh);
         builder.AddComponentParameter(21, "RunningLabel", "Rafraichissement en cours...");
         builder.AddComponentParameter(22, "LastLabel", "Dernier rafraichissement");
         builder.AddComponentParameter(23, "DisabledLabel", "Rafraichissement automatique desactive");
