@@ -18,8 +18,7 @@ public partial class AppRoutes
         // Tester la connexion Turso en arrière-plan (non-bloquant pour l'UI)
         if (SyncService.IsConfigured)
         {
-            var connected = await SyncService.TestConnectionAsync();
-            _tursoAvailable = connected;
+            _tursoAvailable = await SyncService.TestConnectionAsync();
         }
         else
         {
