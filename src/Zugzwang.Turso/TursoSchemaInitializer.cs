@@ -80,16 +80,16 @@ public static class TursoSchemaInitializer
         yield return ("Tournaments", "TeamDrawPoints", "INTEGER NOT NULL DEFAULT 2");
         yield return ("Tournaments", "TeamLossPoints", "INTEGER NOT NULL DEFAULT 1");
         yield return ("Tournaments", "TeamEloCategoriesJson", "TEXT NOT NULL DEFAULT '[]'");
-        // Stage 2 : Podium Finale après cut (nullables = désactivé par défaut)
+        // Podium Finale après cut (nullables = désactivé par défaut)
         yield return ("Tournaments", "KnockoutAfterRound", "INTEGER");
         yield return ("Tournaments", "KnockoutTopK", "INTEGER");
         yield return ("Tournaments", "TeamTiebreakRulesJson", "TEXT NOT NULL DEFAULT '[]'");
         yield return ("TournamentRegistrations", "TeamId", "TEXT");
         // Board number within a team: 1..N, position donnée par TeamComposition
-        // (option B : composition donnée dans le dossier d'engagement). NULL en
+        // (mode Club : composition donnée dans le dossier d'engagement). NULL en
         // mode AutoByRank, où la position est dérivée du rang d'inscription.
         yield return ("TournamentRegistrations", "BoardNumber", "INTEGER");
-        // Post-creation : tournoi importé depuis une plateforme externe (FFE/FIDE)
+        // Tournoi importé depuis une plateforme externe (FFE/FIDE)
         // et saisie des résultats en ligne.
         yield return ("Tournaments", "IsExternal", "INTEGER NOT NULL DEFAULT 0");
         yield return ("Tournaments", "ExternalSource", "TEXT");
