@@ -16,7 +16,7 @@ public class TursoAppSettingsService
         _client = client;
     }
 
-    public async System.Threading.Tasks.Task<string?> GetAsync(string key, CancellationToken ct = default)
+    public async Task<string?> GetAsync(string key, CancellationToken ct = default)
     {
         var rows = await _client.QueryAsync(
             "SELECT \"Value\" FROM \"AppSettings\" WHERE \"Key\" = ?",
@@ -26,7 +26,7 @@ public class TursoAppSettingsService
             : null;
     }
 
-    public async System.Threading.Tasks.Task SetAsync(string key, string? value, CancellationToken ct = default)
+    public async Task SetAsync(string key, string? value, CancellationToken ct = default)
     {
         // Suppression et insertion dans un même lot (une transaction) : un échec laisse l'ancienne valeur.
         await _client.ExecuteBatchAsync(new (string, object[]?)[]
@@ -38,12 +38,12 @@ public class TursoAppSettingsService
         }, ct);
     }
 
-    public async System.Threading.Tasks.Task<bool?> GetBoolAsync(string key, CancellationToken ct = default)
+    public async Task<bool?> GetBoolAsync(string key, CancellationToken ct = default)
     {
         var raw = await GetAsync(key, ct);
         return bool.TryParse(raw, out var b) ? b : null;
     }
 
-    public System.Threading.Tasks.Task SetBoolAsync(string key, bool value, CancellationToken ct = default) =>
+    public Task SetBoolAsync(string key, bool value, CancellationToken ct = default) =>
         SetAsync(key, value ? "true" : "false", ct);
 }

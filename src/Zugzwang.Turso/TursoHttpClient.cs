@@ -42,7 +42,7 @@ public class TursoHttpClient : IDisposable
     /// <summary>
     /// Execute a SQL statement and return the first result set.
     /// </summary>
-    public async System.Threading.Tasks.Task<TursoResult> ExecuteAsync(string sql, object[]? args = null, CancellationToken ct = default)
+    public async Task<TursoResult> ExecuteAsync(string sql, object[]? args = null, CancellationToken ct = default)
     {
         TursoRequest request = new TursoRequest("execute", new TursoStatement(sql, BuildArgs(args))),
             close = new TursoRequest("close", null);
@@ -55,7 +55,7 @@ public class TursoHttpClient : IDisposable
     /// Execute a batch of statements inside a single transaction.
     /// Each statement, then COMMIT, runs only if the previous step succeeded; otherwise ROLLBACK.
     /// </summary>
-    public async System.Threading.Tasks.Task ExecuteBatchAsync(
+    public async Task ExecuteBatchAsync(
         IEnumerable<(string sql, object[]? args)> statements, CancellationToken ct = default)
     {
         var steps = new List<TursoBatchStep>();
@@ -76,7 +76,7 @@ public class TursoHttpClient : IDisposable
     /// <summary>
     /// Execute a query and return rows as dictionaries.
     /// </summary>
-    public async System.Threading.Tasks.Task<List<Dictionary<string, object?>>> QueryAsync(
+    public async Task<List<Dictionary<string, object?>>> QueryAsync(
         string sql, object[]? args = null, CancellationToken ct = default)
     {
         var result = await ExecuteAsync(sql, args, ct);
@@ -86,7 +86,7 @@ public class TursoHttpClient : IDisposable
     /// <summary>
     /// Test the connection with a simple query.
     /// </summary>
-    public async System.Threading.Tasks.Task<bool> TestConnectionAsync(CancellationToken ct = default)
+    public async Task<bool> TestConnectionAsync(CancellationToken ct = default)
     {
         try
         {
@@ -99,7 +99,7 @@ public class TursoHttpClient : IDisposable
         }
     }
 
-    private async System.Threading.Tasks.Task<List<TursoResult>> SendPipelineAsync(
+    private async Task<List<TursoResult>> SendPipelineAsync(
         IEnumerable<TursoRequest> requests, CancellationToken ct)
     {
         var pipeline = new { requests = requests.ToArray() };
